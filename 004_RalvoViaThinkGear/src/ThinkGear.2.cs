@@ -85,6 +85,36 @@ namespace RalvoVia.ThinkGear
 
 		MSG_ERR_CFG_OVERRIDE = 900,
 		MSG_ERR_NOT_PROVISIONED = 901,
+
+		// Names the formatters and the Bridge use for the codes above
+		BATTERY = Battery,
+		POOR_SIGNAL_LEVEL = PoorSignal,
+		ATTENTION = Attention,
+		MEDITATION = Meditation,
+		BLINK = Blink,
+		MENTAL_EFFORT = MentalEffort,
+		FAMILIARITY = Familiarity,
+		RAW = Raw,
+		EEG_POWER_01 = EEGPowerFloat,
+		EEG_POWER_02 = 0x82,
+		ASIC_EEG_POWER = EEGPowerInt,
+		RAWWAVEFORMS = RawMSWithoutTimeStamp,
+		DONGLE_STATE_TYPE = RawMSWithSingleTimeStamp,
+		HEADSET_CONNECT = HeadsetConnect,
+		HEADSET_CONNECTED = HeadsetConnect,
+		HEADSET_NOT_FOUND = HeadsetNotFound,
+		HEADSET_CANNOT_FIND = HeadsetNotFound,
+		HEADSET_DISCONNECT = HeadsetDisconnect,
+		HEADSET_DISCONNECTED = HeadsetDisconnect,
+		REQUEST_DENIED = RequestDenied,
+		UNKNOWN_212 = DongleStatus,
+
+		// Codes with no value of their own in the device protocol
+		DOWNLOADCOMPLETED = 902,
+		ERROR_CODE_NUM_ARGS = 903,
+		ERR_OUT_OF_RANGE = 904,
+		CONFIGTYPE = 905,
+		VERSION_ID = 906,
 	}
 
 	public struct DataRow
