@@ -307,6 +307,8 @@ namespace ThinkGear.Formatters
                         break;
                 }
             }
+            if (MindSetPacket != null)
+                jsonList.Add(JsonConvert.ExportToString(MindSetPacket));
 
             string jsonString = (jsonList.Count > 0) ? string.Join("\r", jsonList.ToArray()) + "\r" : "";
             return jsonString;
@@ -449,7 +451,68 @@ namespace ThinkGear.Formatters
         #region Parse Function
         public DataRow[] Parse(byte[] b, int length)
         {
-            return new DataRow[0];
+            List<DataRow> rows = new List<DataRow>();
+            System.IO.MemoryStream str = new System.IO.MemoryStream(b, 0, length);
+            ParseStates state = ParseStates.ScanForSync;
+            byte[] payload = null;
+
+            // the input may end between packets, but not inside one
+            while (state != ParseStates.ScanForSync || str.Position < str.Length)
+            {
+                switch (state)
+                {
+                    case ParseStates.ScanForSync:
+                        if (ReadByteWithException(str) == 0xAA)
+                            state = ParseStates.ScanSecondSync;
+                        break;
+                    case ParseStates.ScanSecondSync:
+                        if (ReadByteWithException(str) != 0xAA)
+                            throw new InvalidPacketException();
+                        state = ParseStates.ScanLength;
+                        break;
+                    case ParseStates.ScanLength:
+                        payload = new byte[ReadByteWithException(str)];
+                        state = ParseStates.ScanPayload;
+                        break;
+                    case ParseStates.ScanPayload:
+                        for (int i = 0; i < payload.Length; i++)
+                            payload[i] = ReadByteWithException(str);
+                        state = ParseStates.ValidateChecksum;
+                        break;
+                    case ParseStates.ValidateChecksum:
+                        int sum = 0;
+                        foreach (byte p in payload)
+                            sum += p;
+                        if (ReadByteWithException(str) != (byte)~sum)
+                            throw new InvalidChecksumException();
+
+                        // payload: [0x55...] code [length if code > 0x7F] value
+                        System.IO.MemoryStream payloadStr = new System.IO.MemoryStream(payload);
+                        while (payloadStr.Position < payloadStr.Length)
+                        {
+                            byte code = ReadByteWithException(payloadStr);
+                            if (code == 0x55)
+                                continue;
+                            if (!Enum.IsDefined(typeof(PayloadCodes), code))
+                                throw new InvalidPayloadTypeException();
+
+                            byte[] data = new byte[code > 0x7F ? ReadByteWithException(payloadStr) : 1];
+                            for (int i = 0; i < data.Length; i++)
+                                data[i] = ReadByteWithException(payloadStr);
+                            if (code == (byte)PayloadCodes.Raw && !rawOutputEnabled)
+                                continue;
+
+                            DataRow row = new DataRow();
+                            row.Type = (Code)code;
+                            row.Data = data;
+                            row.Time = (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
+                            rows.Add(row);
+                        }
+                        state = ParseStates.ScanForSync;
+                        break;
+                }
+            }
+            return rows.ToArray();
         }
 
         private byte ReadByteWithException(System.IO.Stream str)
