@@ -190,7 +190,7 @@ namespace RalvoVia
                 {
                     // Only one session can be open, so a second start is refused and the open file
                     // is left as it is.
-                    return "{\"status\":\"recording already\"}";
+                    return "{\"status\":\"recording already\"}\r";
                 }
                 eventId = 0;
                 // Example: {"startRecording":{"rawEeg":true},"applicationName":"Game"} yields
