@@ -235,12 +235,12 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
         ****************************************************************************************/
         public static double norm_array(double[] w, int p)
         {
-            // Raises each element to the power p, sums the results, then takes the p-th root; for
-            // w {3,4} and p 2 this is sqrt(25) = 5.
+            // Raises each element's magnitude to the power p, sums the results, then takes the p-th
+            // root; for w {3,4} and p 2 this is sqrt(25) = 5.
             double tmp_sum = 0;
             for (int i = 0; i < w.Length; i++)
             {
-                tmp_sum = tmp_sum + Math.Pow(w[i], p);
+                tmp_sum = tmp_sum + Math.Pow(Math.Abs(w[i]), p);
             }
             return Math.Pow(tmp_sum, 1.0 / p);
         }
