@@ -125,7 +125,7 @@ namespace ThinkGearConnector.Tests
             var h = new TF_FEATUREEXTRACTION.hjorth().hjorth_fun(new double[] { 1, -1, 1, -1 }, 0);
             Assert.Equal(1, h.activity, 9);
             Assert.Equal(Math.Sqrt(3.25), h.mobility, 9);
-            Assert.Equal(Math.Sqrt(10.5 / 3.25) / Math.Sqrt(3.25), h.complexity, 9);
+            Assert.Equal(Math.Sqrt(10.5 / 3.25), h.complexity, 9);
         }
     }
 }

@@ -288,7 +288,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 
                     output_activity = m0;
                     output_mobility = Math.Sqrt(m1 / m0);
-                    output_complexity = Math.Sqrt(m2 / m1) / output_mobility;
+                    output_complexity = Math.Sqrt(m2 / m1);
 
 
                 }
