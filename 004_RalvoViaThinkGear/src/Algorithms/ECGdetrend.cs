@@ -122,8 +122,8 @@ namespace RalvoVia.ThinkGear.Algorithms
 			}
 			
 			double fn = Math.Floor((double)(maxYaxis -  minYaxis)/M);
-			int sectNum = (int) fn;
-			int[] counter = new int[sectNum];
+			int sectNum = Math.Max((int) fn, 1);
+			int[] counter = new int[(int)(maxYaxis - minYaxis + 1) / sectNum + 1];
 			double[] thetaIndex = new double[diffData.Length];
 			
 			int j, b;
@@ -131,7 +131,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 			{
 				for (b = 0; b <= (diffData.Length -1); b++)
 				{
-					if((diffData[b] <= (minYaxis + j*sectNum - 1)) && (diffData[b] > (minYaxis + (j-1)*sectNum)))
+					if((diffData[b] <= (minYaxis + j*sectNum - 1)) && (diffData[b] >= (minYaxis + (j-1)*sectNum)))
 					{
 						counter[j]++;
 						thetaIndex[b] = j;
@@ -141,7 +141,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 			
 			int arrayMax = counter[0];
 			int indexMax = 0;
-			for (int k = 1; k <= (sectNum-1); k++)//get index of the maximum one
+			for (int k = 1; k < counter.Length; k++)//get index of the maximum one
 			{
 				if (counter[k] >= arrayMax)
 				{

@@ -82,7 +82,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 		
 		public double[,] getValues()
 		{
-			double[,] vals = new double[lastTemplateIndex, templateArray[1].numberOfSamples];
+			double[,] vals = new double[lastTemplateIndex, templateArray[0].numberOfSamples];
 			for (int i=0;i<lastTemplateIndex;i++) 
 			{
 				for(int j=0;j<vals.GetLength(1);j++)
@@ -109,7 +109,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 			{
 				double[] epochData = new double[templateArrayIn.GetLength(1)];
 				for(int j=0;j<templateArrayIn.GetLength(1);j++) {  epochData[j] = templateArrayIn[i,j];}
-				addTemplate(templateArrayIn.GetLength(0), epochData);
+				addTemplate(templateArrayIn.GetLength(1), epochData);
 			}
         	meanDistance = computeDistance(this).mean();  
 		}

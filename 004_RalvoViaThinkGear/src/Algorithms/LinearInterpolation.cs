@@ -15,7 +15,7 @@ namespace RalvoVia.ThinkGear.Algorithms
             resample = new double[resampleT.Length];
             for (i = 0; i < resampleT.Length; i ++)
             {
-                if (resampleT[i] > sampleT[n] && n < sampleT.Length - 1)
+                while (resampleT[i] > sampleT[n] && n < sampleT.Length - 1)
                 {
                     n++;
                     a = ((double)sample[n] - (double)sample[n - 1]) / ((double)sampleT[n] - (double)sampleT[n - 1]);

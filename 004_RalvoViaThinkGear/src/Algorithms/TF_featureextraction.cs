@@ -347,9 +347,8 @@ namespace RalvoVia.ThinkGear.Algorithms
                 }
                 double[] y = new double[ny];
                 if (nx < na) { // zero pad if x is shorter than a and b
-                    for (i = nx; i < na; i++) {
-                        x[i] = 0;
-                    }
+                    Array.Resize(ref x, na + 1);
+                    Array.Resize(ref y, na + 1);
                     nx = na;
                 }
                 for (i = 0; i < nx + 1; i++) {
@@ -378,6 +377,7 @@ namespace RalvoVia.ThinkGear.Algorithms
                         y[i] = y[i] - a[j + 1] * y[i - j - 1];
                     }
                 }
+                Array.Resize(ref y, ny);
                 return y;
             }
         }

@@ -247,8 +247,8 @@ namespace RalvoVia.ThinkGear.Algorithms
 
                     filteredEEG1 = blinkFilter.filter(poorSignal, EEGBuffer1);
                     filteredEEG2 = blinkFilter.filter(poorSignal, EEGBuffer2);
-                    filteredEEG1 = RalvoVia.ThinkGear.Algorithm.EEGTools.DetrendTool.LinearTrendFilter(EEGBuffer1);
-                    filteredEEG2 = RalvoVia.ThinkGear.Algorithm.EEGTools.DetrendTool.LinearTrendFilter(EEGBuffer2);
+                    filteredEEG1 = RalvoVia.ThinkGear.Algorithm.EEGTools.DetrendTool.LinearTrendFilter(filteredEEG1);
+                    filteredEEG2 = RalvoVia.ThinkGear.Algorithm.EEGTools.DetrendTool.LinearTrendFilter(filteredEEG2);
                     
                     for (int i = 0; i < BUFFER_SIZE / samplingRate; i++)
                     {
@@ -312,8 +312,8 @@ namespace RalvoVia.ThinkGear.Algorithms
 
             filteredEEG1 = blinkFilter.filter(poorSignal, EEGBuffer1);
             filteredEEG2 = blinkFilter.filter(poorSignal, EEGBuffer2);
-            filteredEEG1 = RalvoVia.ThinkGear.Algorithm.EEGTools.DetrendTool.LinearTrendFilter(EEGBuffer1);
-            filteredEEG2 = RalvoVia.ThinkGear.Algorithm.EEGTools.DetrendTool.LinearTrendFilter(EEGBuffer2);
+            filteredEEG1 = RalvoVia.ThinkGear.Algorithm.EEGTools.DetrendTool.LinearTrendFilter(filteredEEG1);
+            filteredEEG2 = RalvoVia.ThinkGear.Algorithm.EEGTools.DetrendTool.LinearTrendFilter(filteredEEG2);
             
             for (int i = 0; i < BUFFER_SIZE / samplingRate; i++)
             {

@@ -487,8 +487,8 @@ namespace RalvoVia.ThinkGear.Algorithms
         UInt64 bitMask = 0;
         uint top = 0;
 
-        bitMask = 0x80000000;
-        i = 31;
+        bitMask = 0x8000000000000000;
+        i = 63;
 
         while ((bitMask != 0) && ((value & bitMask) == 0))
         {

@@ -109,7 +109,7 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
 
             double[] newy = new double[data.Length];
             double mean = StatTool.ArithmeticMean(data);
-            double sd = StatTool.Variance(data);
+            double sd = Math.Sqrt(StatTool.Variance(data));
             double[,] x = new double[2, data.Length];
 
             for (int i = 0; i < data.Length; i++)
@@ -176,7 +176,7 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
 
             double[] newy = new double[data.Length];
             double mean = StatTool.ArithmeticMean(data);
-            double sd = StatTool.Variance(data);
+            double sd = Math.Sqrt(StatTool.Variance(data));
             double[,] x = new double[2, data.Length];
 
             for (int i = 0; i < data.Length; i++)

@@ -29,7 +29,7 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
             }
             // The spreads and err divide by size − 2 and size − 1, so at least three points are
             // needed.
-            sb = (Math.Sqrt(size * ((residual_sum / (size - 2))) / StatTool.Variance(x)));
+            sb = (Math.Sqrt(((residual_sum / (size - 2))) / ((size - 1) * StatTool.Variance(x))));
             sa = sb * Math.Sqrt(GeneralMathTool.Dotmultiply(x, x) / size);
             err = Math.Sqrt(residual_sum / (size - 1));
         }

@@ -11,7 +11,7 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
             double[] interpdata=new double[resampleT.Length];
             for(int j=0;j<resampleT.Length;j++)
             {
-                if(resampleT[j]>sampleT[i]&&i<sampleT.Length-1)
+                while(resampleT[j]>sampleT[i]&&i<sampleT.Length-1)
                 {
                     i++;
                     slope=(sample[i]-sample[i-1])/(double)(sampleT[i]-sampleT[i-1]);

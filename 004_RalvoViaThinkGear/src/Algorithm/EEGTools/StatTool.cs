@@ -207,10 +207,10 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
         public static double pearsoncorr(double[] x, double[] y)
         {
             // Subtracts n times the product of the two means from the sum of x·y, divides by the
-            // square root of the product of the two sample variances, and then divides by n. Both
+            // square root of the product of the two sample variances, and then divides by n − 1. Both
             // arrays must be the same length, since Dotmultiply walks x.
             double pearsonCoef = ((GeneralMathTool.Dotmultiply(x, y) - x.Length * ArithmeticMean(x) * ArithmeticMean(y)) / (Math.Pow(Variance(x) * Variance(y), 0.5)));
-            return pearsonCoef / x.Length;
+            return pearsonCoef / (x.Length - 1);
 
         }
 
