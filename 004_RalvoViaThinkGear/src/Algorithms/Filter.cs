@@ -79,12 +79,13 @@ namespace RalvoVia.ThinkGear.Algorithms
             }
 
             //for the last M+1 elements
-            for (int i = 0; i <= M; i++)
+            for (int i = (L == N) ? 1 : 0; i <= M; i++)
             {
                 for (int j = 0; j < N; j++)
                 {
                     // The tail fills indices L-M-1..L-1 with rows M..N-1 over the last N samples;
-                    // with N=5 and L=10 that is 7..9 from data[5..9].
+                    // with N=5 and L=10 that is 7..9 from data[5..9]. When L=N the head has
+                    // already written index M, so the tail starts at row M+1.
                     result[L - M + i - 1] += sgcoeffs[M + i, j] * data[L - N + j];
                 }
             }
@@ -172,8 +173,9 @@ namespace RalvoVia.ThinkGear.Algorithms
                 {
                     GetMinor(A, matrixA, i, j, order);
                     // Adjugate method: the cofactor of (i,j) is stored transposed at (j,i) and
-                    // scaled by the reciprocal determinant.
-                    temp[j, i] = det * CalcDeterminant(matrixA, order - 1);
+                    // scaled by the reciprocal determinant; a 1×1 matrix's minor is empty, with
+                    // determinant 1.
+                    temp[j, i] = det * (order == 1 ? 1 : CalcDeterminant(matrixA, order - 1));
                     if ((i + j) % 2 == 1)
                     {
                         temp[j, i] = -temp[j, i];
@@ -326,9 +328,9 @@ namespace RalvoVia.ThinkGear.Algorithms
                     }
                     else
                     {
-                        // When blinkStart is not below blinkEnd, the span length is taken as
-                        // blinkStart + 512 - blinkEnd.
-                        blinkIndices.Add(blinkCounter - (blinkDetector.blinkStart + (512 - blinkDetector.blinkEnd)));
+                        // When blinkStart is not below blinkEnd, the span wraps the 512-sample
+                        // history and holds blinkEnd + 512 - blinkStart samples, clamped as above.
+                        blinkIndices.Add(Math.Max(0, blinkCounter - (blinkDetector.blinkEnd + 512 - blinkDetector.blinkStart - 1)));
                         blinkIndices.Add(blinkCounter);
                     }
                 }

@@ -66,8 +66,9 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
                 }
 
                 // The last M+1 outputs, indices L-M-1 to L-1, use rows M..N-1 against the final N
-                // samples, so every index is written exactly once.
-                for (int m = 0; m <= M; m++)
+                // samples; when L is N the head has already written index M, so the tail starts at
+                // row M+1 and every index is written exactly once.
+                for (int m = (L == N) ? 1 : 0; m <= M; m++)
                 {
                     for (int n = 0; n < N; n++)
                     {

@@ -182,8 +182,8 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
 
                     // Writing the cofactor of A(j,i) into A_inverse[i,j] transposes the cofactor
                     // matrix, giving the adjugate scaled by 1/det. For [[a,b],[c,d]] this yields
-                    // [[d,−b],[−c,a]]/(ad−bc).
-                    A_inverse[i, j] = det * CalcDeterminant(minor, order - 1);
+                    // [[d,−b],[−c,a]]/(ad−bc); a 1×1 matrix's minor is empty, with determinant 1.
+                    A_inverse[i, j] = det * (order == 1 ? 1 : CalcDeterminant(minor, order - 1));
 
                     // The checkerboard sign (−1)^(i+j) turns a minor's determinant into a
                     // cofactor.
