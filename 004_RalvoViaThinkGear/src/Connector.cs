@@ -1033,7 +1033,7 @@ namespace RalvoVia.ThinkGear
                                             if (Connector.energyLevelEnabled)
                                             {
                                                 // newer code, energy
-                                                int energyLevel = relaxationLevel.addInterval(rr, poorSignal);
+                                                int energyLevel = relaxationLevel.addInterval(rr, fw_poorSignal);
                                                 if (energyLevel > 0)
                                                 {
                                                     // report energy level result
@@ -1051,7 +1051,7 @@ namespace RalvoVia.ThinkGear
                                             if (Connector.heartAgeEnabled)
                                             {
                                                 // heartage code
-                                                double heartAge_Result = heartAge.addInterval(rr, poorSignal, Connector.userAge, Connector.heartAgeFileName);
+                                                double heartAge_Result = heartAge.addInterval(rr, fw_poorSignal, Connector.userAge, Connector.heartAgeFileName);
                                                 if (heartAge_Result > 0.0)
                                                 {
                                                     // report heart age result

@@ -42,7 +42,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 				for (int i=0;i<array.Length;i++) 
 				{
 					templateArray[i] = new EkgEpoch((JsonArray)array[i] );
-					lastTemplateIndex = i;
+					lastTemplateIndex = i + 1;
 				}
 				subjectName = ((System.Object)json["subjectName"]).ToString();
 				
