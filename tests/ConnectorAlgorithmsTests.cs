@@ -10,9 +10,7 @@ using static ThinkGearConnector.Tests.Signal;
 namespace ThinkGearConnector.Tests
 {
     /// <summary>
-    /// The Connector's algorithm jobs on played signals (see ConnectorTests). Three of them wait on
-    /// the real TGHrv, BlinkDetector and eSenseChannel (issues 3, 4, 5), marked so; with the
-    /// placeholders those fail.
+    /// The Connector's algorithm jobs on played signals (see ConnectorTests).
     /// </summary>
     [Collection("Serial port")]
     public class ConnectorAlgorithmsTests
@@ -114,7 +112,7 @@ namespace ThinkGearConnector.Tests
             });
         }
 
-        // Waits on TGHrv (issue 3): it finds the beats.
+        // TGHrv finds the beats.
         [Fact]
         public void EcgStreamGivesHeartRateRrIntervalRelaxationHeartAgeAndRespirationRate()
         {
@@ -156,7 +154,7 @@ namespace ThinkGearConnector.Tests
             }
         }
 
-        // Waits on BlinkDetector (issue 4): it finds the blinks.
+        // BlinkDetector finds the blinks.
         [Fact]
         public void BlinkDetectionGivesABlinkRowForEachBlinkWhileOn()
         {
@@ -186,7 +184,7 @@ namespace ThinkGearConnector.Tests
             Assert.Equal(2, rig.Of(Code.Blink).Count);
         }
 
-        // Waits on eSenseChannel (issue 5): it estimates poor signal and computes eSense from the raw.
+        // eSenseChannel estimates poor signal and computes eSense from the raw.
         [Fact]
         public void TwoChannelBmdStreamGivesSoftwareAttentionAndMeditation()
         {

@@ -15,8 +15,7 @@ namespace ThinkGearConnector.Tests
     /// The Connector's jobs through a serial port: the headset stand-in's pseudo-terminal, linked as
     /// COMn in the working folder, plays protocol packets (0xAA 0xAA, length, payload, checksum).
     /// Packets go faster than the headset's 512 raw samples a second, so a minute of signal takes
-    /// a few seconds. Tests marked "waits on ..." need the real TGHrv, BlinkDetector or
-    /// eSenseChannel (issues 3, 4, 5); with the placeholders those fail.
+    /// a few seconds.
     /// </summary>
     [Collection("Serial port")]
     public class ConnectorTests
