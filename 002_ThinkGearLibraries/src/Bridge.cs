@@ -318,7 +318,7 @@ namespace ThinkGear.Libraries
 
             byte[] packetToClient = outFormat.Packetize(dataRows);
 
-            brainDb.recordData(dataRows);
+            lock (brainDb) brainDb.recordData(dataRows);
 
             headsetSearching = false;
             foreach (DataRow data in dataRows)
@@ -333,14 +333,14 @@ namespace ThinkGear.Libraries
                     logger.Debug("Dongle stanby Received. Reconnecting");
                     // Cannot find headset, reconnect.
                     byte[] command = { (Byte)'\xC2'};
-                    connector.Send(device.PortName, command);
+                    connector.Send(((RalvoVia.ThinkGear.Device)sender).PortName, command);
                 }
                 else if (data.Type == Code.HEADSET_CANNOT_FIND)
                 {
                     logger.Debug("Dongle Headsetnotfound Received. Reconnecting");
                     // Cannot find headset, reconnect.                    
                     byte[] command = { (Byte)'\xC2' };
-                    connector.Send(device.PortName, command);
+                    connector.Send(((RalvoVia.ThinkGear.Device)sender).PortName, command);
 
                     connectRetryCount = connectRetryCount + 1;
                 }
@@ -519,6 +519,7 @@ namespace ThinkGear.Libraries
                 client.client.Close();
                 OnClientDisconnected(client.client);
             }
+            lock (tgcClients) tgcClients.Clear();
 
             server.Stop();
 
@@ -732,9 +733,10 @@ namespace ThinkGear.Libraries
                                 }
                                 else
                                 {
-                                    String responseString = brainDb.handleCommand(jsonObj);
+                                    String responseString;
+                                    lock (brainDb) responseString = brainDb.handleCommand(jsonObj);
                                     byte[] respBuffer = Encoding.UTF8.GetBytes(responseString);
-                                    if (responseString.Contains("data") || responseString.Contains("eventId"))
+                                    if (responseString.Contains("\"data\":") || responseString.Contains("\"eventId\":"))
                                     {
                                         //This indicated transmitting events to everyone registered
                                         TransmitToListeners(responseString);                                       
@@ -1007,8 +1009,10 @@ namespace ThinkGear.Libraries
                         tgcc.formatter.EnableFamiliarity = c.enableFamiliarity;
                         tgcc.formatter.MentalEffortAndFamiliaryOutputRate = c.setMentalEffortAndFamiliarityOutputRate;
 
-                        connector.StartMentalEffort();
-                        connector.StartFamiliarity();
+                        if (c.enableMentalEffort)
+                            connector.StartMentalEffort(c.setMentalEffortAndFamiliarityOutputRate);
+                        if (c.enableFamiliarity)
+                            connector.StartFamiliarity(c.setMentalEffortAndFamiliarityOutputRate);
 
                         tgcClients.Remove(s);
                         tgcClients.Add(tgcc);
