@@ -136,7 +136,7 @@ namespace ThinkGearConnector.Tests
         {
             Start();
             Click("openPreferences:");
-            Expect("window content: generalView | [ ] Load on startup (checkboxPressed: 1) | [ ] Enable debugging (checkboxPressed: 2) | [x] Enable notifications (checkboxPressed: 3) | pop-up: ");
+            Expect("window content: generalView | [ ] Load on startup (checkboxPressed: 1) | [ ] Enable debugging (checkboxPressed: 2) | [x] Enable notifications (checkboxPressed: 3) | pop-up: /Dev/tty.MindWaveMobile-SPPDev, /dev/tty.MindSet-DevB, /dev/tty.MindWave");
             Click("checkboxPressed: 2");
             Click("checkboxPressed: 3");
             Expect("window control: [ ] Enable notifications");

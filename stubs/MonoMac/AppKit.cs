@@ -54,8 +54,10 @@ namespace MonoMac.AppKit
 			var appDelegate = (NSApplicationDelegate)shared.GetNativeField("delegate");
 			appDelegate.FinishedLaunching(new NSNotification());
 			string line;
-			while ((line = Console.ReadLine()) != null && line.Trim() != "terminate:")
-				Click(line.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+			string[] words;
+			while ((line = Console.ReadLine()) != null
+				&& (words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries)).FirstOrDefault() != "terminate:")
+				Click(words);
 			appDelegate.WillTerminate(new NSNotification());
 			NSUserDefaults.StandardUserDefaults.Synchronize();
 			Screen.Show("application quit");

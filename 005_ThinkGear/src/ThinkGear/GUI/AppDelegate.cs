@@ -106,10 +106,10 @@ namespace ThinkGear.GUI
 			connector.HeadsetConnectionError += HandleConnectorHeadsetConnectionError;
 			connector.ErrorCleared += HandleConnectorErrorCleared;
 			
-			connector.Start ("127.0.0.1", 13854);
-			
 			statusMenuItem = statusMenu.ItemWithTag ((int)MenuItems.Status);
 			retryMenuItem = statusMenu.ItemWithTag ((int)MenuItems.Retry);
+			
+			connector.Start ("127.0.0.1", 13854);
 
 
 			UpdateAppState();
