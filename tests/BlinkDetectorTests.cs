@@ -87,6 +87,18 @@ namespace ThinkGearConnector.Tests
         }
 
         [Fact]
+        public void AfterAShiftOfTheSignalTheNextBlinkIsFound()
+        {
+            // a step, too long for a blink, restarts the baseline: the pulse after it is the one blink
+            double[] data = Eeg(4096, 2);
+            for (int i = 2000; i < data.Length; i++)
+                data[i] += 400;
+            List<int[]> blinks = Run(WithPulses(data, new int[,] { { 3300, 180, 350 } }), 0, 0);
+            Assert.Single(blinks);
+            Assert.InRange(blinks[0][1], 3480 - 45, 3480 + 45);
+        }
+
+        [Fact]
         public void BlinkFilterFlattensThePulses()
         {
             // short blinks make blocks one smoothing window long; the one at 450 wraps the history

@@ -28,6 +28,9 @@ namespace ThinkGearConnector.Tests
             double[] steps = new double[300];
             for (int i = 288; i < 300; i++) steps[i] = steps[i - 1] + (i - 287);
             Assert.Equal(steps, Window(steps));
+            // Flat, then a ramp of 21 a sample: 0..21 in sections of 3, the ramp's in the last, partial one.
+            double[] ramp = Enumerable.Range(0, 300).Select(i => 21.0 * System.Math.Max(i - 29, 0)).ToArray();
+            Assert.InRange(Window(ramp)[299], -21, 21);
         }
 
         private static double[] Window(double[] samples)

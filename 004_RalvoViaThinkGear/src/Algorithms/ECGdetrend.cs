@@ -123,11 +123,11 @@ namespace RalvoVia.ThinkGear.Algorithms
 			
 			double fn = Math.Floor((double)(maxYaxis -  minYaxis)/M);
 			int sectNum = Math.Max((int) fn, 1);
-			int[] counter = new int[(int)(maxYaxis - minYaxis + 1) / sectNum + 1];
+			int[] counter = new int[(int)(maxYaxis - minYaxis) / sectNum + 2];
 			double[] thetaIndex = new double[diffData.Length];
 			
 			int j, b;
-			for (j = 1; (minYaxis+j*sectNum-1) <= maxYaxis; j++)//count the number of points in each section
+			for (j = 1; (minYaxis+(j-1)*sectNum) <= maxYaxis; j++)//count the number of points in each section
 			{
 				for (b = 0; b <= (diffData.Length -1); b++)
 				{

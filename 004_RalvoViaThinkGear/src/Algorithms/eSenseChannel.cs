@@ -18,7 +18,7 @@ namespace RalvoVia.ThinkGear.Algorithms
         const double OFFSCALE_UV = 1000.0; /* a sample this far from the block's mean is off-scale */
         const int CLIP_RUN = 8;            /* this many equal samples in a row (16 ms) are a clipped plateau */
 
-        /* eSense sums up to three powers and its approxLog2 reads only 32 bits */
+        /* eSense sums up to three powers before its ulong cast; 16-bit samples stay far below this */
         const double MAX_POWER = uint.MaxValue / 3;
 
         public eSense eSenseAtt = new eSense();
