@@ -114,5 +114,15 @@ namespace ThinkGearConnector.Tests
             binary.EnableRawOutput = raw;
             Assert.Equal(expected, BitConverter.ToString(binary.Packetize(ESenseThenRaw)));
         }
+
+        [Fact]
+        public void BinaryWritesTheHeadsetsEegPowerAsFloats()
+        {
+            byte[] power = new byte[24];
+            power[2] = 7;
+            byte[] packet = new ConnectorBinaryPacketFormatter().Packetize(new[] { Row(Code.POOR_SIGNAL_LEVEL, 0), Row(Code.ASIC_EEG_POWER, power) });
+            // 0x81, 32 bytes: delta 7.0f, then seven zeros
+            Assert.Equal("AA-AA-02-00-81-20-40-E0-00-00" + string.Concat(System.Linq.Enumerable.Repeat("-00", 28)), BitConverter.ToString(packet));
+        }
     }
 }

@@ -666,7 +666,7 @@ namespace ThinkGear.Formatters
                         list.Add(d.Data[0]);
 
                         break;
-                    case Code.EEG_POWER_01:
+                    case Code.ASIC_EEG_POWER:
                         list.Add((byte)PayloadCodes.EEGValues);
                         e.delta = (float)((d.Data[0] << 16) + (d.Data[1] << 8) + d.Data[2]);
                         e.theta = (float)((d.Data[3] << 16) + (d.Data[4] << 8) + d.Data[5]);

@@ -60,6 +60,8 @@ namespace Headset
                         long ahead = rawSent - clock.ElapsedMilliseconds * 512 / 1000;
                         if (ahead >= 16)
                             Thread.Sleep((int)(ahead * 1000 / 512));
+                        else if (ahead < -512)
+                            rawSent -= ahead;   // writes blocked while no one read the port: don't catch up
                     }
                 } while (!once);
                 Thread.Sleep(500);
