@@ -73,9 +73,14 @@ namespace ThinkGearConnector.Tests
             lock (events) return events.Count(x => x == e);
         }
 
+        private string Events()
+        {
+            lock (events) return string.Join(", ", events.Distinct());
+        }
+
         private void WaitEvent(string e, int timeout = 15000)
         {
-            Assert.True(Until(() => Seen(e), timeout), "no " + e + " among: " + string.Join(", ", events.Distinct()));
+            Assert.True(Until(() => Seen(e), timeout), "no " + e + " among: " + Events());
         }
 
         private static bool Until(Func<bool> condition, int timeout = 10000)
@@ -246,7 +251,7 @@ namespace ThinkGearConnector.Tests
             Connect();
             WaitEvent("HeadsetConnected COM27");
             bridge.Stop();
-            Assert.True(Seen("HeadsetDisconnected COM27"), string.Join(", ", events.Distinct()));
+            Assert.True(Seen("HeadsetDisconnected COM27"), Events());
             Assert.False(Seen("HeadsetConnectionError AbruptDisconnectError"));
             Assert.Equal(0, bridge.ConnectedClients);
         }

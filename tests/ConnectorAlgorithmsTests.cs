@@ -106,7 +106,7 @@ namespace ThinkGearConnector.Tests
                 Assert.Equal("270:1 270:2 269", Touch(rig) + " " + Touch(rig) + " " + Touch(rig));
                 Assert.Equal(3, ((JArray)JObject.Parse(File.ReadAllText(template))["templateArray"]).Count);
                 // ..., then step, touch request, step, touch request, trained
-                Assert.Equal("269 268:u 270:1 271 270:2 271 269", string.Join(" ", events.Select(Describe)).Replace(user, "u"));
+                lock (events) Assert.Equal("269 268:u 270:1 271 270:2 271 269", string.Join(" ", events.Select(Describe)).Replace(user, "u"));
                 Assert.True(rig.Connector.EKGdeleteUser(user));
                 Assert.False(File.Exists(template));
             });

@@ -198,7 +198,7 @@ namespace ThinkGearConnector.Tests
             Assert.False(rig.Connector.StartMentalEffort(1));
             rig.Play("PoorSignal 0");
             rig.Play(Eeg(0, 60 * 512));
-            Wait(() => progress.Count == 101, "progress " + string.Join(",", progress), 10000);
+            Wait(() => progress.Count == 101, "101 progress events", 10000);
             Assert.Equal(Enumerable.Range(0, 101), progress);
             Assert.InRange(rig.Connector.GetIdleProfileCreationDate(subject), DateTime.Now.AddMinutes(-2), DateTime.Now);
 
