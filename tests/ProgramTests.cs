@@ -152,13 +152,31 @@ namespace ThinkGearConnector.Tests
         }
 
         [Fact]
-        public void LoadOnStartupAddsAndRemovesTheLoginItem()
+        public void NotificationsTurnedOffShowNoneOnTheNextStart()
+        {
+            Start();
+            Click("openPreferences:");
+            Click("checkboxPressed: 3");
+            Expect("window control: [ ] Enable notifications");
+            Quit();
+            Start();
+            Click("openPreferences:");
+            string line;
+            while (!(line = Expect("")).StartsWith("window content:"))
+                Assert.DoesNotContain("notification:", line);
+            Quit();
+        }
+
+        [Fact]
+        public void LoadOnStartupAddsAndRemovesTheLoginItemAndOutlivesARestart()
         {
             Start();
             Click("openPreferences:");
             Expect("window content: generalView | [ ] Load on startup");
             Click("checkboxPressed: 1");
-            Click("performClose:");
+            Expect("window control: [x] Load on startup");
+            Quit();
+            Start();
             Click("openPreferences:");
             Expect("window content: generalView | [x] Load on startup");
             Click("checkboxPressed: 1");

@@ -116,7 +116,8 @@ namespace ThinkGear.GUI
 
 			// Growl notifications
 			GrowlApplicationBridge.WeakDelegate = this;
-			GrowlApplicationBridge.Notify("Welcome to RalvoVia", "ThinkGear Connector has started.", "Info", null, 0, false, null);
+			if (preferences.BoolForKey(ENABLE_NOTIFICATIONS))
+				GrowlApplicationBridge.Notify("Welcome to RalvoVia", "ThinkGear Connector has started.", "Info", null, 0, false, null);
 		}
 	
 		public override void WillTerminate (NSNotification notification)
@@ -150,7 +151,8 @@ namespace ThinkGear.GUI
 		private void HandleConnectorHeadsetConnectionError (object sender, EventArgs e)
 		{
 			ErrorEventArgs args = (ErrorEventArgs)e;
-			GrowlApplicationBridge.Notify("Error", "Could not connect to MindWave.", "HeadsetError", null, 0, false, this);
+			if (preferences.BoolForKey(ENABLE_NOTIFICATIONS))
+				GrowlApplicationBridge.Notify("Error", "Could not connect to MindWave.", "HeadsetError", null, 0, false, this);
 			log.Info("Error received from connection: {0}", args.type.ToString ());
 			state = ConnectionStates.Error;
 			UpdateAppState ();
