@@ -29,6 +29,21 @@ namespace ThinkGearConnector.Tests
         }
 
         [Fact]
+        public void TwoPositivityMetersFedSideBySideGiveTheSameValence()
+        {
+            PositivityMeter first = new PositivityMeter(), second = new PositivityMeter();
+            short[] ch1 = Signal.Eeg(0, 5120), ch2 = Signal.Eeg(1000, 5120);
+            double valence1 = 0, valence2 = 0;
+            for (int i = 0; i < ch1.Length; i++)
+            {
+                valence1 = first.detect(200, ch1[i], ch2[i]);
+                valence2 = second.detect(200, ch1[i], ch2[i]);
+            }
+            Assert.NotEqual(200, valence1);
+            Assert.Equal(valence1, valence2);
+        }
+
+        [Fact]
         public void ESenseRatioUsesBitsAbove31()
         {
             // log2 in eighths: 2^32 over 1 gives 32·8.

@@ -154,6 +154,26 @@ namespace ThinkGearConnector.Tests
             }
         }
 
+        [Fact]
+        public void SendKeepsTheIdentifiedEcgHeadsetAndItsHeartRateRows()
+        {
+            using Rig rig = EkgSensor(37);
+            rig.Play("PoorSignal 200");
+            for (int second = 0; rig.Of(Code.HeartRate).Count == 0; second++)
+            {
+                Assert.True(second < 30, "no HeartRate row");
+                rig.Play(Ecg(sample, 512, Beat120));
+                sample += 512;
+            }
+
+            rig.Connector.Send(rig.Port, new byte[] { 0x15 });
+            Assert.Equal(new byte[] { 0x15 }, rig.Headset.Read(2000));
+            int count = rig.Of(Code.HeartRate).Count;
+            rig.Play(Ecg(sample, 3 * 512, Beat120));
+            Wait(() => rig.Of(Code.HeartRate).Count > count, "no HeartRate row after Send");
+            Assert.True(Connector.isIdentified && Connector.isBMD100 && !Connector.isTGAM);
+        }
+
         // BlinkDetector finds the blinks.
         [Fact]
         public void BlinkDetectionGivesABlinkRowForEachBlinkWhileOn()

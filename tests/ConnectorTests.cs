@@ -26,11 +26,13 @@ namespace ThinkGearConnector.Tests
             using Rig rig = new Rig(21);
             List<string> validated = new List<string>();
             Device gone = null;
-            rig.Connector.DeviceValidating += (s, e) => validated.Add(e.Connection.PortName);
+            rig.Connector.DeviceValidating += (s, e) => validated.Add(e.Connection.PortName + " " + rig.Connector.GetState());
             rig.Connector.DeviceDisconnected += (s, e) => gone = e.Device;
 
+            Assert.Equal(State.disconnected, rig.Connector.GetState());
             rig.Connect(() => rig.Connector.Connect(rig.Port));
-            Assert.Equal(new[] { "COM21" }, validated);
+            Assert.Equal(new[] { "COM21 scanning" }, validated);
+            Assert.Equal(State.connected, rig.Connector.GetState());
             Assert.Equal("COM21", rig.Device.PortName);
             Assert.Equal("COM21", File.ReadAllText("LastComPort.txt"));
 
@@ -47,6 +49,7 @@ namespace ThinkGearConnector.Tests
 
             rig.Connector.Disconnect(rig.Device);
             Assert.Same(rig.Device, gone);
+            Assert.Equal(State.disconnected, rig.Connector.GetState());
             int count = rig.Rows.Count;
             rig.Play("PoorSignal 0 Attention 50");
             rig.Connector.Send("COM21", new byte[] { 0xC2 });
@@ -83,6 +86,7 @@ namespace ThinkGearConnector.Tests
             rig.Connector.ConnectScan("COM39");
             Wait(() => failed, "no DeviceConnectFail");
             Assert.Equal(new[] { "COM39" }, validated);
+            Assert.Equal(State.notFound, rig.Connector.GetState());
             Assert.False(connected);
         }
 

@@ -101,7 +101,7 @@ namespace RalvoVia.ThinkGear
         #endregion
 
         public List<Connection> thinkGearPorts;
-        private State state;
+        private State state = State.disconnected;
 
         private List<DataRow> errMsgdataRows;
 
@@ -1330,7 +1330,7 @@ namespace RalvoVia.ThinkGear
 
         public State GetState()
         {
-            return State.connected;
+            return state;
         }
 
         public Connection[] AvailableConnections
@@ -2089,16 +2089,16 @@ namespace RalvoVia.ThinkGear
                 }
                 this.writeToLog("Info", "Device disconnected: {0}", d.PortName);
                 this.writeToLog("Device disconnected: {0}", d.PortName);
+                this.state = State.disconnected;
                 this.DeviceDisconnected(this, new DeviceEventArgs(d));
             }
         }
         public void Send(string portName, byte[] byteArray)
         {
-            Connection tempConnection = new Connection(this, portName);
             int port;
             lock (this.activePortsList)
             {
-                port = this.activePortsList.FindIndex(f => f.PortName == tempConnection.PortName);
+                port = this.activePortsList.FindIndex(f => f.PortName == portName);
             }
 
             if (port < 0)
@@ -2346,6 +2346,7 @@ namespace RalvoVia.ThinkGear
 
 
                         this.writeToLog("Info", "Scanning {0}", port.PortName);
+                        this.state = State.scanning;
                         this.DeviceValidating(this, new ConnectionEventArgs(port));
 
                         try
@@ -2428,6 +2429,7 @@ namespace RalvoVia.ThinkGear
                     if (this.IsFinding == false && this.thinkGearPorts.Count == 0)
                     {
                         this.writeToLog("Info", "Port scan failed. Could not find any devices.");
+                        this.state = State.notFound;
                         this.DeviceConnectFail(this, EventArgs.Empty);
                     }
                     else if (this.thinkGearPorts.Count > 0)
@@ -2439,6 +2441,7 @@ namespace RalvoVia.ThinkGear
                     else
                     {
                         this.writeToLog("Info", "Could not find any devices.");
+                        this.state = State.notFound;
                         this.DeviceNotFound(this, EventArgs.Empty);
                     }
                     this.IsFinding = false;
@@ -2507,6 +2510,7 @@ namespace RalvoVia.ThinkGear
                 {
                     this.deviceList.Add(tempDevice);
                 }
+                this.state = State.connected;
                 this.DeviceConnected(this, new DeviceEventArgs(tempDevice));
             }
 

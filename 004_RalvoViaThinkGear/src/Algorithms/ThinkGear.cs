@@ -183,7 +183,7 @@ namespace RalvoVia.ThinkGear.Algorithms
         byte poorSignalThreshold = 200;
         int BUFFER_SIZE = 10 * 512;
         short samplingRate = 512;
-        static int buffer_counter;
+        int buffer_counter;
         double valence;
         double[] alpha1, malpha1, alpha2, malpha2;
         double mean_alpha1, mean_alpha2;
