@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using RalvoVia;
+using RalvoVia.ThinkGear;
 using Xunit;
 
 namespace ThinkGearConnector.Tests
@@ -38,6 +39,21 @@ namespace ThinkGearConnector.Tests
             Assert.Equal(2, lines.Length);
             Assert.EndsWith(",\"rawEeg\":12}", lines[0]);
             Assert.EndsWith(",\"poorSignalLevel\":26}", lines[1]);
+        }
+
+        [Fact]
+        public void RecordedRowsKeepMentalEffortAndFamiliarity()
+        {
+            db.handleCommand("{\"startRecording\":{},\"applicationName\":\"Game\"}");
+            db.recordData(new[] {
+                new DataRow { Type = Code.MENTAL_EFFORT, Data = BitConverter.GetBytes(2.5) },
+                new DataRow { Type = Code.FAMILIARITY, Data = BitConverter.GetBytes(-1.5) } });
+            db.handleCommand("{\"stopRecording\":true}");
+
+            string[] lines = File.ReadAllLines(SessionFile(1, "Game", 1));
+            Assert.Equal(2, lines.Length);
+            Assert.EndsWith(",\"mentalEffort\":2.5}", lines[0]);
+            Assert.EndsWith(",\"familiarity\":-1.5}", lines[1]);
         }
 
         [Fact]

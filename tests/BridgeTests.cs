@@ -215,6 +215,20 @@ namespace ThinkGearConnector.Tests
         }
 
         [Fact]
+        public void ARefusedApplicationNameLeavesTheServerAnswering()
+        {
+            Start("COM96");
+            Client c = Connect("{\"format\":\"Json\"}");
+            Assert.NotNull(c.WaitFor(JsonKeepAlive));
+            c.Send("{\"startRecording\":{},\"applicationName\":\"../2\"}");
+            Thread.Sleep(200);
+            c.Send("{\"startRecording\":{\"eSense\":true}}");
+            Thread.Sleep(200);
+            Assert.Equal("{\"users\":[{\"userId\":1,\"userName\":\"Default\"}]}", c.Command("{\"getUsers\":true}"));
+            Assert.NotNull(Connect("{\"format\":\"Json\"}").WaitFor(JsonKeepAlive));
+        }
+
+        [Fact]
         public void JsonClientsGetKeepAliveLinesThenHeadsetRowsWithRawOnlyWhenEnabled()
         {
             Start("COM22");

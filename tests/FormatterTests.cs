@@ -88,6 +88,17 @@ namespace ThinkGearConnector.Tests
             Assert.Equal(expected, json.PacketizeString(ESenseThenRaw));
         }
 
+        [Theory]
+        [InlineData(true, false, "{\"mentalEffort\":2.5}\r")]
+        [InlineData(false, true, "{\"familiarity\":-1.5}\r")]
+        public void JsonWritesMentalEffortAndFamiliarityOnlyWhenEnabled(bool mentalEffort, bool familiarity, string expected)
+        {
+            JsonPacketFormatter json = new JsonPacketFormatter();
+            json.EnableMentalEffort = mentalEffort;
+            json.EnableFamiliarity = familiarity;
+            Assert.Equal(expected, json.PacketizeString(new[] { Row(Code.MENTAL_EFFORT, BitConverter.GetBytes(2.5)), Row(Code.FAMILIARITY, BitConverter.GetBytes(-1.5)) }));
+        }
+
         [Fact]
         public void JsonWritesBlinkAfterThePacketBeforeIt()
         {

@@ -146,6 +146,9 @@ namespace RalvoVia
             // Raw output is switched on so that raw EEG rows can reach the rawEeg branch of
             // recordData.
             packetFormatter.EnableRawOutput = true;
+            // Mental effort and familiarity rows too, for their branches of recordData.
+            packetFormatter.EnableMentalEffort = true;
+            packetFormatter.EnableFamiliarity = true;
 
             User[] usersJson;
 

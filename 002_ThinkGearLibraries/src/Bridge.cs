@@ -748,7 +748,7 @@ namespace ThinkGear.Libraries
                                     }
                                 }
                             }
-                            catch (JsonException ex)
+                            catch (Exception ex) when (ex is JsonException || ex is ArgumentException)
                             {
                                 Console.WriteLine(ex.ToString());
                             }                                

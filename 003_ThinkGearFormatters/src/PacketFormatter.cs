@@ -296,11 +296,15 @@ namespace ThinkGear.Formatters
                     case Code.HEADSET_NOT_FOUND:
                         break;
                     case Code.FAMILIARITY:
+                        if (!familiarityEnabled)
+                            break;
                         Familiarity.familiarity = BitConverter.ToDouble(d.Data, 0);
                         Console.WriteLine(JsonConvert.ExportToString(Familiarity));
                         jsonList.Add(JsonConvert.ExportToString(Familiarity));
                         break;
                     case Code.MENTAL_EFFORT:
+                        if (!mentalEffortEnabled)
+                            break;
                         MentalEffort.mentalEffort = BitConverter.ToDouble(d.Data, 0);
                         Console.WriteLine(JsonConvert.ExportToString(MentalEffort));
                         jsonList.Add(JsonConvert.ExportToString(MentalEffort));
