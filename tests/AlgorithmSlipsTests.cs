@@ -54,6 +54,17 @@ namespace ThinkGearConnector.Tests
         }
 
         [Fact]
+        public void ESenseDampenedLevelStaysWithinZeroToTen()
+        {
+            // A steady ratio scales to 40, below the floor of 60 that the level lifts towards from 0 after a reset.
+            eSense meditation = new eSense();
+            meditation.ESENSE_reset(eSense.ESENSE_MEDITATION);
+            for (int i = 0; i < 8; i++) meditation.ESENSE_update(new double[] { 0, 1, 1, 1, 1, 1, 0, 0 });
+            Assert.Equal(40, meditation.ESENSE_getValue());
+            Assert.Equal(0, meditation.ESENSE_getDampenedValue());
+        }
+
+        [Fact]
         public void HjorthFilterPadsInputShorterThanTheFilter()
         {
             // Moving sum over three samples: {1, 1+2}.

@@ -33,6 +33,28 @@ namespace ThinkGearConnector.Tests
             Assert.InRange(Window(ramp)[299], -21, 21);
         }
 
+        [Fact]
+        public void RemoveECGTrendSubtractsTheFittedLineAtEachSampleOfEachWindow()
+        {
+            // A ramp of 3 a sample is all trend; a flat line fits slope 0, and its next window gives 100 new samples.
+            Assert.Equal(new double[300], Window(Enumerable.Range(0, 300).Select(i => 3.0 * i).ToArray()));
+            Assert.Equal(new double[100], Window(Enumerable.Repeat(5.0, 400).ToArray()));
+        }
+
+        [Fact]
+        public void EkgSenseKeepsItsLatestBeatsWhileNoneIsValid()
+        {
+            // Each epoch holds one R peak that passes the beat checks; a mean threshold of 0 accepts none.
+            EkgSense sense = new EkgSense(new EkgParameters { artifactStdThreshold = int.MaxValue, lineNoiseThreshold = int.MaxValue, epochValidMeanThreshold = 0 });
+            for (int beat = 0; beat < 110; beat++)
+            {
+                double[] epoch = new double[296];
+                epoch[134] = 2000 + beat;
+                Assert.False(sense.processData(epoch));
+            }
+            Assert.Equal(100, sense.currentData.lastTemplateIndex);
+        }
+
         private static double[] Window(double[] samples)
         {
             ECGdetrend detrend = new ECGdetrend();

@@ -51,9 +51,11 @@ namespace RalvoVia.ThinkGear.Algorithms
 				{
 					pm = ECGlinearFit(y, M);
 					
+					// pm_mean is 0 until the first window, but a fitted coefficient can be 0 as well:
+					// only the first window holds a whole window of new samples in x
 					foreach (double j in pm_mean)
 					{						
-						if(j == 0)	{	is1stWindow = true;	}
+						if(j == 0 && x.Count == windowSize)	{	is1stWindow = true;	}
 					}
 					
 					//for the fisrt window
@@ -158,7 +160,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 				if (thetaIndex[i] == indexMax)
 				{
 					x1Array.Add(y[i]);
-					x2Array.Add(i);
+					x2Array.Add(i + 1);	//one-based window positions, as x holds them
 				}	
 			}	
 			double[] x1 = x1Array.ToArray();

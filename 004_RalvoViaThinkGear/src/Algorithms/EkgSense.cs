@@ -115,7 +115,8 @@ namespace RalvoVia.ThinkGear.Algorithms
 								ekgData2 = ekgData2.subtract(ekgData2.median());
 							}	
 						
-	// add the data to list of possible beats
+	// add the data to list of possible beats; a full list drops its oldest beat
+							if(currentData.lastTemplateIndex == currentData.maxNumberOfTemplateElements)	{	currentData.rmTemplate(0);	}
 							currentData.addData(ekgData2);
 							if(currentData.lastTemplateIndex > ekgParams.templateNum)
 							{					

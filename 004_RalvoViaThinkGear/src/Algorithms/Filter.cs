@@ -380,10 +380,10 @@ namespace RalvoVia.ThinkGear.Algorithms
                     degree = windowLength - 1;
                 }
 
-                if ((lower == 0) || (upper == 0))
+                if (((lower == 0) || (upper == 0)) && (upper < (data.Length - 1)))
                 {
-                    // An edge at index 0 adds one sample, so copying from lower takes upper+2
-                    // samples.
+                    // An edge at index 0 adds the sample after the blink, when the block has one,
+                    // so copying from lower takes upper+2 samples.
                     blinkLength = (upper - lower) + 2;
                 }
                 else

@@ -436,6 +436,11 @@ namespace RalvoVia.ThinkGear.Algorithms
             {
                 this.dampenedLevel = GRANULARITY;
             }
+            else if (this.dampenedLevel < 0)
+            {
+                /* below the floor, e.g. still lifting from 0 after a reset */
+                this.dampenedLevel = 0;
+            }
 
             if (this.ratioIndex == 3)
             {
