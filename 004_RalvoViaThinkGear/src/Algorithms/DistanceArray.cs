@@ -76,7 +76,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 
         public double medianNoDiagonal()
         {
-            EkgEpoch a = new EkgEpoch(numRows * numCols - numRows);
+            EkgEpoch a = new EkgEpoch(numRows * numCols - System.Math.Min(numRows, numCols));
            int index = 0;
             for (int i = 0; i < numRows; i++)
             {

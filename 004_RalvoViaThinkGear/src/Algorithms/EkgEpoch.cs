@@ -296,7 +296,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 
         public double max()
         {
-            double maxVal = 0;
+            double maxVal = this.data[0];
 
             for (int i = 0; i < this.numberOfSamples; i++)
             {

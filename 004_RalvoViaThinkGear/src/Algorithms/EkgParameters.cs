@@ -81,8 +81,8 @@ namespace RalvoVia.ThinkGear.Algorithms
 				if(json.Contains("epochLen"))											{	epochLen = int.Parse(((System.Object)json["epochLen"]).ToString());}
 				if(json.Contains("prePeakAmplitude"))									{	prePeakAmplitude = int.Parse(((System.Object)json["prePeakAmplitude"]).ToString());}
 				if(json.Contains("prePeakLatency"))										{	prePeakLatency = int.Parse(((System.Object)json["prePeakLatency"]).ToString());}
-				if(json.Contains("PostPeakLatency"))									{	postPeakLatency = int.Parse(((System.Object)json["PostPeakLatency"]).ToString());}
-				if(json.Contains("PostPeakAmplitude"))									{	postPeakAmplitude = int.Parse(((System.Object)json["PostPeakAmplitude"]).ToString());}
+				if(json.Contains("postPeakLatency"))									{	postPeakLatency = int.Parse(((System.Object)json["postPeakLatency"]).ToString());}
+				if(json.Contains("postPeakAmplitude"))									{	postPeakAmplitude = int.Parse(((System.Object)json["postPeakAmplitude"]).ToString());}
 				if(json.Contains("epochValidMeanThreshold"))							{	epochValidMeanThreshold = int.Parse(((System.Object)json["epochValidMeanThreshold"]).ToString());}
 				if(json.Contains("epochValidMaxThreshold"))								{	epochValidMaxThreshold = int.Parse(((System.Object)json["epochValidMaxThreshold"]).ToString());}
 				if(json.Contains("epochValidMaxModifier1"))								{	epochValidMaxModifier1 = int.Parse(((System.Object)json["epochValidMaxModifier1"]).ToString());}
@@ -101,6 +101,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 			catch (JsonException jsonex)
 			{
 				System.Console.WriteLine("EkgParameters JSON exception: " + jsonex.Message);
+				throw;
 			}
 		}
 	}

@@ -269,6 +269,8 @@ namespace RalvoVia.ThinkGear.Algorithms
 			DistanceArray corrn = new DistanceArray(lastTemplateIndex, temp.lastTemplateIndex );
 			EkgTemplate zmData =new  EkgTemplate();
 			for(int i=0;i<lastTemplateIndex;i++)	{		zmData.addData	(templateArray[i].subtract(templateArray[i].mean()));		}
+			EkgTemplate zmTemp =new  EkgTemplate();
+			for(int j=0;j<temp.lastTemplateIndex;j++)	{		zmTemp.addData	(temp.templateArray[j].subtract(temp.templateArray[j].mean()));		}
 			
 			
 			for(int i=0;i<lastTemplateIndex;i++)				
@@ -279,7 +281,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 					double corrSum = 0;
 					for(int k=0;k<templateArray[0].numberOfSamples;k++)
 					{
-						corrSum+= zmData.templateArray[i].data[k]*zmData.templateArray[j].data[k];
+						corrSum+= zmData.templateArray[i].data[k]*zmTemp.templateArray[j].data[k];
 					}
 					corr.array[i,j] = corrSum/templateArray[0].numberOfSamples;
 				}
@@ -289,7 +291,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 			{
 				for(int j=0;j<temp.lastTemplateIndex;j++)		
 				{
-					corrn.array[i,j] = corr.array[i,j] / (Math.Sqrt(corr.array[i,i]*corr.array[j,j]));
+					corrn.array[i,j] = corr.array[i,j] / (Math.Sqrt(zmData.templateArray[i].square().mean()*zmTemp.templateArray[j].square().mean()));
 				}
 			}
 		    return corrn;

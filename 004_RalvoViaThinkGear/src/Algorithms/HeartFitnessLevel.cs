@@ -16,7 +16,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 
         public String getHeartFitnessLevel(int age, String gender, int heartrate)
         {
-            if (!(String.Equals(gender, "Male") || String.Equals(gender, "Female")))
+            if (!(String.Equals(gender, "Male") || String.Equals(gender, "Female")) || (age < 18))
             {
                 return "";
             }

@@ -48,6 +48,7 @@ namespace RalvoVia.ThinkGear.Algorithms
             {
                 // Let the user know what went wrong.
                 Console.WriteLine("The file could not be read: " + filePath + " err msg: " + e.Message);
+                return -1;  //heartAgeFile could not be read, or has a line that is no heart age
             }
 
             SDArray = new double[heartAgeArray.Length];

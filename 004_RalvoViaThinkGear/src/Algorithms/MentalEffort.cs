@@ -128,7 +128,7 @@ namespace RalvoVia.ThinkGear.Algorithms
             }
             double[] numArray = new double[familiarityIndexes.Length];
             double[] numArray2 = new double[mentalEffortIndexes.Length];
-            double num = familiarityIndexes[1];
+            double num = familiarityIndexes[0];
             for (int j = 0; j < familiarityIndexes.Length; j++)
             {
                 if (familiarityIndexes[j] < num)
@@ -136,7 +136,7 @@ namespace RalvoVia.ThinkGear.Algorithms
                     num = familiarityIndexes[j];
                 }
             }
-            double num3 = familiarityIndexes[1];
+            double num3 = familiarityIndexes[0];
             for (int k = 0; k < familiarityIndexes.Length; k++)
             {
                 if (familiarityIndexes[k] > num3)
@@ -144,7 +144,7 @@ namespace RalvoVia.ThinkGear.Algorithms
                     num3 = familiarityIndexes[k];
                 }
             }
-            double num5 = mentalEffortIndexes[1];
+            double num5 = mentalEffortIndexes[0];
             for (int m = 0; m < mentalEffortIndexes.Length; m++)
             {
                 if (mentalEffortIndexes[m] < num5)
@@ -152,7 +152,7 @@ namespace RalvoVia.ThinkGear.Algorithms
                     num5 = mentalEffortIndexes[m];
                 }
             }
-            double num7 = mentalEffortIndexes[1];
+            double num7 = mentalEffortIndexes[0];
             for (int n = 0; n < mentalEffortIndexes.Length; n++)
             {
                 if (mentalEffortIndexes[n] > num7)

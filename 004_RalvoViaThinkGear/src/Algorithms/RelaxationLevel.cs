@@ -260,7 +260,7 @@ namespace RalvoVia.ThinkGear.Algorithms {
 			energyIndex = Math.Min(10, lowBand/highBand);
 			energyLevel = 100 - 10*energyIndex;
 			energyLevel = Math.Floor(energyLevel+0.5);
-			if(energyLevel == 0){
+			if(energyLevel == 0 || Double.IsNaN(energyLevel)){	//NaN: no power in either band
 				energyLevel = 1;
 			}
 			
