@@ -29,10 +29,13 @@ namespace ThinkGearConnector.Tests
         [Fact]
         public void Both_splines_follow_the_natural_cubic_through_the_knots()
         {
-            // knots (0,0) (2,2) (4,0): S(x) = 1.5x - x^3/8 on [0,2], mirrored on [2,4]; the last point is not returned
-            double[] want = { 0, 1.375, 2, 1.375 };
+            // knots (0,0) (2,2) (4,0): S(x) = 1.5x - x^3/8 on [0,2], mirrored on [2,4]; every point is returned
+            double[] want = { 0, 1.375, 2, 1.375, 0 };
             Approx.Equal(want, new SplineInterpolation().interpolate(new[] { 0, 2, 4 }, new[] { 0, 2, 0 }, new[] { 0, 1, 2, 3, 4 }));
             Approx.Equal(want, E.Resampling.Splineinterpolatoin(new double[] { 0, 2, 4 }, new double[] { 0, 2, 0 }, new double[] { 0, 1, 2, 3, 4 }));
+            Approx.Equal(want, new E.Resampling.SplineInterpolation().interpolate(new double[] { 0, 2, 4 }, new[] { 0, 2, 0 }, new double[] { 0, 1, 2, 3, 4 }));
+            // knots (0,0) (2,2) (4,0) (6,2), no query in [2,4]: S(1) = 1.5 and S(5) = 2 - S(1) by symmetry
+            Approx.Equal(new[] { 0, 1.5, 0.5, 2 }, new SplineInterpolation().interpolate(new[] { 0, 2, 4, 6 }, new[] { 0, 2, 0, 2 }, new[] { 0, 1, 5, 6 }));
         }
 
         [Fact]
@@ -98,6 +101,7 @@ namespace ThinkGearConnector.Tests
         public void Matlab_helpers_index_space_and_difference()
         {
             Assert.Equal(new[] { 1, 2, 0 }, Matlab.sortIndices(new double[] { 3, 1, 2 }, new double[] { 1, 2, 3 }));
+            Assert.Equal(new[] { 1, 0, 2 }, Matlab.sortIndices(new double[] { 2, 1, 2 }, new double[] { 1, 2, 2 }));
             Approx.Equal(new[] { 0, 0.25, 0.5, 0.75, 1 }, Matlab.linspace(0.0, 1.0, 5));
             Assert.Equal(new[] { 2, 4, 6 }, Matlab.linspace(2, 6, 3));
             Assert.Equal(new[] { 1, 3 }, Matlab.setdiff(new[] { 1, 2, 3, 2 }, new[] { 2 }));
@@ -107,6 +111,7 @@ namespace ThinkGearConnector.Tests
         public void GeneralMathTool_vector_and_matrix_helpers()
         {
             Assert.Equal(new[] { 1, 2, 0 }, E.GeneralMathTool.sortIndices(new double[] { 3, 1, 2 }, new double[] { 1, 2, 3 }));
+            Assert.Equal(new[] { 1, 0, 2 }, E.GeneralMathTool.sortIndices(new double[] { 2, 1, 2 }, new double[] { 1, 2, 2 }));
             Assert.Equal(new[] { 1.0, 3.0 }, E.GeneralMathTool.setdiff(new[] { 1.0, 2.0, 3.0, 2.0 }, new[] { 2.0 }));
             Approx.Equal(new double[] { 1, 3, 3, 2 }, E.GeneralMathTool.convolve(new double[] { 1, 2 }, new double[] { 1, 1, 1 }));
             Assert.Equal(7, E.GeneralMathTool.norm_array(new double[] { 3, -4 }, 1), 9);

@@ -8,14 +8,16 @@ namespace RalvoVia.ThinkGear.Algorithms
 		{
 			// Array.BinarySearch does not give us lowest index first
 			int[] sortedIndices = new int[oriArray.Length];
+			bool[] taken = new bool[oriArray.Length]; // a repeated value takes the next equal slot
 			
 			for(int i=0;i<oriArray.Length;i++)
 			{
 				for(int j=0;j<oriArray.Length;j++)
 				{
-					if( oriArray[i] == sortedArray[j])
+					if( oriArray[i] == sortedArray[j] && !taken[j])
 					{
 						sortedIndices[j] = i;
+						taken[j] = true;
 						break;
 					}
 				}

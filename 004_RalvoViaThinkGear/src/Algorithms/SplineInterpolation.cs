@@ -59,21 +59,16 @@ namespace RalvoVia.ThinkGear.Algorithms
             get_model();
             
                     count = 0;
-                    yy = new double[xx.Length-1];
-                for (int q = 0; q < xx.Length - 1; q++)
+                    yy = new double[xx.Length];
+                for (int q = 0; q < n - 1; q++)
                 {
-                    t = 0;
                     j = count;
-                    while (t < 1)
+                    // a point past this segment's end belongs to a later segment; the last segment takes the rest
+                    while (j < xx.Length && (xx[j] <= x[q + 1] || q == n - 2))
                     {
-                        if (j == xx.Length - 1)
-                        {
-                            break;
-                        }
                         t = (xx[j] - x[q]) / (x[q + 1] - x[q]);
                         yy[count] = splineInterpolate(Y, q, t);
                         count++;
-                        t = (xx[j + 1] - x[q]) / (x[q + 1] - x[q]);
                         j++;
                     }
                 }

@@ -17,18 +17,21 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
         public static int[] sortIndices(double[] oriArray, double[] sortedArray)
         {
             // For each position in sortedArray, records the index in oriArray that the value came
-            // from. It scans sortedArray for the first value equal to each original element, so
-            // the cost is quadratic in the length. Example: oriArray {3,1,2} with sortedArray
+            // from. It scans sortedArray for the first value equal to each original element that
+            // no earlier element has taken, so repeated values fill their slots in order, and the
+            // cost is quadratic in the length. Example: oriArray {3,1,2} with sortedArray
             // {1,2,3} gives j=0 → indices[2]=0, j=1 → indices[0]=1 and j=2 → indices[1]=2, so the
             // result is {1,2,0}. sortedArray must be at least as long as oriArray.
             int[] indices = new int[oriArray.Length];
+            bool[] taken = new bool[oriArray.Length];
             for (int j = 0; j < oriArray.Length; j++)
             {
                 for (int i = 0; i < oriArray.Length; i++)
                 {
-                    if (oriArray[j] == sortedArray[i])
+                    if (oriArray[j] == sortedArray[i] && !taken[i])
                     {
                         indices[i] = j;
+                        taken[i] = true;
                         break;
                     }
                 }

@@ -95,8 +95,8 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
                 Y.clearAll();
                 get_model();
                 count = 0;
-                yy = new double[xx.Length - 1];
-                for (int j = 0; j < xx.Length - 1; j++)
+                yy = new double[xx.Length];
+                for (int j = 0; j < xx.Length; j++)
                 {
                     for (int i = count; i < x.Length - 1; i++)
                     {
@@ -122,8 +122,8 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
                 Y.clearAll();
                 get_model();
                 count = 0;
-                yy = new double[xx.Length - 1];
-                for (int j = 0; j < xx.Length - 1; j++)
+                yy = new double[xx.Length];
+                for (int j = 0; j < xx.Length; j++)
                 {
                     for (int i = count; i < x.Length - 1; i++)
                     {
