@@ -102,6 +102,8 @@ namespace ThinkGearConnector.Tests
         {
             Assert.Equal(new[] { 1, 2, 0 }, Matlab.sortIndices(new double[] { 3, 1, 2 }, new double[] { 1, 2, 3 }));
             Assert.Equal(new[] { 1, 0, 2 }, Matlab.sortIndices(new double[] { 2, 1, 2 }, new double[] { 1, 2, 2 }));
+            EkgEpoch repeated = new EkgEpoch(new double[] { 2, 1, 2 });
+            Assert.Equal(new[] { 1, 0, 2 }, repeated.sortIndices(repeated.sort()));
             Approx.Equal(new[] { 0, 0.25, 0.5, 0.75, 1 }, Matlab.linspace(0.0, 1.0, 5));
             Assert.Equal(new[] { 2, 4, 6 }, Matlab.linspace(2, 6, 3));
             Assert.Equal(new[] { 1, 3 }, Matlab.setdiff(new[] { 1, 2, 3, 2 }, new[] { 2 }));

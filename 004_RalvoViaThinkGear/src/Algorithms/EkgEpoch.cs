@@ -357,19 +357,20 @@ namespace RalvoVia.ThinkGear.Algorithms
         }
 
  
-        public int[] sortIndices(EkgEpoch sortedArray) // returns int array of sorted indices.  Note that if two x
-        // values have equal values, the second of the two x values will have their sorted index value noted as the
-        // sorted index of the first of the two equal x values !! (but sort method takes care of this and is fine) 
+        public int[] sortIndices(EkgEpoch sortedArray) // returns int array of sorted indices.  Two equal x
+        // values take the two equal sorted slots in order.
         {
             int[] sorted = new int[this.numberOfSamples];
+            bool[] taken = new bool[this.numberOfSamples];
             
             for (int i = 0; i < this.numberOfSamples; i++)
             {
                 for (int j = 0; j < this.numberOfSamples; j++)
                 {
-                    if (this.data[i]== sortedArray.data[j])
+                    if (this.data[i]== sortedArray.data[j] && !taken[j])
                     {
                         sorted[j] = i;
+                        taken[j] = true;
                         break; // unneeded extra checks of array
                     }
                 }
