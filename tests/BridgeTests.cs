@@ -229,6 +229,40 @@ namespace ThinkGearConnector.Tests
         }
 
         [Fact]
+        public void ClientsThatHangUpBeforeTheirReplyOrAnEventLeaveTheServerAnsweringTheOthers()
+        {
+            Start("COM97");
+            // the listener that hangs up is taken first, so it comes before the other in the list
+            Client gone = Connect("{\"format\":\"EventListener\"}");
+            Thread.Sleep(300);
+            Client listener = Connect("{\"format\":\"EventListener\"}");
+            Client c = Connect("{\"format\":\"Json\"}");
+            Assert.NotNull(c.WaitFor(JsonKeepAlive));
+            Assert.Equal("", c.Command("{\"startRecording\":{\"rawEeg\":true},\"applicationName\":\"Game\"}"));
+
+            Client d = Connect("{\"format\":\"Json\"}");
+            Assert.NotNull(d.WaitFor(JsonKeepAlive));
+            d.Send("{\"getUsers\":true}");
+            d.HangUp();
+            Thread.Sleep(200);
+            Assert.Equal("{\"users\":[{\"userId\":1,\"userName\":\"Default\"}]}", c.Command("{\"getUsers\":true}"));
+
+            Assert.NotNull(c.WaitFor(JsonKeepAlive));
+            gone.HangUp();
+            c.Send("{\"eventType\":\"click\"}");
+            Assert.NotNull(listener.WaitFor("\"eventId\":1,\"event\":{\"eventType\":\"click\"}}"));
+        }
+
+        [Fact]
+        public void StartAfterStopServesClientsAgain()
+        {
+            Start("COM98");
+            bridge.Stop();
+            bridge.Start("127.0.0.1", port);
+            Assert.NotNull(Connect("{\"format\":\"Json\"}").WaitFor(JsonKeepAlive));
+        }
+
+        [Fact]
         public void JsonClientsGetKeepAliveLinesThenHeadsetRowsWithRawOnlyWhenEnabled()
         {
             Start("COM22");
@@ -404,6 +438,13 @@ namespace ThinkGearConnector.Tests
                     return found != null;
                 }, timeout);
                 return found;
+            }
+
+            /// <summary>Hangs up at once with a reset, as a client that quits with data unread does.</summary>
+            public void HangUp()
+            {
+                tcp.LingerState = new LingerOption(true, 0);
+                tcp.Close();
             }
 
             public void Dispose()

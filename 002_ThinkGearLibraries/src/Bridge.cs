@@ -381,7 +381,8 @@ namespace ThinkGear.Libraries
             TgcClient[] clientArray;
             // Must convert ArrayList to a type safe array for ForEach
             // to avoid explicit casting in lambda expressions.
-            clientArray = tgcClients.ToArray();
+            lock (tgcClients)
+                clientArray = tgcClients.ToArray();
             foreach (TgcClient c in clientArray)
             {
                 // Test whether this is a valid TgcClient. Things can be
@@ -456,6 +457,7 @@ namespace ThinkGear.Libraries
 
         public void Start(String address, Int32 port)
         {
+            enableClientConnect = enableClientTransmit = enableClientReceive = enableHeadsetConnect = true;
 
             this.address = IPAddress.Parse(address);
             server = new TcpListener(this.address, port);
@@ -513,7 +515,9 @@ namespace ThinkGear.Libraries
 
 
             // Close down connections
-            TgcClient[] clientArray = tgcClients.ToArray();
+            TgcClient[] clientArray;
+            lock (tgcClients)
+                clientArray = tgcClients.ToArray();
             foreach(TgcClient client in clientArray)
             {
                 client.client.Close();
@@ -635,7 +639,9 @@ namespace ThinkGear.Libraries
                 }
 
                 // Create a local list here so we can call ForEach with user lambda.
-                List<TgcClient> dctgc = tgcClients.FindAll(c => !c.client.Connected);
+                List<TgcClient> dctgc;
+                lock (tgcClients)
+                    dctgc = tgcClients.FindAll(c => !c.client.Connected);
 
                 // Disconnect and remove the discontinued TGC clients
                 dctgc.ForEach(c =>
@@ -748,7 +754,7 @@ namespace ThinkGear.Libraries
                                     }
                                 }
                             }
-                            catch (Exception ex) when (ex is JsonException || ex is ArgumentException)
+                            catch (Exception ex) when (ex is JsonException || ex is ArgumentException || ex is IOException)
                             {
                                 Console.WriteLine(ex.ToString());
                             }                                
@@ -880,7 +886,14 @@ namespace ThinkGear.Libraries
                             Console.WriteLine("Non-fatal ioexception on dummy stream write: " + io_e);
                         }
                     }
-                    stream.Write(new Byte[] { (Byte)'\r' }, 0, 1);
+                    try
+                    {
+                        stream.Write(new Byte[] { (Byte)'\r' }, 0, 1);
+                    }
+                    catch (System.IO.IOException io_e)
+                    {
+                        Console.WriteLine("Non-fatal ioexception on dummy stream write: " + io_e);
+                    }
                 }                                
             }
             enableListenerTransmit = true;
@@ -990,7 +1003,7 @@ namespace ThinkGear.Libraries
                     
                     IPEndPoint endPt = (IPEndPoint)s.client.Client.RemoteEndPoint;
                     IPEndPoint endPt2 = (IPEndPoint)tgcc.client.Client.RemoteEndPoint;
-                    if (endPt.Port == endPt2.Port)
+                    if (endPt.Equals(endPt2))
                     {
                         tgcc.configuration = c;
 
