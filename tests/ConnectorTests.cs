@@ -264,6 +264,36 @@ namespace ThinkGearConnector.Tests
             Assert.Contains("] Connected to device on COM8.\r\n", log);
             Assert.Contains("] Device disconnected: COM8\r\n", log);
         }
+
+        [Fact]
+        public void UnityModeLogsEachLineOfTwoThreadsOnceAndScansAPortWithNoDeviceOnce()
+        {
+            using Rig rig = new Rig(42, true);
+            List<Exception> errors = new List<Exception>();
+            Thread[] writers = new[] { "a", "b" }.Select(w => new Thread(() =>
+            {
+                try { for (int i = 0; i < 1000; i++) rig.Connector.writeToLog("Info", w + i); }
+                catch (Exception ex) { lock (errors) errors.Add(ex); }
+            })).ToArray();
+            Array.ForEach(writers, t => t.Start());
+            Array.ForEach(writers, t => t.Join());
+            Assert.Empty(errors);
+            string[] lines = File.ReadAllLines("SDKLog.txt");
+            Assert.All(new[] { "a", "b" }.SelectMany(w => Enumerable.Range(0, 1000).Select(i => w + i)),
+                line => Assert.Single(lines, l => l.EndsWith("] " + line)));
+
+            // a name longer than four characters is opened as \\.\COM49, where there is no device
+            List<string> validated = new List<string>();
+            int failed = 0;
+            rig.Connector.DeviceValidating += (s, e) => { lock (validated) validated.Add(e.Connection.PortName); };
+            rig.Connector.DeviceConnectFail += (s, e) => Interlocked.Increment(ref failed);
+            rig.Connector.Connect("COM49");
+            Wait(() => failed > 0, "no DeviceConnectFail");
+            Thread.Sleep(1000);
+            Assert.Equal(1, failed);
+            lock (validated) Assert.Equal(new[] { @"\\.\COM49" }, validated);
+            Assert.False(rig.Connector.IsScanning);
+        }
     }
 
     /// <summary>A Connector and the headset it reads, and every DataRow it delivers.</summary>

@@ -1192,19 +1192,22 @@ namespace RalvoVia.ThinkGear
             {
                 buffer = new List<string>();
             }
-            buffer.Add(s);
-            while(buffer.Count != 0)
+            lock (buffer)
             {
-                try
+                buffer.Add(s);
+                while(buffer.Count != 0)
                 {
-                    System.IO.File.AppendAllText(logFileName, "[" + DateTime.Now.ToLongTimeString() + "] " + buffer[0] + ((nonewline) ? "" : "\r\n"));
-                } catch (Exception)
-                {
-                    break;
-                } // exception occured
-                if (buffer.Count != 0)
-                {
-                    buffer.RemoveAt(0);
+                    try
+                    {
+                        System.IO.File.AppendAllText(logFileName, "[" + DateTime.Now.ToLongTimeString() + "] " + buffer[0] + ((nonewline) ? "" : "\r\n"));
+                    } catch (Exception)
+                    {
+                        break;
+                    } // exception occured
+                    if (buffer.Count != 0)
+                    {
+                        buffer.RemoveAt(0);
+                    }
                 }
             }
 
@@ -1215,7 +1218,7 @@ namespace RalvoVia.ThinkGear
             writeToLog(s, false);
         }
 
-        private List<string> buffer;
+        private List<string> buffer = new List<string>();
 
         public Connector(bool isUnity) 
         {
@@ -1380,7 +1383,7 @@ namespace RalvoVia.ThinkGear
                 foreach (string portName in portNames)
                 {
                     Connection tempConnection = new Connection(this, portName);
-                    if (!this.portsToConnect.Contains(tempConnection))
+                    if (!this.portsToConnect.Exists(c => c.PortName == portName))
                     {
                         this.portsToConnect.Add(tempConnection);
                     }
@@ -1417,7 +1420,7 @@ namespace RalvoVia.ThinkGear
                 foreach (string portName in portNames)
                 {
                     Connection tempConnection = new Connection(this, portName);
-                    if (!this.portsToConnect.Contains(tempConnection))
+                    if (!this.portsToConnect.Exists(c => c.PortName == portName))
                     {
                         this.portsToConnect.Add(tempConnection);
                     }
@@ -2088,7 +2091,7 @@ namespace RalvoVia.ThinkGear
                     this.deviceList.Remove(d);
                 }
                 this.writeToLog("Info", "Device disconnected: {0}", d.PortName);
-                this.writeToLog("Device disconnected: {0}", d.PortName);
+                this.writeToLog("Device disconnected: " + d.PortName);
                 this.state = State.disconnected;
                 this.DeviceDisconnected(this, new DeviceEventArgs(d));
             }
@@ -2423,7 +2426,7 @@ namespace RalvoVia.ThinkGear
 
                         lock (this.portsToConnect)
                         {
-                            this.portsToConnect.Remove(port);
+                            this.portsToConnect.Remove(portArray[i]);
                         }  
                     }
                     if (this.IsFinding == false && this.thinkGearPorts.Count == 0)
