@@ -187,6 +187,22 @@ namespace ThinkGearConnector.Tests
         }
 
         [Fact]
+        public void LoginItemWhoseFileIsMissingIsNeitherTakenForThisProgramNorRemoved()
+        {
+            string missing = Path.Combine(folder, "Missing.app");
+            Directory.CreateDirectory(Path.Combine(folder, "config"));
+            File.WriteAllText(Path.Combine(folder, "config", "loginitems.txt"), missing + "\n");
+            Start();
+            Click("openPreferences:");
+            Expect("window content: generalView | [ ] Load on startup");
+            Click("checkboxPressed: 1");
+            Click("checkboxPressed: 1");
+            Expect("window control: [ ] Load on startup");
+            Quit();
+            Assert.Equal(new[] { missing }, File.ReadAllLines(Path.Combine(folder, "config", "loginitems.txt")));
+        }
+
+        [Fact]
         public void ReportBugAndSupportOpenTheirAddresses()
         {
             Start();

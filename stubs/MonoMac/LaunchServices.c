@@ -4,7 +4,8 @@
  * program: it is kept in one plain file, a path a line, in the config folder that holds the user
  * defaults ($XDG_CONFIG_HOME, else ~/.config), read at first use and written on each insert and
  * remove. A URL is a C string holding a file path; a snapshot is a count followed by that many
- * item pointers. Nothing is ever freed, so CFRelease does nothing.
+ * item pointers. An item resolves only while its file exists. Nothing is ever freed, so CFRelease
+ * does nothing.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -90,6 +91,9 @@ void *LSSharedFileListCopySnapshot(List *list, unsigned *seed)
 
 unsigned LSSharedFileListItemResolve(Item *item, unsigned flags, const char **url, void *ref)
 {
+	struct stat info;
+	if (stat(item->url, &info) != 0)
+		return (unsigned)-43; /* fnfErr: the item's file is missing, and *url is not set */
 	*url = item->url;
 	return 0;
 }

@@ -139,6 +139,7 @@ namespace ThinkGear.GUI
                     break;
             }
 			// if we receive a status event, we know that we are definitively connected
+			state = ConnectionStates.Connected;
 			UpdateAppState();
 		}
 		

@@ -66,6 +66,8 @@ namespace ThinkGear.GUI
 
         public override void BecomeKeyWindow ()
         {
+            base.BecomeKeyWindow ();
+
             // default when we come to life should be open to
             // General as that's what people usually
             // want to see when they open prefs

@@ -76,6 +76,7 @@ namespace ThinkGear.Libraries
 					CFRelease (list);
 					return ItemStatuses.Ok;
 				}
+				CFRelease (list);
 			}
 			
 			return ItemStatuses.NotOk;
@@ -109,13 +110,18 @@ namespace ThinkGear.Libraries
 				for (uint i = 0; i < array.Count; i++) {
 					var item = array.ValueAt(i);
 					var ptr = url.Handle;
-					LSSharedFileListItemResolve (item, 0, out ptr, IntPtr.Zero);
+					if(LSSharedFileListItemResolve (item, 0, out ptr, IntPtr.Zero) != 0) {
+						continue;
+					}
 					var nsurl = new NSUrl();
 					nsurl.Handle = ptr;
 					
 					if(fileName == nsurl.Path) {					
+						CFRelease (ptr);
+						CFRelease (list);
 						return item;
 					}
+					CFRelease (ptr);
 				}
 			}
 			
