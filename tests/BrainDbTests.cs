@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using RalvoVia;
 using RalvoVia.ThinkGear;
@@ -44,7 +45,7 @@ namespace ThinkGearConnector.Tests
         [Fact]
         public void RecordedRowsKeepMentalEffortAndFamiliarity()
         {
-            db.handleCommand("{\"startRecording\":{},\"applicationName\":\"Game\"}");
+            db.handleCommand("{\"startRecording\":{\"mentalEffort\":true,\"familiarity\":true},\"applicationName\":\"Game\"}");
             db.recordData(new[] {
                 new DataRow { Type = Code.MENTAL_EFFORT, Data = BitConverter.GetBytes(2.5) },
                 new DataRow { Type = Code.FAMILIARITY, Data = BitConverter.GetBytes(-1.5) } });
@@ -96,6 +97,47 @@ namespace ThinkGearConnector.Tests
             string data = db.handleCommand("{\"getSessionId\":2}");
             Assert.StartsWith("{\"sessionId\":2,\"data\":[{\"timeStamp\":", data);
             Assert.EndsWith("\"event\":{\"eventType\":\"e1\"}}]}\r", data);
+        }
+
+        [Fact]
+        public void SessionQueriesTakeAnEmptySessionAndLeaveTheFilesFree()
+        {
+            db.handleCommand("{\"startRecording\":{},\"applicationName\":\"Game\"}");
+            db.handleCommand("{\"eventType\":\"hit\"}");
+            db.handleCommand("{\"stopRecording\":true}");
+            db.handleCommand("{\"startRecording\":{},\"applicationName\":\"Game\"}");
+            db.handleCommand("{\"stopRecording\":true}");
+
+            string ids = db.handleCommand("{\"getSessionIds\":\"Game\"}");
+            Assert.Contains("{\"sessionId\":1,\"timeStamp\":\"", ids);
+            Assert.Contains("{\"sessionId\":2,\"timeStamp\":null}", ids);
+            new FileStream(SessionFile(1, "Game", 1), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+            Assert.Equal("{\"sessionId\":2,\"data\":[]}\r", db.handleCommand("{\"getSessionId\":2}"));
+        }
+
+        [Fact]
+        public void RecordedLinesStayJsonUnderACommaCulture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            string ids;
+            try
+            {
+                db.handleCommand("{\"startRecording\":{\"mentalEffort\":true},\"applicationName\":\"Game\"}");
+                db.handleCommand("{\"eventType\":\"hit\"}");
+                db.recordData("{\"mentalEffort\":2.5}");
+                db.handleCommand("{\"stopRecording\":true}");
+                ids = db.handleCommand("{\"getSessionIds\":\"Game\"}");
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            string[] lines = File.ReadAllLines(SessionFile(1, "Game", 1));
+            Assert.Matches("^\\{\"timeStamp\":[0-9.]+,\"eventId\":1,", lines[0]);
+            Assert.Matches("^\\{\"timeStamp\":[0-9.]+,\"mentalEffort\":2.5\\}$", lines[1]);
+            Assert.Matches("^\\{\"availableSessionIds\":\\[\\{\"sessionId\":1,\"timeStamp\":\"[0-9.]+\"\\}\\]\\}\r$", ids);
         }
 
         [Fact]

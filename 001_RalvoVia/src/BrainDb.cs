@@ -11,6 +11,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using Jayrock.Json;
 using RalvoVia.ThinkGear;
 using ThinkGear.Formatters;
@@ -286,7 +287,7 @@ namespace RalvoVia
                                 eventId++;
                                 // The whole command object is wrapped as the event, and the reply
                                 // is the line just written.
-                                s = "{\"timeStamp\":" + timeStamps + ",\"eventId\":" + eventId + ",\"event\":" + j.ToString() + "}";
+                                s = "{\"timeStamp\":" + timeStamps.ToString(CultureInfo.InvariantCulture) + ",\"eventId\":" + eventId + ",\"event\":" + j.ToString() + "}";
                                 sw.WriteLine(s);
                             }
                         }
@@ -321,10 +322,14 @@ namespace RalvoVia
                                         JsonObject jsonObject;
                                         // Only the first line is read; it must be a JSON object
                                         // holding a timeStamp, as every line written by recordData
-                                        // or by an event is.
-                                        jsonObject = (JsonObject)JsonConvert.Import(reader.ReadLine());
+                                        // or by an event is. A session with no line yet, such as
+                                        // one stopped before any data, keeps a null timeStamp.
+                                        string firstLine = reader.ReadLine();
+                                        reader.Close();
+                                        if (firstLine == null) continue;
+                                        jsonObject = (JsonObject)JsonConvert.Import(firstLine);
 
-                                        availableSessionIdsInfo[i].timeStamp = (jsonObject["timeStamp"]).ToString();
+                                        availableSessionIdsInfo[i].timeStamp = Convert.ToString(jsonObject["timeStamp"], CultureInfo.InvariantCulture);
                                     }
                                     // An empty folder answers null rather than an empty array.
                                     if (availableSessionIds.Length == 0)
@@ -356,8 +361,9 @@ namespace RalvoVia
                                         String[] lines = File.ReadAllLines(newPath);
                                         // A last line that fails to parse is dropped, so a partly
                                         // written final line does not break the returned array;
-                                        // the earlier lines are copied in unchecked.
-                                        try
+                                        // the earlier lines are copied in unchecked. An empty file
+                                        // gives an empty data array.
+                                        if (lines.Length > 0) try
                                         {
                                             JsonObject jsonObject;
                                             jsonObject = (JsonObject)JsonConvert.Import(typeof(JsonObject), lines[lines.Length - 1]);
@@ -560,7 +566,7 @@ namespace RalvoVia
                     // yields no empty lines to parse.
                     string[] datas = s.Split(separators, StringSplitOptions.RemoveEmptyEntries);
                     TimeSpan span = (DateTime.UtcNow - new DateTime (1970,1,1,0,0,0));
-                    double timeStamps= span.TotalMilliseconds/1000;
+                    string timeStamps= (span.TotalMilliseconds/1000).ToString(CultureInfo.InvariantCulture);
                     foreach (var data in datas)
                     {
                         JsonObject jsonObject = (JsonObject)(JsonConvert.Import(typeof(JsonObject), data));
@@ -569,7 +575,7 @@ namespace RalvoVia
                         if (jsonObject.Contains("rawEeg") && command.config.rawEeg == true)
                         {
                             string packetJson = "{\"timeStamp\":" + timeStamps + 
-                                ",\"rawEeg\":" + jsonObject["rawEeg"] + "}";
+                                ",\"rawEeg\":" + Convert.ToString(jsonObject["rawEeg"], CultureInfo.InvariantCulture) + "}";
 
                             sw.WriteLine(packetJson );
                         }
@@ -611,21 +617,21 @@ namespace RalvoVia
                                 }
                                 else
                                 {
-                                    // A familiarity packet becomes a one-field line, once none of
-                                    // the earlier branches has taken it.
-                                    if (jsonObject.Contains("familiarity"))
+                                    // A familiarity packet becomes a one-field line when its flag
+                                    // is on, once none of the earlier branches has taken it.
+                                    if (jsonObject.Contains("familiarity") && command.config.familiarity == true)
                                     {
                                         string packetJson = "{\"timeStamp\":" + timeStamps;
-                                        packetJson += ",\"familiarity\":" + jsonObject["familiarity"];
+                                        packetJson += ",\"familiarity\":" + Convert.ToString(jsonObject["familiarity"], CultureInfo.InvariantCulture);
                                         packetJson += "}";
                                         sw.WriteLine(packetJson);
                                     }
                                     else
                                     {
-                                        if (jsonObject.Contains("mentalEffort"))
+                                        if (jsonObject.Contains("mentalEffort") && command.config.mentalEffort == true)
                                         {
                                             string packetJson = "{\"timeStamp\":" + timeStamps;
-                                            packetJson += ",\"mentalEffort\":" + jsonObject["mentalEffort"];
+                                            packetJson += ",\"mentalEffort\":" + Convert.ToString(jsonObject["mentalEffort"], CultureInfo.InvariantCulture);
                                             packetJson += "}";
                                             sw.WriteLine(packetJson);
                                         }
