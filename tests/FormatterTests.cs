@@ -127,6 +127,16 @@ namespace ThinkGearConnector.Tests
         }
 
         [Fact]
+        public void BinaryWritesTheWholeMentalEffortAndFamiliarityDoubles()
+        {
+            ConnectorBinaryPacketFormatter binary = new ConnectorBinaryPacketFormatter();
+            binary.EnableMentalEffort = true;
+            binary.EnableFamiliarity = true;
+            byte[] packet = binary.Packetize(new[] { Row(Code.MENTAL_EFFORT, BitConverter.GetBytes(2.5)), Row(Code.FAMILIARITY, BitConverter.GetBytes(-1.5)) });
+            Assert.Equal("AA-AA-1B-" + BitConverter.ToString(BitConverter.GetBytes(2.5)) + "-1C-" + BitConverter.ToString(BitConverter.GetBytes(-1.5)), BitConverter.ToString(packet));
+        }
+
+        [Fact]
         public void BinaryWritesTheHeadsetsEegPowerAsFloats()
         {
             byte[] power = new byte[24];

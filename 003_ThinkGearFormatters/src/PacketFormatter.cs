@@ -660,6 +660,8 @@ namespace ThinkGear.Formatters
                     case Code.MEDITATION:
                     case Code.FAMILIARITY:
                     case Code.MENTAL_EFFORT:
+                        if ((d.Type == Code.FAMILIARITY && !familiarityEnabled) || (d.Type == Code.MENTAL_EFFORT && !mentalEffortEnabled))
+                            break;
                         if (!headerOutput)
                         {
                             list.AddRange(header);
@@ -667,10 +669,13 @@ namespace ThinkGear.Formatters
                         }
 
                         list.Add((byte)d.Type);
-                        list.Add(d.Data[0]);
+                        // one byte, or the eight bytes of a familiarity or mental effort double
+                        list.AddRange(d.Data);
 
                         break;
                     case Code.ASIC_EEG_POWER:
+                        if (!headerOutput)
+                            list.AddRange(header);
                         list.Add((byte)PayloadCodes.EEGValues);
                         e.delta = (float)((d.Data[0] << 16) + (d.Data[1] << 8) + d.Data[2]);
                         e.theta = (float)((d.Data[3] << 16) + (d.Data[4] << 8) + d.Data[5]);

@@ -62,6 +62,8 @@ namespace ThinkGear.Formatters
 
                        // these have multiple values, so we'll go and process them.
                    case RalvoVia.ThinkGear.Code.EEG_VALUES:
+                           if(!headerWritten)
+                               result.AddRange(header);
                            result.Add((byte)PayloadCodes.EEGValues);
 
                            e.delta = (uint)((row.Data[0]<<16)+(row.Data[1]<<8)+(row.Data[2]));

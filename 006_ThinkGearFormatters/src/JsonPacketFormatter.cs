@@ -105,7 +105,7 @@ namespace ThinkGear.Formatters
 
                             if(!rawOutputEnabled)
                                 break;
-                            rawpacket.rawEeg = (float)((row.Data[0] << 8) + (row.Data[1]));
+                            rawpacket.rawEeg = (Int16)((row.Data[0] << 8) + (row.Data[1]));
 
                           
                             resultStrings.Add(Jayrock.Json.Conversion.JsonConvert.ExportToString(rawpacket));
@@ -121,6 +121,8 @@ namespace ThinkGear.Formatters
                         break;
                 }
             }
+            if (combinedPacket != null)
+                resultStrings.Add(Jayrock.Json.Conversion.JsonConvert.ExportToString(combinedPacket));
 
             String formattedResults = resultStrings.Count > 0
                 ? String.Join("\r", resultStrings.ToArray()) + "\r"
