@@ -1188,10 +1188,6 @@ namespace RalvoVia.ThinkGear
             {
                 return;
             }
-            if (buffer == null)
-            {
-                buffer = new List<string>();
-            }
             lock (buffer)
             {
                 buffer.Add(s);
