@@ -163,9 +163,9 @@ namespace RalvoVia
             {
                 usersJson = new User[1];
                 usersJson[0] = currentUser;
-                StreamWriter sw = new StreamWriter(Path.Combine(basePath, "Users.json"));
-                sw.WriteLine(JsonConvert.ExportToString(usersJson));
-                sw.Close();
+                StreamWriter writer = new StreamWriter(Path.Combine(basePath, "Users.json"));
+                writer.WriteLine(JsonConvert.ExportToString(usersJson));
+                writer.Close();
             } 
             usersFile = new StreamReader(Path.Combine(basePath, "Users.json"));
             // The file must hold a JSON array of users, as written here and by the user commands.
@@ -200,9 +200,9 @@ namespace RalvoVia
                 // Example: {"startRecording":{"rawEeg":true},"applicationName":"Game"} yields
                 // config.rawEeg true and applicationName "Game"; that name is read from the outer
                 // object, not from the startRecording value.
-                RecordConfig r = (RecordConfig)JsonConvert.Import(typeof(RecordConfig), j["startRecording"].ToString());
+                RecordConfig config = (RecordConfig)JsonConvert.Import(typeof(RecordConfig), j["startRecording"].ToString());
                 RecordCommand newCommand = (RecordCommand)JsonConvert.Import(typeof(RecordCommand),j.ToString());
-                newCommand.config = r;
+                newCommand.config = config;
                 // combineWithin throws ArgumentException when the name leaves the user's folder;
                 // command has not been replaced yet at that point, and the state stays idle.
                 DirectoryInfo dir=new DirectoryInfo(combineWithin(path,newCommand.applicationName));
@@ -248,12 +248,12 @@ namespace RalvoVia
                         sw.Close();
                         // path cannot change during a recording, because setUser is refused then,
                         // so this rebuilds the same file path that was opened.
-                        String s1 = Path.Combine(path,command.applicationName);
-                        s1 = Path.Combine(s1, sessionId + ".json");
+                        String filePath = Path.Combine(path,command.applicationName);
+                        filePath = Path.Combine(filePath, sessionId + ".json");
                         // Backslashes are doubled so the path is valid inside the JSON string;
                         // C:\data\1.json becomes C:\\data\\1.json.
-                        s1 = s1.Replace("\\", "\\\\");
-                        s = "{\"status\":\"recordingStopped\",\"sessionId\":"+sessionId+",\"filePath\":\""+s1+"\"}";
+                        filePath = filePath.Replace("\\", "\\\\");
+                        s = "{\"status\":\"recordingStopped\",\"sessionId\":"+sessionId+",\"filePath\":\""+filePath+"\"}";
                     }
                 }
                 else
@@ -283,11 +283,11 @@ namespace RalvoVia
                                 // clock as recordData, so events and packets share one timeline;
                                 // 1.5 s after midnight UTC on 1970-01-01 gives 1.5.
                                 TimeSpan span = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0));
-                                double timeStamps = span.TotalMilliseconds / 1000;
+                                double timeStamp = span.TotalMilliseconds / 1000;
                                 eventId++;
                                 // The whole command object is wrapped as the event, and the reply
                                 // is the line just written.
-                                s = "{\"timeStamp\":" + timeStamps.ToString(CultureInfo.InvariantCulture) + ",\"eventId\":" + eventId + ",\"event\":" + j.ToString() + "}";
+                                s = "{\"timeStamp\":" + timeStamp.ToString(CultureInfo.InvariantCulture) + ",\"eventId\":" + eventId + ",\"event\":" + j.ToString() + "}";
                                 sw.WriteLine(s);
                             }
                         }
@@ -311,7 +311,6 @@ namespace RalvoVia
                                     // Every file in the folder is listed, and each name must parse
                                     // as an integer.
                                     FileInfo[] files = dir.GetFiles();
-                                    int[] availableSessionIds = new int[files.Length];
                                     SessionIdInfo[] availableSessionIdsInfo = new SessionIdInfo[files.Length];
                                     s = "{\"availableSessionIds\":";
                                     for (int i = 0; i < files.Length; i++)
@@ -332,7 +331,7 @@ namespace RalvoVia
                                         availableSessionIdsInfo[i].timeStamp = Convert.ToString(jsonObject["timeStamp"], CultureInfo.InvariantCulture);
                                     }
                                     // An empty folder answers null rather than an empty array.
-                                    if (availableSessionIds.Length == 0)
+                                    if (files.Length == 0)
                                         s += "null}";
                                     else
                                         s += JsonConvert.ExportToString(availableSessionIdsInfo) + "}";
@@ -349,16 +348,16 @@ namespace RalvoVia
                                         command = new RecordCommand();
                                         command.applicationName = j["applicationName"].ToString();
                                     }
-                                    String newPath = combineWithin(path,command.applicationName);
+                                    String sessionPath = combineWithin(path,command.applicationName);
                                     // The requested id becomes the file name, and combineWithin
                                     // keeps it inside the application folder.
-                                    newPath = combineWithin(newPath,j["getSessionId"]+".json");
+                                    sessionPath = combineWithin(sessionPath,j["getSessionId"]+".json");
 
-                                    FileInfo fileInfo = new FileInfo(newPath);
+                                    FileInfo fileInfo = new FileInfo(sessionPath);
                                     if (fileInfo.Exists)
                                     {
                                         s = "{\"sessionId\":" + j["getSessionId"] + ",\"data\":[";
-                                        String[] lines = File.ReadAllLines(newPath);
+                                        String[] lines = File.ReadAllLines(sessionPath);
                                         // A last line that fails to parse is dropped, so a partly
                                         // written final line does not break the returned array;
                                         // the earlier lines are copied in unchecked. An empty file
@@ -371,9 +370,9 @@ namespace RalvoVia
                                         }
                                         catch (JsonException)
                                         {
-                                            String[] lines2 = new string[lines.Length - 1];
-                                            Array.Copy(lines, lines2, lines.Length - 1);
-                                            lines = lines2;
+                                            String[] completeLines = new string[lines.Length - 1];
+                                            Array.Copy(lines, completeLines, lines.Length - 1);
+                                            lines = completeLines;
                                         }
                                         // Lines are already JSON objects, so joining them with
                                         // commas forms the data array.
@@ -383,10 +382,6 @@ namespace RalvoVia
                                             if (i < lines.Length - 1) s += ",";
                                         }
                                         s += "]}";
-                                    }
-                                    else
-                                    {
-
                                     }
                                 }
                                 else
@@ -399,14 +394,14 @@ namespace RalvoVia
                                         if (dir.Exists)
                                         {
                                             DirectoryInfo[] dirs = dir.GetDirectories();
-                                            List<string> stringList=new List<string>();
+                                            List<string> appNameList=new List<string>();
                                             if (dirs.Length > 0)
                                             {
                                                 foreach(var innerDir in dirs)
                                                 {
-                                                    stringList.Add(innerDir.Name);
+                                                    appNameList.Add(innerDir.Name);
                                                 }
-                                                string[] appNames = stringList.ToArray();
+                                                string[] appNames = appNameList.ToArray();
                                                 s = "{\"appNames\":" + JsonConvert.ExportToString(appNames) + "}";
                                             }
                                             else s = "{\"appNames\":null}";
@@ -566,7 +561,7 @@ namespace RalvoVia
                     // yields no empty lines to parse.
                     string[] datas = s.Split(separators, StringSplitOptions.RemoveEmptyEntries);
                     TimeSpan span = (DateTime.UtcNow - new DateTime (1970,1,1,0,0,0));
-                    string timeStamps= (span.TotalMilliseconds/1000).ToString(CultureInfo.InvariantCulture);
+                    string timeStamp= (span.TotalMilliseconds/1000).ToString(CultureInfo.InvariantCulture);
                     foreach (var data in datas)
                     {
                         JsonObject jsonObject = (JsonObject)(JsonConvert.Import(typeof(JsonObject), data));
@@ -574,7 +569,7 @@ namespace RalvoVia
                         // the value.
                         if (jsonObject.Contains("rawEeg") && command.config.rawEeg == true)
                         {
-                            string packetJson = "{\"timeStamp\":" + timeStamps + 
+                            string packetJson = "{\"timeStamp\":" + timeStamp + 
                                 ",\"rawEeg\":" + Convert.ToString(jsonObject["rawEeg"], CultureInfo.InvariantCulture) + "}";
 
                             sw.WriteLine(packetJson );
@@ -587,7 +582,7 @@ namespace RalvoVia
                             // {"timeStamp":t,"eSense":{...},"poorSignalLevel":n}.
                             if (jsonObject.Contains("poorSignalLevel") && (command.config.eSense == true || command.config.eegPower == true || command.config.poorSignalLevel == true))
                             {
-                                string packetJson = "{\"timeStamp\":" + timeStamps;
+                                string packetJson = "{\"timeStamp\":" + timeStamp;
                                 if (command.config.eSense == true)
                                 {
                                     packetJson += ",\"eSense\":" + jsonObject["eSense"].ToString();
@@ -610,7 +605,7 @@ namespace RalvoVia
                                 // the branch above instead.
                                 if (jsonObject.Contains("blinkStrength") && command.config.blinkStrength == true)
                                 {
-                                    string packetJson = "{\"timeStamp\":" + timeStamps;
+                                    string packetJson = "{\"timeStamp\":" + timeStamp;
                                     packetJson += ",\"blinkStrength\":" + jsonObject["blinkStrength"];
                                     packetJson += "}";
                                     sw.WriteLine(packetJson);
@@ -621,7 +616,7 @@ namespace RalvoVia
                                     // is on, once none of the earlier branches has taken it.
                                     if (jsonObject.Contains("familiarity") && command.config.familiarity == true)
                                     {
-                                        string packetJson = "{\"timeStamp\":" + timeStamps;
+                                        string packetJson = "{\"timeStamp\":" + timeStamp;
                                         packetJson += ",\"familiarity\":" + Convert.ToString(jsonObject["familiarity"], CultureInfo.InvariantCulture);
                                         packetJson += "}";
                                         sw.WriteLine(packetJson);
@@ -630,7 +625,7 @@ namespace RalvoVia
                                     {
                                         if (jsonObject.Contains("mentalEffort") && command.config.mentalEffort == true)
                                         {
-                                            string packetJson = "{\"timeStamp\":" + timeStamps;
+                                            string packetJson = "{\"timeStamp\":" + timeStamp;
                                             packetJson += ",\"mentalEffort\":" + Convert.ToString(jsonObject["mentalEffort"], CultureInfo.InvariantCulture);
                                             packetJson += "}";
                                             sw.WriteLine(packetJson);
