@@ -301,11 +301,8 @@ namespace ThinkGear.Libraries
 
         private void OnDataReceived(object sender, RalvoVia.ThinkGear.Device.DataEventArgs e)
         {
-            // Convert events to real EventArgs
-            RalvoVia.ThinkGear.Device.DataEventArgs de = (RalvoVia.ThinkGear.Device.DataEventArgs)e;
-
             // Pack data and transmit to client
-            DataRow[] dataRows = de.DataRowArray;
+            DataRow[] dataRows = e.DataRowArray;
             foreach (DataRow data in dataRows)
             {
                 if (data.Type == Code.BATTERY && data.Data[0] < 128)
@@ -415,7 +412,6 @@ namespace ThinkGear.Libraries
                 try
                 {
                     packetToClient = c.formatter.Packetize(dataRows);
-                    string packetString = System.Text.Encoding.Default.GetString(packetToClient);
 
                     if (!(c.configuration.format == ClientConfiguration.Format.EventListener && !enableListenerTransmit))
                         stream.Write(packetToClient, 0, packetToClient.Length);
@@ -634,17 +630,15 @@ namespace ThinkGear.Libraries
                         tgcClients.Add(newClient);
 
                     OnClientConnected(newClient.client);
-
-                    IPEndPoint endpt = (IPEndPoint)newClient.client.Client.RemoteEndPoint;
                 }
 
                 // Create a local list here so we can call ForEach with user lambda.
-                List<TgcClient> dctgc;
+                List<TgcClient> disconnectedClients;
                 lock (tgcClients)
-                    dctgc = tgcClients.FindAll(c => !c.client.Connected);
+                    disconnectedClients = tgcClients.FindAll(c => !c.client.Connected);
 
                 // Disconnect and remove the discontinued TGC clients
-                dctgc.ForEach(c =>
+                disconnectedClients.ForEach(c =>
                                   {
                                       lock (tgcClients)
                                           tgcClients.Remove(c);
@@ -867,11 +861,11 @@ namespace ThinkGear.Libraries
                 if (c.configuration.format == ClientConfiguration.Format.EventListener)
                 {
                     NetworkStream stream = c.client.GetStream();
-                    int LEN = 24, i, len;
-                    for (i = 0; i < byteArray.Length; i += LEN)
+                    int chunkSize = 24, i, len;
+                    for (i = 0; i < byteArray.Length; i += chunkSize)
                     {
-                        if (byteArray.Length - i > LEN)
-                            len = LEN;
+                        if (byteArray.Length - i > chunkSize)
+                            len = chunkSize;
                         else
                             len = byteArray.Length - i;
                         // Using a try/catch for stream operation because we'll get a 
