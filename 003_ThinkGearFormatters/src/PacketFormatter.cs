@@ -88,18 +88,18 @@ namespace ThinkGear.Formatters
         {
             List<string> jsonList = new List<string>();  // holds any potential Json packets
 
-            MindSetPacket MindSetPacket = null; // will hold a Packet object if datafragments of the right type appears
-            RawPacket RawPacket = new RawPacket();
-            RawMultiChannel RawMultiChannel = new RawMultiChannel();
-            BlinkPacket BlinkPacket = new BlinkPacket();
-            Familiarity Familiarity = new Familiarity();
-            MentalEffort MentalEffort = new MentalEffort();
+            MindSetPacket mindSetPacket = null; // will hold a Packet object if datafragments of the right type appears
+            RawPacket rawPacket = new RawPacket();
+            RawMultiChannel rawMultiChannel = new RawMultiChannel();
+            BlinkPacket blinkPacket = new BlinkPacket();
+            Familiarity familiarity = new Familiarity();
+            MentalEffort mentalEffort = new MentalEffort();
 
             // go through all the datafragments and see what ones generate full packets
             for (int i = 0; i < dataRows.Length; i++)
             {
                 DataRow d = dataRows[i];
-                InitializePacket(ref MindSetPacket, d.Type);
+                InitializePacket(ref mindSetPacket, d.Type);
 
                 switch (d.Type)
                 {
@@ -110,37 +110,37 @@ namespace ThinkGear.Formatters
                     case Code.VERSION_ID:
                         break;
                     case Code.POOR_SIGNAL_LEVEL:
-                        MindSetPacket.poorSignalLevel = d.Data[0];
+                        mindSetPacket.poorSignalLevel = d.Data[0];
                         break;
                     case Code.ATTENTION:
-                        MindSetPacket.eSense.attention = d.Data[0];
+                        mindSetPacket.eSense.attention = d.Data[0];
                         break;
                     case Code.MEDITATION:
-                        MindSetPacket.eSense.meditation = d.Data[0];
+                        mindSetPacket.eSense.meditation = d.Data[0];
                         break;
                     case Code.ASIC_EEG_POWER:
-                        MindSetPacket.eegPower.delta = (float)(UInt32)((d.Data[0] << 16) + (d.Data[1] << 8) + d.Data[2]);
-                        MindSetPacket.eegPower.theta = (float)(UInt32)((d.Data[3] << 16) + (d.Data[4] << 8) + d.Data[5]);
-                        MindSetPacket.eegPower.lowAlpha = (float)(UInt32)((d.Data[6] << 16) + (d.Data[7] << 8) + d.Data[8]);
-                        MindSetPacket.eegPower.highAlpha = (float)(UInt32)((d.Data[9] << 16) + (d.Data[10] << 8) + d.Data[11]);
-                        MindSetPacket.eegPower.lowBeta = (float)(UInt32)((d.Data[12] << 16) + (d.Data[13] << 8) + d.Data[14]);
-                        MindSetPacket.eegPower.highBeta = (float)(UInt32)((d.Data[15] << 16) + (d.Data[16] << 8) + d.Data[17]);
-                        MindSetPacket.eegPower.lowGamma = (float)(UInt32)((d.Data[18] << 16) + (d.Data[19] << 8) + d.Data[20]);
-                        MindSetPacket.eegPower.highGamma = (float)(UInt32)((d.Data[21] << 16) + (d.Data[22] << 8) + d.Data[23]);
+                        mindSetPacket.eegPower.delta = (d.Data[0] << 16) + (d.Data[1] << 8) + d.Data[2];
+                        mindSetPacket.eegPower.theta = (d.Data[3] << 16) + (d.Data[4] << 8) + d.Data[5];
+                        mindSetPacket.eegPower.lowAlpha = (d.Data[6] << 16) + (d.Data[7] << 8) + d.Data[8];
+                        mindSetPacket.eegPower.highAlpha = (d.Data[9] << 16) + (d.Data[10] << 8) + d.Data[11];
+                        mindSetPacket.eegPower.lowBeta = (d.Data[12] << 16) + (d.Data[13] << 8) + d.Data[14];
+                        mindSetPacket.eegPower.highBeta = (d.Data[15] << 16) + (d.Data[16] << 8) + d.Data[17];
+                        mindSetPacket.eegPower.lowGamma = (d.Data[18] << 16) + (d.Data[19] << 8) + d.Data[20];
+                        mindSetPacket.eegPower.highGamma = (d.Data[21] << 16) + (d.Data[22] << 8) + d.Data[23];
                         break;
                     case Code.EEG_POWER_01:
                     case Code.EEG_POWER_02:
                         break;
                     case Code.RAW:
-                        if (MindSetPacket != null)
+                        if (mindSetPacket != null)
                         {
-                            jsonList.Add(JsonConvert.ExportToString(MindSetPacket));
-                            MindSetPacket = null;
+                            jsonList.Add(JsonConvert.ExportToString(mindSetPacket));
+                            mindSetPacket = null;
                         }
                         if (!rawOutputEnabled)
                             break;
-                        RawPacket.rawEeg = (Int16)((d.Data[0] << 8) | (d.Data[1]));
-                        jsonList.Add(JsonConvert.ExportToString(RawPacket));
+                        rawPacket.rawEeg = (Int16)((d.Data[0] << 8) | (d.Data[1]));
+                        jsonList.Add(JsonConvert.ExportToString(rawPacket));
                         break;
 
                     case Code.RAWWAVEFORMS:
@@ -153,7 +153,7 @@ namespace ThinkGear.Formatters
 
                         }
                         d.Data[0] &= 0x03;
-                        RawMultiChannel.Ch1 = (Int16)((d.Data[0] << 8) + d.Data[1]);
+                        rawMultiChannel.Ch1 = (Int16)((d.Data[0] << 8) + d.Data[1]);
 
                         if (d.Data.Length > 2)
                         {
@@ -167,7 +167,7 @@ namespace ThinkGear.Formatters
 
                             }
                             d.Data[2] &= 0x03;
-                            RawMultiChannel.Ch2 = (Int16)((d.Data[2] << 8) + d.Data[3]);
+                            rawMultiChannel.Ch2 = (Int16)((d.Data[2] << 8) + d.Data[3]);
                         }
 
                         if (d.Data.Length > 4)
@@ -181,7 +181,7 @@ namespace ThinkGear.Formatters
 
                             }
                             d.Data[4] &= 0x03;
-                            RawMultiChannel.Ch3 = (Int16)((d.Data[4] << 8) + d.Data[5]);
+                            rawMultiChannel.Ch3 = (Int16)((d.Data[4] << 8) + d.Data[5]);
                         }
 
                         if (d.Data.Length > 6)
@@ -196,7 +196,7 @@ namespace ThinkGear.Formatters
 
                             }
                             d.Data[6] &= 0x03;
-                            RawMultiChannel.Ch4 = (Int16)((d.Data[6] << 8) + d.Data[7]);
+                            rawMultiChannel.Ch4 = (Int16)((d.Data[6] << 8) + d.Data[7]);
                         }
 
                         if (d.Data.Length > 8)
@@ -210,7 +210,7 @@ namespace ThinkGear.Formatters
                                 }
                             }
                             d.Data[8] &= 0x03;
-                            RawMultiChannel.Ch5 = (Int16)((d.Data[8] << 8) + d.Data[9]);
+                            rawMultiChannel.Ch5 = (Int16)((d.Data[8] << 8) + d.Data[9]);
                         }
 
 
@@ -225,7 +225,7 @@ namespace ThinkGear.Formatters
 
                             }
                             d.Data[10] &= 0x03;
-                            RawMultiChannel.Ch6 = (Int16)((d.Data[10] << 8) + d.Data[11]);
+                            rawMultiChannel.Ch6 = (Int16)((d.Data[10] << 8) + d.Data[11]);
                         }
 
                         if (d.Data.Length > 12)
@@ -239,7 +239,7 @@ namespace ThinkGear.Formatters
 
                             }
                             d.Data[12] &= 0x03;
-                            RawMultiChannel.Ch7 = (Int16)((d.Data[12] << 8) + d.Data[13]);
+                            rawMultiChannel.Ch7 = (Int16)((d.Data[12] << 8) + d.Data[13]);
                         }
 
                         if (d.Data.Length > 14)
@@ -252,43 +252,43 @@ namespace ThinkGear.Formatters
                                 }
                             }
                             d.Data[14] &= 0x03;
-                            RawMultiChannel.Ch8 = (Int16)((d.Data[14] << 8) + d.Data[15]);
+                            rawMultiChannel.Ch8 = (Int16)((d.Data[14] << 8) + d.Data[15]);
                         }
 
-                        jsonList.Add("{\"rawEegMulti\":" + JsonConvert.ExportToString(RawMultiChannel) + "}");
+                        jsonList.Add("{\"rawEegMulti\":" + JsonConvert.ExportToString(rawMultiChannel) + "}");
 
                         break;
                     case Code.DONGLE_STATE_TYPE:
 
                         if (d.Data.Length > 1)
-                            RawMultiChannel.Ch1 = (Int16)((d.Data[1] << 8) + d.Data[2]);
+                            rawMultiChannel.Ch1 = (Int16)((d.Data[1] << 8) + d.Data[2]);
                         if (d.Data.Length > 3)
-                            RawMultiChannel.Ch2 = (Int16)((d.Data[3] << 8) + d.Data[4]);
+                            rawMultiChannel.Ch2 = (Int16)((d.Data[3] << 8) + d.Data[4]);
                         if (d.Data.Length > 5)
-                            RawMultiChannel.Ch3 = (Int16)((d.Data[5] << 8) + d.Data[6]);
+                            rawMultiChannel.Ch3 = (Int16)((d.Data[5] << 8) + d.Data[6]);
                         if (d.Data.Length > 7)
-                            RawMultiChannel.Ch4 = (Int16)((d.Data[7] << 8) + d.Data[8]);
+                            rawMultiChannel.Ch4 = (Int16)((d.Data[7] << 8) + d.Data[8]);
                         if (d.Data.Length > 9)
-                            RawMultiChannel.Ch5 = (Int16)((d.Data[9] << 8) + d.Data[10]);
+                            rawMultiChannel.Ch5 = (Int16)((d.Data[9] << 8) + d.Data[10]);
                         if (d.Data.Length > 11)
-                            RawMultiChannel.Ch6 = (Int16)((d.Data[11] << 8) + d.Data[12]);
+                            rawMultiChannel.Ch6 = (Int16)((d.Data[11] << 8) + d.Data[12]);
                         if (d.Data.Length > 13)
-                            RawMultiChannel.Ch7 = (Int16)((d.Data[13] << 8) + d.Data[14]);
+                            rawMultiChannel.Ch7 = (Int16)((d.Data[13] << 8) + d.Data[14]);
                         if (d.Data.Length > 15)
-                            RawMultiChannel.Ch8 = (Int16)((d.Data[15] << 8) + d.Data[16]);
+                            rawMultiChannel.Ch8 = (Int16)((d.Data[15] << 8) + d.Data[16]);
 
-                        jsonList.Add("{\"rawEegMulti\":" + JsonConvert.ExportToString(RawMultiChannel) + "}");
+                        jsonList.Add("{\"rawEegMulti\":" + JsonConvert.ExportToString(rawMultiChannel) + "}");
 
                         break;
 
                     case Code.BLINK:
-                        if (MindSetPacket != null)
+                        if (mindSetPacket != null)
                         {
-                            jsonList.Add(JsonConvert.ExportToString(MindSetPacket));
-                            MindSetPacket = null;
+                            jsonList.Add(JsonConvert.ExportToString(mindSetPacket));
+                            mindSetPacket = null;
                         }
-                        BlinkPacket.blinkStrength = d.Data[0];
-                        jsonList.Add(JsonConvert.ExportToString(BlinkPacket));
+                        blinkPacket.blinkStrength = d.Data[0];
+                        jsonList.Add(JsonConvert.ExportToString(blinkPacket));
                         break;
                     case Code.HEADSET_CONNECT:
                     case Code.HEADSET_DISCONNECT:
@@ -298,24 +298,23 @@ namespace ThinkGear.Formatters
                     case Code.FAMILIARITY:
                         if (!familiarityEnabled)
                             break;
-                        Familiarity.familiarity = BitConverter.ToDouble(d.Data, 0);
-                        Console.WriteLine(JsonConvert.ExportToString(Familiarity));
-                        jsonList.Add(JsonConvert.ExportToString(Familiarity));
+                        familiarity.familiarity = BitConverter.ToDouble(d.Data, 0);
+                        Console.WriteLine(JsonConvert.ExportToString(familiarity));
+                        jsonList.Add(JsonConvert.ExportToString(familiarity));
                         break;
                     case Code.MENTAL_EFFORT:
                         if (!mentalEffortEnabled)
                             break;
-                        MentalEffort.mentalEffort = BitConverter.ToDouble(d.Data, 0);
-                        Console.WriteLine(JsonConvert.ExportToString(MentalEffort));
-                        jsonList.Add(JsonConvert.ExportToString(MentalEffort));
+                        mentalEffort.mentalEffort = BitConverter.ToDouble(d.Data, 0);
+                        Console.WriteLine(JsonConvert.ExportToString(mentalEffort));
+                        jsonList.Add(JsonConvert.ExportToString(mentalEffort));
                         break;
                 }
             }
-            if (MindSetPacket != null)
-                jsonList.Add(JsonConvert.ExportToString(MindSetPacket));
+            if (mindSetPacket != null)
+                jsonList.Add(JsonConvert.ExportToString(mindSetPacket));
 
-            string jsonString = (jsonList.Count > 0) ? string.Join("\r", jsonList.ToArray()) + "\r" : "";
-            return jsonString;
+            return (jsonList.Count > 0) ? string.Join("\r", jsonList.ToArray()) + "\r" : "";
 
         }
         private double calcPercentChange(double baseline, double current)
@@ -677,16 +676,16 @@ namespace ThinkGear.Formatters
                         if (!headerOutput)
                             list.AddRange(header);
                         list.Add((byte)PayloadCodes.EEGValues);
-                        e.delta = (float)((d.Data[0] << 16) + (d.Data[1] << 8) + d.Data[2]);
-                        e.theta = (float)((d.Data[3] << 16) + (d.Data[4] << 8) + d.Data[5]);
-                        e.lowAlpha = (float)((d.Data[6] << 16) + (d.Data[7] << 8) + d.Data[8]);
-                        e.highAlpha = (float)((d.Data[9] << 16) + (d.Data[10] << 8) + d.Data[11]);
-                        e.lowBeta = (float)((d.Data[12] << 16) + (d.Data[13] << 8) + d.Data[14]);
-                        e.highBeta = (float)((d.Data[15] << 16) + (d.Data[16] << 8) + d.Data[17]);
-                        e.lowGamma = (float)((d.Data[18] << 16) + (d.Data[19] << 8) + d.Data[20]);
-                        e.highGamma = (float)((d.Data[21] << 16) + (d.Data[22] << 8) + d.Data[23]);
+                        eegValues.delta = (d.Data[0] << 16) + (d.Data[1] << 8) + d.Data[2];
+                        eegValues.theta = (d.Data[3] << 16) + (d.Data[4] << 8) + d.Data[5];
+                        eegValues.lowAlpha = (d.Data[6] << 16) + (d.Data[7] << 8) + d.Data[8];
+                        eegValues.highAlpha = (d.Data[9] << 16) + (d.Data[10] << 8) + d.Data[11];
+                        eegValues.lowBeta = (d.Data[12] << 16) + (d.Data[13] << 8) + d.Data[14];
+                        eegValues.highBeta = (d.Data[15] << 16) + (d.Data[16] << 8) + d.Data[17];
+                        eegValues.lowGamma = (d.Data[18] << 16) + (d.Data[19] << 8) + d.Data[20];
+                        eegValues.highGamma = (d.Data[21] << 16) + (d.Data[22] << 8) + d.Data[23];
 
-                        list.AddRange(GetEEGBytes(e));
+                        list.AddRange(GetEEGBytes(eegValues));
                         headerOutput = true;
 
                         break;
@@ -721,7 +720,7 @@ namespace ThinkGear.Formatters
 
         #endregion
 
-        EEGValues e = new EEGValues();
+        EEGValues eegValues = new EEGValues();
 
         /// <summary>
         /// Returns a byte[] from the eeg values for 8 brainwave frequency bands
