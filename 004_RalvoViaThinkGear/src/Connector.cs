@@ -354,7 +354,7 @@ namespace RalvoVia.ThinkGear
                         normalDataRowList.Add(dataRow[i]);
                     }
                 }
-                packet.DataRowArray = normalDataRowList.ToArray(); ;
+                packet.DataRowArray = normalDataRowList.ToArray();
 
                 return packet;
             }
@@ -362,15 +362,15 @@ namespace RalvoVia.ThinkGear
             private void attemptToSendTrimCommand(byte trim_value)
             {
                 // special packet built just for the bm100
-                if (trim_value >= (byte)32 && trim_value <= (byte)79)
+                if (trim_value >= 32 && trim_value <= 79)
                 {
-                    byte[] trim_pkt = { 0xAA, 0xAA, 0x04, 0x03, 0x40, 0xF9, 0, 0 };
+                    byte[] trim_pkt = { SYNC_BYTE, SYNC_BYTE, 0x04, 0x03, 0x40, 0xF9, 0, 0 };
                     trim_pkt[7] = trim_value;
                     this.Write(trim_pkt, 0, 8);
                     Connector.trimByteSent = true;
                     Console.WriteLine("Sent BMD trim: {0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}",
-                        (byte)trim_pkt[0], (byte)trim_pkt[1], (byte)trim_pkt[2], (byte)trim_pkt[3],
-                        (byte)trim_pkt[4], (byte)trim_pkt[5], (byte)trim_pkt[6], (byte)trim_pkt[7]);
+                        trim_pkt[0], trim_pkt[1], trim_pkt[2], trim_pkt[3],
+                        trim_pkt[4], trim_pkt[5], trim_pkt[6], trim_pkt[7]);
                 }
             }
 
@@ -525,10 +525,9 @@ namespace RalvoVia.ThinkGear
                         myConnector.SetBlinkDetectionEnabled(Connector.blinkEnabled);
 
                         TimeSpan ts = (DateTime.UtcNow - UNIXSTARTTIME);
-                        double timeDouble = ts.TotalSeconds;
                         DataRow tempDataRow_Identified = new DataRow();
                         tempDataRow_Identified.Type = Code.MSG_MODEL_IDENTIFIED;
-                        tempDataRow_Identified.Time = timeDouble;
+                        tempDataRow_Identified.Time = ts.TotalSeconds;
                         tempDataRow_Identified.Data = BitConverter.GetBytes(0);
                         dataRowList.Add(tempDataRow_Identified);
                     }
@@ -536,12 +535,11 @@ namespace RalvoVia.ThinkGear
                     {
                         // every second, this packet
                         TimeSpan ts = (DateTime.UtcNow - UNIXSTARTTIME);
-                        double tempTimeDouble3 = ts.TotalSeconds;
-                        DataRow tempDataRow4 = new DataRow();
-                        tempDataRow4.Type = Code.TimeStamp;
-                        tempDataRow4.Time = tempTimeDouble3;
-                        tempDataRow4.Data = BitConverter.GetBytes(0);
-                        dataRowList.Add(tempDataRow4);
+                        DataRow timeStampRow = new DataRow();
+                        timeStampRow.Type = Code.TimeStamp;
+                        timeStampRow.Time = ts.TotalSeconds;
+                        timeStampRow.Data = BitConverter.GetBytes(0);
+                        dataRowList.Add(timeStampRow);
                     }
                 }
                     
@@ -593,8 +591,8 @@ namespace RalvoVia.ThinkGear
                             {
                                 if (Connector.isTrimByteNeeded == true)
                                 {
-                                    byte tempByte6 = (byte)(tempDataRow.Data[0] & 0xFF);
-                                    if (Connector.trimByteSent == false) attemptToSendTrimCommand(tempByte6);
+                                    byte trimValue = (byte)(tempDataRow.Data[0] & 0xFF);
+                                    if (Connector.trimByteSent == false) attemptToSendTrimCommand(trimValue);
                                 }
 
                             }
@@ -605,15 +603,13 @@ namespace RalvoVia.ThinkGear
                                 if(Connector.raw_ch1.CopyOut(Connector.raw_ch1_ps, Connector.raw_ch1_ps.Length) == Connector.raw_ch1_ps.Length)
                                 {
                                     this.eSenseCh1.calcPS_and_eSense(Connector.raw_ch1_ps, fw_poorSignal, this.sensorType, Connector.isFunctionEEG);
-                                    byte tempBS = (byte)this.eSenseCh1.badWaveDetected;
-                                    poorSignal = tempBS;
+                                    poorSignal = (byte)this.eSenseCh1.badWaveDetected;
 
                                     if (Connector.isTwoChannel)
                                     {
                                         if(Connector.raw_ch2.CopyOut(Connector.raw_ch2_ps, Connector.raw_ch2_ps.Length) == Connector.raw_ch2_ps.Length)
                                         {
                                             this.eSenseCh2.calcPS_and_eSense(Connector.raw_ch2_ps, fw_poorSignal, this.sensorType, Connector.isFunctionEEG);
-                                            byte badSig2 = (byte)this.eSenseCh2.badWaveDetected;
                                         }
                                     }
                                 } else if (Connector.isBMD100 == true || Connector.isBMD101 == true)
@@ -646,27 +642,25 @@ namespace RalvoVia.ThinkGear
                                         if (this.eSenseCh1.eSenseAtt.ESENSE_getValue() != 0)
                                         {
                                         //attention as an additional message
-                                            DataRow tempDR = new DataRow();
-                                            tempDR.Type = Code.Attention;
-                                            tempDR.Time = timeDouble;
-                                            byte[] t3 = new byte[1];
-                                            t3[0] = this.eSenseCh1.eSenseAtt.ESENSE_getValue();
-                                            tempDR.Data = t3;
-                                            DataRow tempDataRow3 = tempDR;
-                                            dataRowList.Add(tempDataRow3);
+                                            DataRow attentionRow = new DataRow();
+                                            attentionRow.Type = Code.Attention;
+                                            attentionRow.Time = timeDouble;
+                                            byte[] attentionData = new byte[1];
+                                            attentionData[0] = this.eSenseCh1.eSenseAtt.ESENSE_getValue();
+                                            attentionRow.Data = attentionData;
+                                            dataRowList.Add(attentionRow);
                                             this.eSenseAtt = this.eSenseCh1.eSenseAtt.ESENSE_getValue();
                                         }
 
                                         if (this.eSenseCh1.eSenseMed.ESENSE_getValue() != 0)
                                         {
-                                            DataRow tempDR = new DataRow();
-                                            tempDR.Type = Code.Meditation;
-                                            tempDR.Time = timeDouble;
-                                            byte[] t4 = new byte[1];
-                                            t4[0] = this.eSenseCh1.eSenseMed.ESENSE_getValue();
-                                            tempDR.Data = t4;
-                                            DataRow tempDataRow4 = tempDR;
-                                            dataRowList.Add(tempDataRow4);
+                                            DataRow meditationRow = new DataRow();
+                                            meditationRow.Type = Code.Meditation;
+                                            meditationRow.Time = timeDouble;
+                                            byte[] meditationData = new byte[1];
+                                            meditationData[0] = this.eSenseCh1.eSenseMed.ESENSE_getValue();
+                                            meditationRow.Data = meditationData;
+                                            dataRowList.Add(meditationRow);
                                             this.eSenseMed = this.eSenseCh1.eSenseMed.ESENSE_getValue();
                                         }
                                         
@@ -693,39 +687,36 @@ namespace RalvoVia.ThinkGear
                                 {
                                     if (sendAppreciationMsg || sendAppraisalMsg)
                                     {
-                                        byte[] tempUpdate4 = BitConverter.GetBytes(Connector.appreciation.getLastArousal());
-                                        DataRow tempDataRow3 = new DataRow();
-                                        tempDataRow3.Type = Code.Arousal;
-                                        tempDataRow3.Time = timeDouble;
-                                        byte[] t1 = new byte[4];
-                                        t1[0] = tempUpdate4[0]; t1[1] = tempUpdate4[1]; t1[2] = tempUpdate4[2]; t1[3] = tempUpdate4[3];
-                                        tempDataRow3.Data = t1;
+                                        byte[] arousalBytes = BitConverter.GetBytes(Connector.appreciation.getLastArousal());
+                                        DataRow arousalRow = new DataRow();
+                                        arousalRow.Type = Code.Arousal;
+                                        arousalRow.Time = timeDouble;
+                                        byte[] arousalData = new byte[4];
+                                        arousalData[0] = arousalBytes[0]; arousalData[1] = arousalBytes[1]; arousalData[2] = arousalBytes[2]; arousalData[3] = arousalBytes[3];
+                                        arousalRow.Data = arousalData;
                                         
-                                        DataRow tempDataRow4 = tempDataRow3;
-                                        dataRowList.Add(tempDataRow4);
+                                        dataRowList.Add(arousalRow);
 
-                                        byte[] tempLiking3 = BitConverter.GetBytes(Connector.appreciation.getLastLiking());
-                                        DataRow tempDR = new DataRow();
-                                        tempDR.Type = Code.Liking;
-                                        tempDR.Time = timeDouble;
-                                        byte[] t2 = new byte[4];
-                                        t2[0] = tempLiking3[0]; t2[1] = tempLiking3[1]; t2[2] = tempLiking3[2]; t2[3] = tempLiking3[3];
-                                        tempDR.Data = t2;
-                                        DataRow tempDataRow5 = tempDR;
-                                        dataRowList.Add(tempDataRow5);
+                                        byte[] likingBytes = BitConverter.GetBytes(Connector.appreciation.getLastLiking());
+                                        DataRow likingRow = new DataRow();
+                                        likingRow.Type = Code.Liking;
+                                        likingRow.Time = timeDouble;
+                                        byte[] likingData = new byte[4];
+                                        likingData[0] = likingBytes[0]; likingData[1] = likingBytes[1]; likingData[2] = likingBytes[2]; likingData[3] = likingBytes[3];
+                                        likingRow.Data = likingData;
+                                        dataRowList.Add(likingRow);
 
-                                        byte[] tempHeartTouching3 = BitConverter.GetBytes(Connector.appreciation.getLastHeartTouching());
-                                        DataRow tempDR3 = new DataRow();
-                                        tempDR3.Type = Code.HeartTouching;
-                                        tempDR3.Time = timeDouble;
-                                        byte[] t3 = new byte[4];
-                                        t3[0] = tempHeartTouching3[0];
-                                        t3[1] = tempHeartTouching3[1];
-                                        t3[2] = tempHeartTouching3[2];
-                                        t3[3] = tempHeartTouching3[3];
-                                        tempDR3.Data = t3;
-                                        DataRow tempDataRow6 = tempDR3;
-                                        dataRowList.Add(tempDataRow6);
+                                        byte[] heartTouchingBytes = BitConverter.GetBytes(Connector.appreciation.getLastHeartTouching());
+                                        DataRow heartTouchingRow = new DataRow();
+                                        heartTouchingRow.Type = Code.HeartTouching;
+                                        heartTouchingRow.Time = timeDouble;
+                                        byte[] heartTouchingData = new byte[4];
+                                        heartTouchingData[0] = heartTouchingBytes[0];
+                                        heartTouchingData[1] = heartTouchingBytes[1];
+                                        heartTouchingData[2] = heartTouchingBytes[2];
+                                        heartTouchingData[3] = heartTouchingBytes[3];
+                                        heartTouchingRow.Data = heartTouchingData;
+                                        dataRowList.Add(heartTouchingRow);
                                     }
                                 }
 
@@ -733,15 +724,14 @@ namespace RalvoVia.ThinkGear
                                 {
                                     if (Connector.appreciation.isAppreciationReady())
                                     {
-                                        byte[] tempUpdate3 = BitConverter.GetBytes(Connector.appreciation.getAppreciation());
-                                        DataRow tempDR2 = new DataRow();
-                                        tempDR2.Type = Code.Appreciation;
-                                        tempDR2.Time = timeDouble;
-                                        byte[] t4 = new byte[4];
-                                        t4[0] = tempUpdate3[0]; t4[1] = tempUpdate3[1]; t4[2] = tempUpdate3[2]; t4[3] = tempUpdate3[3];
-                                        tempDR2.Data = t4;
-                                        DataRow tempDataRow7 = tempDR2;
-                                        dataRowList.Add(tempDataRow7);
+                                        byte[] appreciationBytes = BitConverter.GetBytes(Connector.appreciation.getAppreciation());
+                                        DataRow appreciationRow = new DataRow();
+                                        appreciationRow.Type = Code.Appreciation;
+                                        appreciationRow.Time = timeDouble;
+                                        byte[] appreciationData = new byte[4];
+                                        appreciationData[0] = appreciationBytes[0]; appreciationData[1] = appreciationBytes[1]; appreciationData[2] = appreciationBytes[2]; appreciationData[3] = appreciationBytes[3];
+                                        appreciationRow.Data = appreciationData;
+                                        dataRowList.Add(appreciationRow);
                                     }
                                     Connector.triggerAppreciationReport = false;
                                 }
@@ -769,7 +759,7 @@ namespace RalvoVia.ThinkGear
 
                                 if (Connector.idleProfileCollecting)
                                 {
-                                    if (poorSignal < (byte)29 || poorSignal == (byte)64)
+                                    if (poorSignal < 29 || poorSignal == 64)
                                     {
                                         Connector.tf_me_CalcBufferCounter++;
                                         int progress = (int)Math.Floor((double)Connector.tf_me_CalcBufferCounter / (double)Connector.tf_me_CalcBufferSize * 100.0);
@@ -802,7 +792,7 @@ namespace RalvoVia.ThinkGear
                                 if (Connector.familiarityEnabled == true || Connector.mentaleffortEnabled == true)
                                 {
 
-                                    if (poorSignal < (byte)29 || poorSignal == (byte)64)
+                                    if (poorSignal < 29 || poorSignal == 64)
                                     {
                                         if (Connector.idleProfilePendingUse == true)
                                         {
@@ -841,19 +831,17 @@ namespace RalvoVia.ThinkGear
                                                     {
                                                         myConnector.writeToLog("ME to be given out");
 
-                                                        int win_num = Connector.tf_me_CalcWindow_sn;
-                                                        byte[] tempUpdate2 = BitConverter.GetBytes(Connector.tf_me_MentalEffortIndex);
-                                                        DataRow tempDR = new DataRow();
-                                                        tempDR.Type = Code.MentalEffort;
-                                                        tempDR.Time = timeDouble;
-                                                        byte[] t3 = new byte[8];
-                                                        t3[0] = tempUpdate2[0];t3[1] = tempUpdate2[1];
-                                                        t3[2] = tempUpdate2[2];t3[3] = tempUpdate2[3];
-                                                        t3[4] = tempUpdate2[4];t3[5] = tempUpdate2[5];
-                                                        t3[6] = tempUpdate2[6];t3[7] = tempUpdate2[7];
-                                                        tempDR.Data = t3;
-                                                        DataRow tempDataRow3 = tempDR;
-                                                        dataRowList.Add(tempDataRow3);
+                                                        byte[] mentalEffortBytes = BitConverter.GetBytes(Connector.tf_me_MentalEffortIndex);
+                                                        DataRow mentalEffortRow = new DataRow();
+                                                        mentalEffortRow.Type = Code.MentalEffort;
+                                                        mentalEffortRow.Time = timeDouble;
+                                                        byte[] mentalEffortData = new byte[8];
+                                                        mentalEffortData[0] = mentalEffortBytes[0];mentalEffortData[1] = mentalEffortBytes[1];
+                                                        mentalEffortData[2] = mentalEffortBytes[2];mentalEffortData[3] = mentalEffortBytes[3];
+                                                        mentalEffortData[4] = mentalEffortBytes[4];mentalEffortData[5] = mentalEffortBytes[5];
+                                                        mentalEffortData[6] = mentalEffortBytes[6];mentalEffortData[7] = mentalEffortBytes[7];
+                                                        mentalEffortRow.Data = mentalEffortData;
+                                                        dataRowList.Add(mentalEffortRow);
                                                     }
                                                 }
 
@@ -865,19 +853,17 @@ namespace RalvoVia.ThinkGear
                                                     else
                                                     {
                                                         myConnector.writeToLog("F to be given out");
-                                                        int win_num = Connector.tf_me_CalcWindow_sn;
-                                                        byte[] tempUpdate3 = BitConverter.GetBytes(Connector.tf_me_FamiliarityIndex);
-                                                        DataRow tempDR2 = new DataRow();
-                                                        tempDR2.Type = Code.Familiarity;
-                                                        tempDR2.Time = timeDouble;
-                                                        byte[] t4 = new byte[8];
-                                                        t4[0] = tempUpdate3[0];t4[1] = tempUpdate3[1];
-                                                        t4[2] = tempUpdate3[2];t4[3] = tempUpdate3[3];
-                                                        t4[4] = tempUpdate3[4];t4[5] = tempUpdate3[5];
-                                                        t4[6] = tempUpdate3[6];t4[7] = tempUpdate3[7];
-                                                        tempDR2.Data = t4;
-                                                        DataRow tempDataRow4 = tempDR2;
-                                                        dataRowList.Add(tempDataRow4);
+                                                        byte[] familiarityBytes = BitConverter.GetBytes(Connector.tf_me_FamiliarityIndex);
+                                                        DataRow familiarityRow = new DataRow();
+                                                        familiarityRow.Type = Code.Familiarity;
+                                                        familiarityRow.Time = timeDouble;
+                                                        byte[] familiarityData = new byte[8];
+                                                        familiarityData[0] = familiarityBytes[0];familiarityData[1] = familiarityBytes[1];
+                                                        familiarityData[2] = familiarityBytes[2];familiarityData[3] = familiarityBytes[3];
+                                                        familiarityData[4] = familiarityBytes[4];familiarityData[5] = familiarityBytes[5];
+                                                        familiarityData[6] = familiarityBytes[6];familiarityData[7] = familiarityBytes[7];
+                                                        familiarityRow.Data = familiarityData;
+                                                        dataRowList.Add(familiarityRow);
                                                     }
                                                 }
 
@@ -922,14 +908,13 @@ namespace RalvoVia.ThinkGear
 
                                     if (blinkStrength > 0)
                                     {
-                                        DataRow tempDR = new DataRow();
-                                        tempDR.Type = Code.Blink;
-                                        tempDR.Time = timeDouble;
-                                        byte[] t2 = new byte[1];
-                                        t2[0] = blinkStrength;
-                                        tempDR.Data = t2;
-                                        DataRow tempDataRow2 = tempDR;
-                                        dataRowList.Add(tempDataRow2);
+                                        DataRow blinkRow = new DataRow();
+                                        blinkRow.Type = Code.Blink;
+                                        blinkRow.Time = timeDouble;
+                                        byte[] blinkData = new byte[1];
+                                        blinkData[0] = blinkStrength;
+                                        blinkRow.Data = blinkData;
+                                        dataRowList.Add(blinkRow);
                                     }
                                 }
                             } // blink_enabled
@@ -962,19 +947,17 @@ namespace RalvoVia.ThinkGear
                                                     Connector.respRate_resultReady = false;
                                                     if (Connector.respRate_result != 0)
                                                     {
-                                                        int win_num = Connector.respRate_CalcWindow_sn;
-                                                        byte[] tempUpdate3 = BitConverter.GetBytes(Connector.respRate_result);
-                                                        DataRow tempDR2 = new DataRow();
-                                                        tempDR2.Type = Code.RespiratoryRate;
-                                                        tempDR2.Time = timeDouble;
-                                                        byte[] t3 = new byte[8];
-                                                        t3[0] = tempUpdate3[0];t3[1] = tempUpdate3[1];
-                                                        t3[2] = tempUpdate3[2];t3[3] = tempUpdate3[3];
-                                                        t3[4] = tempUpdate3[4];t3[5] = tempUpdate3[5];
-                                                        t3[6] = tempUpdate3[6];t3[7] = tempUpdate3[7];
-                                                        tempDR2.Data = t3;
-                                                        DataRow tempDataRow4 = tempDR2;
-                                                        dataRowList.Add(tempDataRow4);
+                                                        byte[] respiratoryRateBytes = BitConverter.GetBytes(Connector.respRate_result);
+                                                        DataRow respiratoryRateRow = new DataRow();
+                                                        respiratoryRateRow.Type = Code.RespiratoryRate;
+                                                        respiratoryRateRow.Time = timeDouble;
+                                                        byte[] respiratoryRateData = new byte[8];
+                                                        respiratoryRateData[0] = respiratoryRateBytes[0];respiratoryRateData[1] = respiratoryRateBytes[1];
+                                                        respiratoryRateData[2] = respiratoryRateBytes[2];respiratoryRateData[3] = respiratoryRateBytes[3];
+                                                        respiratoryRateData[4] = respiratoryRateBytes[4];respiratoryRateData[5] = respiratoryRateBytes[5];
+                                                        respiratoryRateData[6] = respiratoryRateBytes[6];respiratoryRateData[7] = respiratoryRateBytes[7];
+                                                        respiratoryRateRow.Data = respiratoryRateData;
+                                                        dataRowList.Add(respiratoryRateRow);
                                                     }
                                                 }
                                                 Connector.raw_ch1.CopyOut(Connector.respRate_CalcBuffer, respRate_CalcBufferSize);
@@ -1010,25 +993,23 @@ namespace RalvoVia.ThinkGear
                                         rr = (int)Math.Floor(rr / 0.512 + 0.5);
                                         if (rr > 0)
                                         {
-                                            DataRow tempDR = new DataRow();
-                                            tempDR.Type = Code.RrInterval;
-                                            tempDR.Time = timeDouble;
-                                            byte[] t2 = new byte[2];
-                                            t2[0] = (byte)((rr >> 8) & 255);
-                                            t2[1] = (byte)(rr & 255);
-                                            tempDR.Data = t2;
-                                            DataRow tempDataRow2 = tempDR;
-                                            dataRowList.Add(tempDataRow2);
+                                            DataRow rrIntervalRow = new DataRow();
+                                            rrIntervalRow.Type = Code.RrInterval;
+                                            rrIntervalRow.Time = timeDouble;
+                                            byte[] rrIntervalData = new byte[2];
+                                            rrIntervalData[0] = (byte)((rr >> 8) & 255);
+                                            rrIntervalData[1] = (byte)(rr & 255);
+                                            rrIntervalRow.Data = rrIntervalData;
+                                            dataRowList.Add(rrIntervalRow);
 
-                                            int hr = (int)Math.Floor((60.0 / (double)(rr / 1000.0)) + 0.5); // 60 seconds, eg, 0.8 s per rr, 75 bpm
-                                            DataRow tempDR2 = new DataRow();
-                                            tempDR2.Type = Code.HeartRate;
-                                            tempDR2.Time = timeDouble;
-                                            byte[] t3 = new byte[1];
-                                            t3[0] = (byte)(hr);
-                                            tempDR2.Data = t3;
-                                            tempDataRow2 = tempDR2;
-                                            dataRowList.Add(tempDataRow2);
+                                            int hr = (int)Math.Floor((60.0 / (rr / 1000.0)) + 0.5); // 60 seconds, eg, 0.8 s per rr, 75 bpm
+                                            DataRow heartRateRow = new DataRow();
+                                            heartRateRow.Type = Code.HeartRate;
+                                            heartRateRow.Time = timeDouble;
+                                            byte[] heartRateData = new byte[1];
+                                            heartRateData[0] = (byte)(hr);
+                                            heartRateRow.Data = heartRateData;
+                                            dataRowList.Add(heartRateRow);
 
                                             if (Connector.energyLevelEnabled)
                                             {
@@ -1037,14 +1018,13 @@ namespace RalvoVia.ThinkGear
                                                 if (energyLevel > 0)
                                                 {
                                                     // report energy level result
-                                                    DataRow tempDR3 = new DataRow();
-                                                    tempDR3.Type = Code.RelaxationLevel;
-                                                    tempDR3.Time = timeDouble;
-                                                    byte[] t4 = new byte[1];
-                                                    t4[0] = (byte)(energyLevel);
-                                                    tempDR3.Data = t4;
-                                                    tempDataRow2 = tempDR3;
-                                                    dataRowList.Add(tempDataRow2);
+                                                    DataRow relaxationLevelRow = new DataRow();
+                                                    relaxationLevelRow.Type = Code.RelaxationLevel;
+                                                    relaxationLevelRow.Time = timeDouble;
+                                                    byte[] relaxationLevelData = new byte[1];
+                                                    relaxationLevelData[0] = (byte)(energyLevel);
+                                                    relaxationLevelRow.Data = relaxationLevelData;
+                                                    dataRowList.Add(relaxationLevelRow);
                                                 }
                                             }
 
@@ -1056,14 +1036,13 @@ namespace RalvoVia.ThinkGear
                                                 {
                                                     // report heart age result
                                                     heartAgeEnabled = false;
-                                                    DataRow tempDR4 = new DataRow();
-                                                    tempDR4.Type = Code.HeartAge;
-                                                    tempDR4.Time = timeDouble;
-                                                    byte[] t5 = new byte[1];
-                                                    t5[0] = (byte)(heartAge_Result);
-                                                    tempDR4.Data = t5;
-                                                    tempDataRow2 = tempDR4;
-                                                    dataRowList.Add(tempDataRow2);
+                                                    DataRow heartAgeRow = new DataRow();
+                                                    heartAgeRow.Type = Code.HeartAge;
+                                                    heartAgeRow.Time = timeDouble;
+                                                    byte[] heartAgeData = new byte[1];
+                                                    heartAgeData[0] = (byte)(heartAge_Result);
+                                                    heartAgeRow.Data = heartAgeData;
+                                                    dataRowList.Add(heartAgeRow);
                                                 }
                                             }
                                         }
@@ -1145,9 +1124,9 @@ namespace RalvoVia.ThinkGear
 
         public event EventHandler<IdleProfileEventArgs> IdleProfileProgress = (a, b) => { };
 
-        private void writeToLog(string type, string s, params object[] obj)
+        private void writeToLog(string type, string s, params object[] args)
         {
-            s = String.Format(s, obj);
+            s = String.Format(s, args);
             writeToLog(type, s);
         }
 
@@ -1244,8 +1223,7 @@ namespace RalvoVia.ThinkGear
 
             StartThreads(false);
 
-            Assembly ass = Assembly.GetExecutingAssembly();
-            writeToLog("Info", "ThinkGear DLL Version: " + ass.GetName().Version.ToString());
+            writeToLog("Info", "ThinkGear DLL Version: " + Assembly.GetExecutingAssembly().GetName().Version.ToString());
             writeToLog("Info", "Connector initialized.");
             writeToLog("Trace", "Default baudrate: {0}", DEFAULT_BAUD_RATE);
             writeToLog("Trace", "Disconnect timeout: {0} ms", DISCONNECT_TIMER);
@@ -1751,8 +1729,7 @@ namespace RalvoVia.ThinkGear
                         String[] nums = tokens[3].Split(',');
                         for (int i = 0; i < tf_me_CalcBufferSize; i++)
                         {
-                            short tempNum = short.Parse(nums[i]);
-                            tf_me_CalcBuffer[i] = tempNum;
+                            tf_me_CalcBuffer[i] = short.Parse(nums[i]);
                         }
 
                         tf_me_CalcBufferCounter = tf_me_CalcBufferSize;
@@ -2094,16 +2071,16 @@ namespace RalvoVia.ThinkGear
         }
         public void Send(string portName, byte[] byteArray)
         {
-            int port;
+            int portIndex;
             lock (this.activePortsList)
             {
-                port = this.activePortsList.FindIndex(f => f.PortName == portName);
+                portIndex = this.activePortsList.FindIndex(f => f.PortName == portName);
             }
 
-            if (port < 0)
+            if (portIndex < 0)
                 return;
 
-            this.activePortsList[port].Write(byteArray, 0, byteArray.Length);
+            this.activePortsList[portIndex].Write(byteArray, 0, byteArray.Length);
         }
 
         public void RefreshAvailableConnections()
@@ -2271,7 +2248,7 @@ namespace RalvoVia.ThinkGear
         private String[] FindAvailablePorts()
         {
             String[] portArray = SerialPort.GetPortNames();
-            String temp = "";
+            String foundPortNames = "";
             List<String> comPortList = new List<String>();
 
             Regex comMatcher = new Regex(@"COM[1-9][0-9]*");
@@ -2282,11 +2259,11 @@ namespace RalvoVia.ThinkGear
                 if (portMatched.Length != 0)
                 {
                     comPortList.Add(portMatched);
-                    temp = temp + portMatched + " ";
+                    foundPortNames = foundPortNames + portMatched + " ";
                 }
             }
 
-            this.writeToLog("Info", "Found ports: {0}", temp);
+            this.writeToLog("Info", "Found ports: {0}", foundPortNames);
             comPortList.Sort(delegate (string x, string y) {
                 int a=int.Parse(x.Substring(3));
                 int b=int.Parse(y.Substring(3));
