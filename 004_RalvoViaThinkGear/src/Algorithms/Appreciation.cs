@@ -90,32 +90,32 @@ namespace RalvoVia.ThinkGear.Algorithms
 
         public int getLastArousal()
         {
-            int appreciation = 0;
+            int arousal = 0;
             if (this.window_cnt > 0)
             {
-                appreciation = (int)(this.last_arousal * this.calc_scale + 0.5f);
+                arousal = (int)(this.last_arousal * this.calc_scale + 0.5f);
             }
-            return appreciation;
+            return arousal;
         }
 
         public int getLastLiking()
         {
-            int appreciation = 0;
+            int liking = 0;
             if (this.window_cnt > 0)
             {
-                appreciation = (int)(this.last_liking * this.calc_scale + 0.5f);
+                liking = (int)(this.last_liking * this.calc_scale + 0.5f);
             }
-            return appreciation;
+            return liking;
         }
 
         public int getLastHeartTouching()
         {
-            int appreciation = 0;
+            int heartTouching = 0;
             if (this.window_cnt > 0)
             {
-                appreciation = (int)(this.last_heartTouching * this.calc_scale + 0.5f);
+                heartTouching = (int)(this.last_heartTouching * this.calc_scale + 0.5f);
             }
-            return appreciation;
+            return heartTouching;
         }
 
         // Appreciation should be called every second

@@ -45,9 +45,9 @@ namespace RalvoVia.ThinkGear.Algorithms
 	 	/// Holds the first and last bin of each band, both inclusive. They are all zero until
 	 	/// EEG_initRangeIndices runs, and until then every band reports powerspectrum[0].
 	 	/// </summary>
-	 	private short[] minIndices = new short[8];
-	 	private short[] maxIndices = new short[8];
-	 	public double[] eegPowers = new double[8];
+	 	private short[] minIndices = new short[NUM_EEG_BANDS];
+	 	private short[] maxIndices = new short[NUM_EEG_BANDS];
+	 	public double[] eegPowers = new double[NUM_EEG_BANDS];
 	 	
 	 	public void EEG_initRangeIndices (float resolution)
 	 	{
@@ -82,28 +82,28 @@ namespace RalvoVia.ThinkGear.Algorithms
 	 		i = EEG_DELTA;
 	 		// Each call overwrites one slot of eegPowers, so the array reflects only the latest
 	 		// spectrum.
-	 		eegPowers[(int) i] = EEG_getEegPower(powerspectrum, minIndices[(int) i], maxIndices[(int) i], resolution);
+	 		eegPowers[i] = EEG_getEegPower(powerspectrum, minIndices[i], maxIndices[i], resolution);
 
 	 		i = EEG_THETA;
-	 		eegPowers[(int) i] = EEG_getEegPower(powerspectrum, minIndices[(int) i], maxIndices[(int) i], resolution);
+	 		eegPowers[i] = EEG_getEegPower(powerspectrum, minIndices[i], maxIndices[i], resolution);
 
 	 		i = EEG_ALPHA1;
-	 		eegPowers[(int) i] = EEG_getEegPower(powerspectrum, minIndices[(int) i], maxIndices[(int) i], resolution);
+	 		eegPowers[i] = EEG_getEegPower(powerspectrum, minIndices[i], maxIndices[i], resolution);
 
 	 		i = EEG_ALPHA2;
-	 		eegPowers[(int) i] = EEG_getEegPower(powerspectrum, minIndices[(int) i], maxIndices[(int) i], resolution);
+	 		eegPowers[i] = EEG_getEegPower(powerspectrum, minIndices[i], maxIndices[i], resolution);
 
 	 		i = EEG_BETA1;
-	 		eegPowers[(int) i] = EEG_getEegPower(powerspectrum, minIndices[(int) i], maxIndices[(int) i], resolution);
+	 		eegPowers[i] = EEG_getEegPower(powerspectrum, minIndices[i], maxIndices[i], resolution);
 
 	 		i = EEG_BETA2;
-	 		eegPowers[(int) i] = EEG_getEegPower(powerspectrum, minIndices[(int) i], maxIndices[(int) i], resolution);
+	 		eegPowers[i] = EEG_getEegPower(powerspectrum, minIndices[i], maxIndices[i], resolution);
 
 	 		i = EEG_GAMMA1;
-	 		eegPowers[(int) i] = EEG_getEegPower(powerspectrum, minIndices[(int) i], maxIndices[(int) i], resolution);
+	 		eegPowers[i] = EEG_getEegPower(powerspectrum, minIndices[i], maxIndices[i], resolution);
 
 	 		i = EEG_GAMMA2;
-	 		eegPowers[(int) i] = EEG_getEegPower(powerspectrum, minIndices[(int) i], maxIndices[(int) i], resolution);
+	 		eegPowers[i] = EEG_getEegPower(powerspectrum, minIndices[i], maxIndices[i], resolution);
 	 	}
 	 	
 	 	private double EEG_getEegPower (double[] powerspectrum, short minIndex, short maxIndex, float resolution)
@@ -115,14 +115,14 @@ namespace RalvoVia.ThinkGear.Algorithms
 			j = minIndex;
 		 	// Starts from the first bin and keeps the largest value, so the band value is a peak,
 		 	// not a sum. If minIndex exceeds maxIndex, only the first bin is returned.
-		 	bandPower = powerspectrum[(int) j];
+		 	bandPower = powerspectrum[j];
 			j = (short) (minIndex + 1);
 			
 			for (; j <= maxIndex; j++)
 			{
-			    if (powerspectrum[(int) j] > bandPower)
+			    if (powerspectrum[j] > bandPower)
 				{
-				    bandPower = powerspectrum[(int) j];
+				    bandPower = powerspectrum[j];
 				}
 			}
 			

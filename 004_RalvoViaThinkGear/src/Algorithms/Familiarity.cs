@@ -13,8 +13,8 @@ namespace RalvoVia.ThinkGear.Algorithms
             int epochl = 2;
             int overl = 1;
             double[] th_coeff = new double[] { 4395.15617934498, -26293.30025130012, 24757.94323660191, 4254936656547.5933, -40377609470097.984, -7907.6475620890135 };
-            int[] featurenum = new int[] { 25, 0x21, 0x11, 8, 0x1b };
-            int siglen = 0x38 * samf;
+            int[] featurenum = new int[] { 25, 33, 17, 8, 27 };
+            int siglen = 56 * samf;
             double[] newsignal = new double[siglen];
             for (int t = 0; t < siglen; t++)
             {
@@ -32,10 +32,8 @@ namespace RalvoVia.ThinkGear.Algorithms
             double[] bp_activity = featureExtrationReturn.bp_activity;
             double[] bp_mobility = featureExtrationReturn.bp_mobility;
             double[] bp_complexity = featureExtrationReturn.bp_complexity;
-            int num8 = (((bp_row_mean.Length + 1) + 1) + 1) + bp_activity.Length;
-            int num9 = num8 + bp_mobility.Length;
-            int num10 = num9 + bp_complexity.Length;
-            double[] testin = new double[num10];
+            int featureCount = bp_row_mean.Length + 1 + 1 + 1 + bp_activity.Length + bp_mobility.Length + bp_complexity.Length;
+            double[] testin = new double[featureCount];
             int index = 0;
             for (int u = 0; u < bp_row_mean.Length; u++)
             {
@@ -63,26 +61,24 @@ namespace RalvoVia.ThinkGear.Algorithms
                 testin[index] = bp_complexity[x];
                 index++;
             }
-            int num16 = featurenum[0] - 1;
-            int num17 = featurenum[1] - 1;
-            int num18 = featurenum[2] - 1;
-            int num19 = featurenum[3] - 1;
-            int num20 = featurenum[4] - 1;
-            double num21 = ((((th_coeff[0] + (th_coeff[1] * testin[num16])) + (th_coeff[2] * testin[num17])) + (th_coeff[3] * testin[num18])) + (th_coeff[4] * testin[num19])) + (th_coeff[5] * testin[num20]);
-            return num21;
+            int featureIndex1 = featurenum[0] - 1;
+            int featureIndex2 = featurenum[1] - 1;
+            int featureIndex3 = featurenum[2] - 1;
+            int featureIndex4 = featurenum[3] - 1;
+            int featureIndex5 = featurenum[4] - 1;
+            return th_coeff[0] + th_coeff[1] * testin[featureIndex1] + th_coeff[2] * testin[featureIndex2] + th_coeff[3] * testin[featureIndex3] + th_coeff[4] * testin[featureIndex4] + th_coeff[5] * testin[featureIndex5];
         }
 
         public double new_CalculateFamiliarity(double[] x)
         {
             double[] th_coeff = new double[] { 4395.15617934498, -26293.30025130012, 24757.94323660191, 4254936656547.5933, -40377609470097.984, -7907.6475620890135 };
-            int[] featurenum = new int[] { 25, 0x21, 0x11, 8, 0x1b };
-            int num = featurenum[0] - 1;
-            int num2 = featurenum[1] - 1;
-            int num3 = featurenum[2] - 1;
-            int num4 = featurenum[3] - 1;
-            int num5 = featurenum[4] - 1;
-            double num6 = ((((th_coeff[0] + (th_coeff[1] * x[num])) + (th_coeff[2] * x[num2])) + (th_coeff[3] * x[num3])) + (th_coeff[4] * x[num4])) + (th_coeff[5] * x[num5]);
-            return num6;
+            int[] featurenum = new int[] { 25, 33, 17, 8, 27 };
+            int featureIndex1 = featurenum[0] - 1;
+            int featureIndex2 = featurenum[1] - 1;
+            int featureIndex3 = featurenum[2] - 1;
+            int featureIndex4 = featurenum[3] - 1;
+            int featureIndex5 = featurenum[4] - 1;
+            return th_coeff[0] + th_coeff[1] * x[featureIndex1] + th_coeff[2] * x[featureIndex2] + th_coeff[3] * x[featureIndex3] + th_coeff[4] * x[featureIndex4] + th_coeff[5] * x[featureIndex5];
         }
     }
 }

@@ -301,7 +301,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 
             // Called once per block with fixed arguments before the real samples; its return value
             // is discarded.
-            blinkDetector.Detect(0, (short)200, 1);
+            blinkDetector.Detect(0, 200, 1);
 
             //blinkDetector.Detect requires an input between -32768 and 32767
             for (int i = 0; i < data.Length; i++)
@@ -498,7 +498,7 @@ namespace RalvoVia.ThinkGear.Algorithms
             double c1, c2, tx, ty, t1, t2, u1, u2, z;
             // m is log2 of the length, floored via floating point; a length that is not a power of
             // two uses only its first 2^m entries, e.g. 1000 gives n 512.
-            m = (int)(Math.Log((double)x.Length) / Math.Log(2));
+            m = (int)(Math.Log(x.Length) / Math.Log(2));
             n = 1;
             for (i = 0; i < m; i++)
             {
@@ -517,8 +517,8 @@ namespace RalvoVia.ThinkGear.Algorithms
                     ty = y[i];
                     x[i] = x[i2];
                     y[i] = y[i2];
-                    x[i2] = (double)tx;
-                    y[i2] = (double)ty;
+                    x[i2] = tx;
+                    y[i2] = ty;
                 }
                 k = l2;
                 // Reversed increment: clears leading ones from the top bit down, then sets the

@@ -38,10 +38,10 @@ namespace RalvoVia.ThinkGear.Algorithms
 
 		public static int[] linspace(int a, int b, int len)		
 		{
-			double[] dummy = Matlab.linspace((double)a, (double)b, len);
-			int[] intVal = new int[dummy.Length];
+			double[] doubleVal = Matlab.linspace((double)a, (double)b, len);
+			int[] intVal = new int[doubleVal.Length];
 			for( int i=0; i<len; i++)
-			{	intVal[i]= (int)Math.Round((dummy[i]));	}
+			{	intVal[i]= (int)Math.Round((doubleVal[i]));	}
 			return intVal;
 		}
 		

@@ -16,8 +16,8 @@ namespace RalvoVia.ThinkGear.Algorithms
             int epochl = 2;
             int overl = 1;
             double[] th_coeff = new double[] { 11.845260043490633, -0.38135758180496701, 0.84948987436688797, 0.20420272229533401 };
-            int[] featurenum = new int[] { 0x1d, 15, 20 };
-            int siglen = 0x38 * samf;
+            int[] featurenum = new int[] { 29, 15, 20 };
+            int siglen = 56 * samf;
             double[] newsignal = new double[siglen];
             for (int t = 0; t < siglen; t++)
             {
@@ -35,10 +35,8 @@ namespace RalvoVia.ThinkGear.Algorithms
             double[] bp_activity = featureExtrationReturn.bp_activity;
             double[] bp_mobility = featureExtrationReturn.bp_mobility;
             double[] bp_complexity = featureExtrationReturn.bp_complexity;
-            int num8 = (((bp_row_mean.Length + 1) + 1) + 1) + bp_activity.Length;
-            int num9 = num8 + bp_mobility.Length;
-            int num10 = num9 + bp_complexity.Length;
-            double[] testin = new double[num10];
+            int featureCount = bp_row_mean.Length + 1 + 1 + 1 + bp_activity.Length + bp_mobility.Length + bp_complexity.Length;
+            double[] testin = new double[featureCount];
             int index = 0;
             for (int u = 0; u < bp_row_mean.Length; u++)
             {
@@ -70,54 +68,52 @@ namespace RalvoVia.ThinkGear.Algorithms
             {
                 testin[y] = Math.Log10(testin[y]);
             }
-            int num16 = featurenum[0] - 1;
-            int num17 = featurenum[1] - 1;
-            int num18 = featurenum[2] - 1;
-            double num19 = ((th_coeff[0] + (th_coeff[1] * testin[num16])) + (th_coeff[2] * testin[num17])) + (th_coeff[3] * testin[num18]);
-            return num19;
+            int featureIndex1 = featurenum[0] - 1;
+            int featureIndex2 = featurenum[1] - 1;
+            int featureIndex3 = featurenum[2] - 1;
+            return th_coeff[0] + th_coeff[1] * testin[featureIndex1] + th_coeff[2] * testin[featureIndex2] + th_coeff[3] * testin[featureIndex3];
         }
 
         public double new_CalculateMentalEffort(double[] x)
         {
             double[] th_coeff = new double[] { 11.845260043490633, -0.38135758180496701, 0.84948987436688797, 0.20420272229533401 };
-            int[] featurenum = new int[] { 0x1d, 15, 20 };
+            int[] featurenum = new int[] { 29, 15, 20 };
             for (int i = 0; i < x.Length; i++)
             {
                 x[i] = Math.Log10(x[i]);
             }
-            int num = featurenum[0] - 1;
-            int num2 = featurenum[1] - 1;
-            int num3 = featurenum[2] - 1;
-            double num4 = ((th_coeff[0] + (th_coeff[1] * x[num])) + (th_coeff[2] * x[num2])) + (th_coeff[3] * x[num3]);
-            return num4;
+            int featureIndex1 = featurenum[0] - 1;
+            int featureIndex2 = featurenum[1] - 1;
+            int featureIndex3 = featurenum[2] - 1;
+            return th_coeff[0] + th_coeff[1] * x[featureIndex1] + th_coeff[2] * x[featureIndex2] + th_coeff[3] * x[featureIndex3];
         }
 
         public static double GetTotalEffort(double[] indexes, double intervalInSeconds)
         {
-            double num = 0.0;
+            double total = 0.0;
             for (int i = 0; i < (indexes.Length - 1); i++)
             {
-                num += ((indexes[i] + indexes[i + 1]) * intervalInSeconds) / 2.0;
+                total += ((indexes[i] + indexes[i + 1]) * intervalInSeconds) / 2.0;
             }
-            return num;
+            return total;
         }
 
         public static double GetVariability(double[] indexes)
         {
-            double num = 0.0;
+            double sum = 0.0;
             for (int i = 0; i < indexes.Length; i++)
             {
-                num += indexes[i];
+                sum += indexes[i];
             }
-            double num2 = num / ((double)indexes.Length);
-            double num3 = 0.0;
+            double mean = sum / indexes.Length;
+            double squaredDeviationSum = 0.0;
             for (int j = 0; j < indexes.Length; j++)
             {
-                num3 += Math.Pow(indexes[j] - num2, 2.0);
+                squaredDeviationSum += Math.Pow(indexes[j] - mean, 2.0);
             }
-            double d = num3 / ((double)(indexes.Length - 1));
+            double d = squaredDeviationSum / (indexes.Length - 1);
             d = Math.Sqrt(d);
-            return (d / num2);
+            return (d / mean);
         }
 
         public static double[] GetPerformanceEfficiencyValues(double[] mentalEffortIndexes, double[] familiarityIndexes)
@@ -126,62 +122,62 @@ namespace RalvoVia.ThinkGear.Algorithms
             {
                 throw new Exception("Error running the method \"getPerformanceEfficiencyValues\": mental effort and familiarity indices should be the same length");
             }
-            double[] numArray = new double[familiarityIndexes.Length];
-            double[] numArray2 = new double[mentalEffortIndexes.Length];
-            double num = familiarityIndexes[0];
+            double[] normalizedFamiliarity = new double[familiarityIndexes.Length];
+            double[] normalizedEffort = new double[mentalEffortIndexes.Length];
+            double minFamiliarity = familiarityIndexes[0];
             for (int j = 0; j < familiarityIndexes.Length; j++)
             {
-                if (familiarityIndexes[j] < num)
+                if (familiarityIndexes[j] < minFamiliarity)
                 {
-                    num = familiarityIndexes[j];
+                    minFamiliarity = familiarityIndexes[j];
                 }
             }
-            double num3 = familiarityIndexes[0];
+            double maxFamiliarity = familiarityIndexes[0];
             for (int k = 0; k < familiarityIndexes.Length; k++)
             {
-                if (familiarityIndexes[k] > num3)
+                if (familiarityIndexes[k] > maxFamiliarity)
                 {
-                    num3 = familiarityIndexes[k];
+                    maxFamiliarity = familiarityIndexes[k];
                 }
             }
-            double num5 = mentalEffortIndexes[0];
+            double minEffort = mentalEffortIndexes[0];
             for (int m = 0; m < mentalEffortIndexes.Length; m++)
             {
-                if (mentalEffortIndexes[m] < num5)
+                if (mentalEffortIndexes[m] < minEffort)
                 {
-                    num5 = mentalEffortIndexes[m];
+                    minEffort = mentalEffortIndexes[m];
                 }
             }
-            double num7 = mentalEffortIndexes[0];
+            double maxEffort = mentalEffortIndexes[0];
             for (int n = 0; n < mentalEffortIndexes.Length; n++)
             {
-                if (mentalEffortIndexes[n] > num7)
+                if (mentalEffortIndexes[n] > maxEffort)
                 {
-                    num7 = mentalEffortIndexes[n];
+                    maxEffort = mentalEffortIndexes[n];
                 }
             }
-            for (int num9 = 0; num9 < numArray.Length; num9++)
+            for (int i = 0; i < normalizedFamiliarity.Length; i++)
             {
-                numArray[num9] = (familiarityIndexes[num9] - num) / (num3 - num);
+                normalizedFamiliarity[i] = (familiarityIndexes[i] - minFamiliarity) / (maxFamiliarity - minFamiliarity);
             }
-            for (int num10 = 0; num10 < numArray2.Length; num10++)
+            for (int i = 0; i < normalizedEffort.Length; i++)
             {
-                numArray2[num10] = (mentalEffortIndexes[num10] - num5) / (num7 - num5);
+                normalizedEffort[i] = (mentalEffortIndexes[i] - minEffort) / (maxEffort - minEffort);
             }
-            double[] numArray3 = new double[numArray.Length];
-            int num12 = 1;
-            for (int i = 0; i < numArray3.Length; i++)
+            double[] efficiency = new double[normalizedFamiliarity.Length];
+            int weight = 1;
+            for (int i = 0; i < efficiency.Length; i++)
             {
-                if (numArray[i] == 0.0 && numArray2[i] == 1.0)
+                if (normalizedFamiliarity[i] == 0.0 && normalizedEffort[i] == 1.0)
                 {
-                    numArray3[i] = 0.0;
+                    efficiency[i] = 0.0;
                 }
                 else
                 {
-                    numArray3[i] = (((1 + num12) * numArray[i]) * (1.0 - numArray2[i])) / ((((double)num12) * numArray[i]) + (1.0 - numArray2[i]));
+                    efficiency[i] = (((1 + weight) * normalizedFamiliarity[i]) * (1.0 - normalizedEffort[i])) / ((weight * normalizedFamiliarity[i]) + (1.0 - normalizedEffort[i]));
                 }
             }
-            return numArray3;
+            return efficiency;
         }
 
         public static double GetTotalEffort(List<double> indexes, double intervalInSeconds)

@@ -22,8 +22,8 @@ namespace RalvoVia.ThinkGear.Algorithms{
 
 		private double[] empty;
 
-		private double win_meansq;
-		private double o = 0.5;
+		private double win_sumsq;
+		private double overlap = 0.5;
 		private double scale;
 
 		private double[] frequencyIndex;
@@ -52,7 +52,7 @@ namespace RalvoVia.ThinkGear.Algorithms{
 			hammingWindow = new HammingWindow(l);
 			w = hammingWindow.generateCoeffs(l);
 
-			win_meansq = calculateWin_meansq(w);
+			win_sumsq = calculateWin_sumsq(w);
 
 			frequencyIndex = new double[nfft/2 + 1];
 			for(i = 0; i <= nfft/2; i++){
@@ -71,12 +71,12 @@ namespace RalvoVia.ThinkGear.Algorithms{
 			m = data.Length;
 
 			if(l > m){ // if window length is greater than length of data
-				double[] power = {-1};
-				return new PSDResult(power, new double[] {-1}); // return error value
+				double[] frequency = {-1};
+				return new PSDResult(frequency, new double[] {-1}); // return error value
 			}
 			
 			// Calculate number of segments.
-			k = (m - (int)(l * o)) / (l - (int)(l * o));
+			k = (m - (int)(l * overlap)) / (l - (int)(l * overlap));
 
 			welchData = new double[nfft/2 + 1];
 
@@ -96,14 +96,13 @@ namespace RalvoVia.ThinkGear.Algorithms{
 				welchData[i] *= 2;
 			}
 
-			scale = k * fs * win_meansq;
+			scale = k * fs * win_sumsq;
 
 			for(i = 0; i < welchData.Length; i++){
 				welchData[i] = welchData[i] / scale;
 			}
 
-			PSDResult psdr = new PSDResult(frequencyIndex, welchData);
-			return psdr;
+			return new PSDResult(frequencyIndex, welchData);
 		}
 
 		/// <summary>
@@ -111,7 +110,7 @@ namespace RalvoVia.ThinkGear.Algorithms{
 		/// </summary>
 		/// <param name="w">window data</param>
 		/// <returns>sum of the squared window coefficients.</returns>
-		private double calculateWin_meansq(double[] w) {
+		private double calculateWin_sumsq(double[] w) {
 			double sum = 0;
 			for(i = 0; i < l; i++){
 				sum += Math.Pow(w[i], 2);

@@ -103,9 +103,9 @@ namespace RalvoVia.ThinkGear.Algorithms
             {
                 // Any zone other than 9 is replaced, including 8 left by an earlier step-down in
                 // this band, and the meditation reference is re-armed at the current sample.
-                if (zone_current != 9)
+                if (zone_current != ZONE_9)
                 {
-                    zone_current = 9;
+                    zone_current = ZONE_9;
                     meditation_threshold = meditation_current;
                     update_ret = true;
                 }
@@ -125,9 +125,9 @@ namespace RalvoVia.ThinkGear.Algorithms
             {
                 // Reached when both samples are at least 88 but not both at least 94. For example,
                 // a previous 95 and a current 90 give zone 8.
-                if (zone_current != 8)
+                if (zone_current != ZONE_8)
                 {
-                    zone_current = 8;
+                    zone_current = ZONE_8;
                     meditation_threshold = meditation_current;
                     update_ret = true;
                 }
@@ -144,9 +144,9 @@ namespace RalvoVia.ThinkGear.Algorithms
             else if (attention_current >= 82
                 && attention_last >= 82)
             {
-                if (zone_current != 7)
+                if (zone_current != ZONE_7)
                 {
-                    zone_current = 7;
+                    zone_current = ZONE_7;
                     meditation_threshold = meditation_current;
                     update_ret = true;
                 }
@@ -161,9 +161,9 @@ namespace RalvoVia.ThinkGear.Algorithms
             else if (attention_current >= 73
                 && attention_last >= 73)
             {
-                if (zone_current != 6)
+                if (zone_current != ZONE_6)
                 {
-                    zone_current = 6;
+                    zone_current = ZONE_6;
                     meditation_threshold = meditation_current;
                     update_ret = true;
                 }
@@ -178,9 +178,9 @@ namespace RalvoVia.ThinkGear.Algorithms
             else if (attention_current >= 64
                 && attention_last >= 64)
             {
-                if (zone_current != 5)
+                if (zone_current != ZONE_5)
                 {
-                    zone_current = 5;
+                    zone_current = ZONE_5;
                     meditation_threshold = meditation_current;
                     update_ret = true;
                 }
@@ -195,9 +195,9 @@ namespace RalvoVia.ThinkGear.Algorithms
             else if (attention_current >= 55
                 && attention_last >= 55)
             {
-                if (zone_current != 4)
+                if (zone_current != ZONE_4)
                 {
-                    zone_current = 4;
+                    zone_current = ZONE_4;
                     meditation_threshold = meditation_current;
                     update_ret = true;
                 }
@@ -212,9 +212,9 @@ namespace RalvoVia.ThinkGear.Algorithms
             else if (attention_current >= 46
                 && attention_last >= 46)
             {
-                if (zone_current != 3)
+                if (zone_current != ZONE_3)
                 {
-                    zone_current = 3;
+                    zone_current = ZONE_3;
                     meditation_threshold = meditation_current;
                     update_ret = true;
                 }
@@ -229,9 +229,9 @@ namespace RalvoVia.ThinkGear.Algorithms
             else if (attention_current >= 37
                 && attention_last >= 37)
             {
-                if (zone_current != 2)
+                if (zone_current != ZONE_2)
                 {
-                    zone_current = 2;
+                    zone_current = ZONE_2;
                     meditation_threshold = meditation_current;
                     update_ret = true;
                 }
@@ -246,9 +246,9 @@ namespace RalvoVia.ThinkGear.Algorithms
             else if (attention_current >= 28
                 && attention_last >= 28)
             {
-                if (zone_current != 1)
+                if (zone_current != ZONE_1)
                 {
-                    zone_current = 1;
+                    zone_current = ZONE_1;
                     meditation_threshold = meditation_current;
                     update_ret = true;
                 }
@@ -266,9 +266,9 @@ namespace RalvoVia.ThinkGear.Algorithms
             {
                 // Reached when either sample is below 28, including the first update after a
                 // reset.
-                if (zone_current != 0)
+                if (zone_current != ZONE_0)
                 {
-                    zone_current = 0;
+                    zone_current = ZONE_0;
                     // Zone 0 keeps no meditation reference, so meditation alone cannot change it.
                     meditation_threshold = 0;
                     update_ret = true;

@@ -78,8 +78,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 
         private double splineInterpolate(SplineCoefficients coeff, int i, double t)
         {
-            double interpValue = coeff.A[i] + coeff.B[i] * t + coeff.C[i] * t * t + coeff.D[i] * t * t * t;
-            return interpValue;
+            return coeff.A[i] + coeff.B[i] * t + coeff.C[i] * t * t + coeff.D[i] * t * t * t;
         }
 
         private void get_model()

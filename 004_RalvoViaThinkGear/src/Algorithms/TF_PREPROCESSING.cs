@@ -16,7 +16,7 @@ public class TF_PREPROCESSING
 	{
 		int fs = 512;
 		int epoch = 2;
-		int m = 1;
+		int overlap = 1;
 		int enough_data = 56 * fs;
 
 		//################ short to double conversion ###################
@@ -32,7 +32,7 @@ public class TF_PREPROCESSING
 
 		//--------- Feature Extraction ---------
 		TF_FEATUREEXTRACTION TF_FEE = new TF_FEATUREEXTRACTION();
-		TF_FEATUREEXTRACTION.FeatureExtrationReturn feaExtRet = TF_FEE.TF_featureextraction(y, fs, epoch, m);
+		TF_FEATUREEXTRACTION.FeatureExtrationReturn feaExtRet = TF_FEE.TF_featureextraction(y, fs, epoch, overlap);
 
 		double HJ_Activity_temp = feaExtRet.hjorth_activity;
 		double HJ_Mobility_temp = feaExtRet.hjorth_mobility;
@@ -210,7 +210,7 @@ public class TF_PREPROCESSING
 
 	public class Butter
 	{
-		static Complex result = new Complex(0.0, -1.0);
+		static Complex negativeImaginaryUnit = new Complex(0.0, -1.0);
 
 		public Butter_Return ButterworthBandPassFilter(int FilterOrder, double[] CutoffFrequency)
 		{
@@ -220,9 +220,7 @@ public class TF_PREPROCESSING
 			double[] DenomC = ComputeDenCoeffs(FilterOrder, Lcutoff, Ucutoff);
 			double[] NumC = ComputeNumCoeffs(FilterOrder, Lcutoff, Ucutoff, DenomC);
 
-			Butter_Return obj_ret = new Butter_Return(NumC, DenomC);
-
-			return obj_ret;
+			return new Butter_Return(NumC, DenomC);
 		}
 
 
@@ -236,7 +234,7 @@ public class TF_PREPROCESSING
 
 			for (int i = 2; i <= m; i++)
 			{
-				LpC[i] = System.Convert.ToDouble((((n - i) + 1) * LpC[i - 1]) / (double)i);
+				LpC[i] = (((n - i) + 1) * LpC[i - 1]) / i;
 				LpC[n - i] = LpC[i];
 			}
 
@@ -338,7 +336,7 @@ public class TF_PREPROCESSING
 
 			for (int i = 0; i < indexh.Length; i++)
 			{
-				h[i] = Complex.CExp(Complex.CMultipleValue(Complex.CMultipleValue(result, sfreq), indexh[i]));
+				h[i] = Complex.CExp(Complex.CMultipleValue(Complex.CMultipleValue(negativeImaginaryUnit, sfreq), indexh[i]));
 			}
 
 			double topsum = 0;
@@ -494,9 +492,7 @@ public class TF_PREPROCESSING
 
 		public static Complex CSqrt(Complex z)
 		{
-			Complex w;
-			w = CExp(CLog(z) / 2);
-			return w;
+			return CExp(CLog(z) / 2);
 		}
 	}
 
@@ -1251,8 +1247,7 @@ public class TF_PREPROCESSING
 							dd[j] = d[i - 1, c - 1];
 						}
 
-						double[] x1 = new double[lon];
-						x1 = idwtLOC(aa, dd, lo_R, hi_R, lon, 0);
+						double[] x1 = idwtLOC(aa, dd, lo_R, hi_R, lon, 0);
 						indIndex = 0;
 
 						subind2 = new double[(int)(Math.Floor(((double)lon - 2) / 2) + 1)];
@@ -1276,11 +1271,9 @@ public class TF_PREPROCESSING
 							dd2[j] = d[i - 1, c - 1];
 						}
 
-						double[] x2 = new double[lon];
-						x2 = idwtLOC(aa2, dd2, lo_R, hi_R, lon, -1);
+						double[] x2 = idwtLOC(aa2, dd2, lo_R, hi_R, lon, -1);
 
-						double[] x3 = new double[x1.Length];
-						x3 = multiple_value(sum_array(x1, x2), 0.5);
+						double[] x3 = multiple_value(sum_array(x1, x2), 0.5);
 
 						for (int j = 0; j < ind.Length; j++)
 						{
@@ -1559,7 +1552,7 @@ public class TF_PREPROCESSING
 				power = new double[real.Length];
 				for (int i = 0; i < power.Length; i++)
 				{
-					power[i] = System.Convert.ToDouble(Math.Pow(Math.Pow(Math.Abs(real[i]), 2) + Math.Pow(Math.Abs(imaginary[i]), 2), 0.5));
+					power[i] = Math.Pow(Math.Pow(Math.Abs(real[i]), 2) + Math.Pow(Math.Abs(imaginary[i]), 2), 0.5);
 				}
 				return power;
 			}

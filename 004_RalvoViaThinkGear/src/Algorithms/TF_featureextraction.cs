@@ -388,14 +388,14 @@ namespace RalvoVia.ThinkGear.Algorithms
             public double mean(double[] m) {
                 new Diff().col_row(m, ref row);
 
-                double MinimumNum = 0;
+                double sum = 0;
 
                 for (int i = 0; i < row; i++) {
-                    MinimumNum = MinimumNum + m[i];
+                    sum = sum + m[i];
                 }
-                MinimumNum = MinimumNum / row;
+                sum = sum / row;
 
-                return MinimumNum;
+                return sum;
             }
         }
         public class point_sqr
@@ -552,8 +552,8 @@ namespace RalvoVia.ThinkGear.Algorithms
                     }
 
 
-                    double[] y_bandsig_temp = new double[(int)bandsig.GetUpperBound(1) + 1];
-                    for (int i2 = 0; i2 < (int)(bandsig.GetUpperBound(1) + 1); i2++) {
+                    double[] y_bandsig_temp = new double[bandsig.GetUpperBound(1) + 1];
+                    for (int i2 = 0; i2 < (bandsig.GetUpperBound(1) + 1); i2++) {
                         if (Double.IsNaN(bandsig[i, i2])) {
                             y_bandsig_temp[i2] = 0;
                         }
@@ -578,22 +578,22 @@ namespace RalvoVia.ThinkGear.Algorithms
                 re_bandpower = new double[row1_2, col_2];
 
                 for (int i = 0; i < row1_2; i++) {
-                    double[] dt2 = new double[col_2];
+                    double[] relativeRow = new double[col_2];
                     for (int j = 0; j < col_2; j++) {
-                        double[] dt3 = new double[row1_2];
+                        double[] bandColumn = new double[row1_2];
                         for (int j1 = 0; j1 < row1_2; j1++) {
-                            dt3[j1] = bandpower_value[j1, j];
+                            bandColumn[j1] = bandpower_value[j1, j];
                         }
 
 
-                        double dt4 = 0;
-                        for (int j1 = 0; j1 < dt3.Length; j1++) {
-                            dt4 = dt4 + dt3[j1];
+                        double columnTotal = 0;
+                        for (int j1 = 0; j1 < bandColumn.Length; j1++) {
+                            columnTotal = columnTotal + bandColumn[j1];
                         }
-                        dt2[j] = bandpower_value[i, j] / dt4 * 100;
+                        relativeRow[j] = bandpower_value[i, j] / columnTotal * 100;
                     }
-                    for (int j2 = 0; j2 < dt2.Length; j2++) {
-                        re_bandpower[i, j2] = dt2[j2];
+                    for (int j2 = 0; j2 < relativeRow.Length; j2++) {
+                        re_bandpower[i, j2] = relativeRow[j2];
                     }
                 }
                 return new Bandpower_Return(bandpower_value, re_bandpower, bandsig);

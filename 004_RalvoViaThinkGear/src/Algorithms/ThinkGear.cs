@@ -95,12 +95,12 @@ namespace RalvoVia.ThinkGear.Algorithms
                     }
                     for (i = 0; i < 7; i++)
                     {
-                        for (int j = 0; j < 54; j++)
+                        for (int j = 0; j < POWER_BUFFER_SIZE; j++)
                         {
                             logPower_mean[j, i] = logPower_mean[j, i + 1];
                         }
                     }
-                    for (i = 0; i < 54; i++)
+                    for (i = 0; i < POWER_BUFFER_SIZE; i++)
                     {
                         logPower_mean[i, 7] = (logPower_mean[i, 6] * mindwandering_counter + logPower[i]) / (mindwandering_counter + 1);
                     }
@@ -243,7 +243,7 @@ namespace RalvoVia.ThinkGear.Algorithms
                 buffer_counter += 1;
                 if (buffer_counter == BUFFER_SIZE)
                 {
-                    buffer_counter = (short)(samplingRate * 9);
+                    buffer_counter = samplingRate * 9;
 
                     filteredEEG1 = blinkFilter.filter(poorSignal, EEGBuffer1);
                     filteredEEG2 = blinkFilter.filter(poorSignal, EEGBuffer2);
@@ -366,8 +366,8 @@ namespace RalvoVia.ThinkGear.Algorithms
         public double CalculateTaskFamiliarity(Int16[] input_raw_adc, TGsensorType device)
         {
             int samplingrate = 512;
-            int seconds = 1;
-            int order = 2;
+            int overlap = 1;
+            int epoch = 2;
             int columns = 56;
             int length = columns * samplingrate;
 
@@ -386,7 +386,7 @@ namespace RalvoVia.ThinkGear.Algorithms
             //Feature Extract for familiarity 
             TF_FEATUREEXTRACTION tf_f = new TF_FEATUREEXTRACTION();
 
-            var dataReturn = tf_f.TF_featureextraction(input_nd, samplingrate, order, seconds);
+            var dataReturn = tf_f.TF_featureextraction(input_nd, samplingrate, epoch, overlap);
             
             double hjorth_activity = dataReturn.hjorth_activity;
             double hjorth_mobility = dataReturn.hjorth_mobility;
@@ -440,9 +440,7 @@ namespace RalvoVia.ThinkGear.Algorithms
             int in_5 = indices_var[4] - 1;
             
             // Calculate the result based on the initialized coefficients and elements of X
-            double result = quad[0] + quad[1] * fea[in_1] + quad[2] * fea[in_2] + quad[3] * fea[in_3] + quad[4] * fea[in_4] + quad[5] * fea[in_5];
-
-            return result;
+            return quad[0] + quad[1] * fea[in_1] + quad[2] * fea[in_2] + quad[3] * fea[in_3] + quad[4] * fea[in_4] + quad[5] * fea[in_5];
 
         }
 
@@ -460,9 +458,7 @@ namespace RalvoVia.ThinkGear.Algorithms
             int in_5 = indices_var[4] - 1;
             
             // Calculate the result based on the initialized coefficients and elements of x
-            double result = quad[0] + quad[1] * x[in_1] + quad[2] * x[in_2] + quad[3] * x[in_3] + quad[4] * x[in_4] + quad[5] * x[in_5];
-
-            return result;
+            return quad[0] + quad[1] * x[in_1] + quad[2] * x[in_2] + quad[3] * x[in_3] + quad[4] * x[in_4] + quad[5] * x[in_5];
         }
 
     }

@@ -4,8 +4,8 @@ namespace RalvoVia.ThinkGear.Algorithms
 {
     public class eSense
     {
-        public const byte ESENSE_ATTENTION = (byte)0x01;
-        public const byte ESENSE_MEDITATION = (byte)0x02;
+        public const byte ESENSE_ATTENTION = 0x01;
+        public const byte ESENSE_MEDITATION = 0x02;
 
         const int LEVEL_HISTORY_SIZE = 4;
 
@@ -462,7 +462,7 @@ namespace RalvoVia.ThinkGear.Algorithms
         {
             if (this.ratioIndex < NUM_INIT_RATIOS)
             {
-                return (byte)0;
+                return 0;
             }
             else
             {
@@ -478,7 +478,7 @@ namespace RalvoVia.ThinkGear.Algorithms
         {
             if (this.ratioIndex < NUM_INIT_RATIOS)
             {
-                return (byte)0;
+                return 0;
             }
             else
             {
@@ -507,7 +507,7 @@ namespace RalvoVia.ThinkGear.Algorithms
         }
 
         /* find the first set bit */
-        top = i * (uint)8;
+        top = i * 8;
 
         /* 
          *  * inside this 8-bit segment
