@@ -123,7 +123,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 				
 			}
 			
-			double fn = Math.Floor((double)(maxYaxis -  minYaxis)/M);
+			double fn = Math.Floor((maxYaxis -  minYaxis)/M);
 			int sectNum = Math.Max((int) fn, 1);
 			int[] counter = new int[(int)(maxYaxis - minYaxis) / sectNum + 2];
 			double[] thetaIndex = new double[diffData.Length];

@@ -41,22 +41,20 @@ namespace RalvoVia.ThinkGear.Algorithms
 						if(h > 0)	{ squaredValue.Add(h * h) ;     }
 					}
 					
-					double[] entropyArray = new double[(squaredValue.ToArray()).Length];
-					entropyArray = multiply(squaredValue.ToArray(), log(squaredValue.ToArray()));
+					double[] entropyArray = multiply(squaredValue.ToArray(), log(squaredValue.ToArray()));
 					entropyValue= -1 * sum(entropyArray);
 					
 					double varianceOfx = Variance(x);
 					
-					double[] xSquare = new double[x.Length];
-					xSquare = multiply(x, x);
+					double[] xSquare = multiply(x, x);
 					double sumOfxSquare= sum(xSquare);
 					if(entropyValue > (-100000000000) && varianceOfx < 10000000 && sumOfxSquare < 10000000000)
 					{				
-						for(int i=0; i < windowSize; i++)					{	mechanicalNoise = (short)100;					}
+						for(int i=0; i < windowSize; i++)					{	mechanicalNoise = 100;					}
 					}
 					else
 					{					
-						for(int i=0; i < windowSize; i++)					{	mechanicalNoise = (short)0;					}
+						for(int i=0; i < windowSize; i++)					{	mechanicalNoise = 0;					}
 					}
 						counter = 0; 				
 				}
@@ -64,7 +62,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 			else
 			{
 				counter = 0;
-				mechanicalNoise = (short)0;
+				mechanicalNoise = 0;
 			}
 			return mechanicalNoise;
 		}
@@ -130,12 +128,12 @@ namespace RalvoVia.ThinkGear.Algorithms
 
 			for (i = 0; i < data.Length; i++)
 			{
-				cpy[i] = Math.Pow((double)(data[i] - mean), 2);
+				cpy[i] = Math.Pow(data[i] - mean, 2);
 			}
 		
 			variance = ArithmeticMean(cpy);
 
-			return (double)variance;
+			return variance;
 		}
 		
 		// arithmetic mean of input data
@@ -151,7 +149,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 			}
 			mean = sum / data.Length;
 
-			return (double)mean;
+			return mean;
 		}
 	}
 }

@@ -26,23 +26,20 @@ namespace RalvoVia.ThinkGear.Algorithms
 			EkgEpoch d = new EkgEpoch(data);
 			EkgEpoch d10 = d.subEpoch(mid-(50)-1,	mid+(50)); 
 			
-			EkgEpoch out2 = d10.subtract(d10.mean());  
-			return checkDataEpoch(out2.data);
+			return checkDataEpoch(d10.subtract(d10.mean()).data);
 		}
 		public double checkDataEpoch(double[] data)
 		{
 
 		
-			EkgEpoch d2 = new EkgEpoch(data);
-			currentData.addData(d2);
+			currentData.addData(new EkgEpoch(data));
 			if(currentData.lastTemplateIndex > numTemplateTest)
 				{
 					currentData.rmTemplate(0);
 				}
 			if(currentData.lastTemplateIndex == numTemplateTest)
 			{
-					DistanceArray temp = currentData.computeAutoCorr(currentData);
-					return temp.medianNoDiagonal();
+					return currentData.computeAutoCorr(currentData).medianNoDiagonal();
 			}
 			return -1.0;
 		}

@@ -58,7 +58,7 @@ namespace RalvoVia.ThinkGear.Algorithms
             {
                 for (int i = 0; i < numberOfSamples; i++)
                 {
-                    this.data[i] = (double)(array.GetDouble(i));
+                    this.data[i] = array.GetDouble(i);
                 }
             }
             catch (JsonException e)
@@ -72,13 +72,11 @@ namespace RalvoVia.ThinkGear.Algorithms
         {
             JsonArray array = new JsonArray();
 
-            double tempDouble;
-            foreach (double i in this.data)
+            foreach (double value in this.data)
             {
-                tempDouble = (double)i;
                 try
                 {
-                    array.Put(tempDouble);
+                    array.Put(value);
                 }
                 catch (JsonException e)
                 {
@@ -110,7 +108,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 
             int distToBeg = peakIndex + 1;
 
-            int halfWindow = (int)this.data.Length / 2;
+            int halfWindow = this.data.Length / 2;
 
           
             if ((peakIndex + 1 < halfWindow))
@@ -123,7 +121,7 @@ namespace RalvoVia.ThinkGear.Algorithms
             }
             else
             {
-                if (this.exceedValue(this.data[halfWindow], (int)this.data.Length - (halfWindow - (2 * halfWindow - distToBeg)) - 1, (int)this.data.Length))
+                if (this.exceedValue(this.data[halfWindow], this.data.Length - (halfWindow - (2 * halfWindow - distToBeg)) - 1, this.data.Length))
                 {
                     detected = true;
                 }
@@ -145,8 +143,8 @@ namespace RalvoVia.ThinkGear.Algorithms
             for (int index = 0; index < NLN; index++)
             {
                 double fcoeff = (2 * index * Math.PI / NLN);
-                ampCos[index] = (double)Math.Cos(2 * fcoeff);
-                ampSin[index] = (double)Math.Sin(2 * fcoeff);
+                ampCos[index] = Math.Cos(2 * fcoeff);
+                ampSin[index] = Math.Sin(2 * fcoeff);
             }
 
             double[] ampCosPow = convolve(e.data, ampCos);
@@ -334,9 +332,7 @@ namespace RalvoVia.ThinkGear.Algorithms
         {
             try
             {
-                EkgEpoch copy = (EkgEpoch)this.MemberwiseClone();
-                
-                return copy;
+                return (EkgEpoch)this.MemberwiseClone();
             }
             catch (Exception e)
             {
@@ -481,15 +477,15 @@ namespace RalvoVia.ThinkGear.Algorithms
                 sdxyTemp = sdxyTemp + (xInput[i] - meanX)*(arrayIn[i] - meanY);
             }
             
-            double trace = sdxyTemp/sdxxTemp;
+            double slope = sdxyTemp/sdxxTemp;
             
-            double intercept = meanY - trace*meanX;
+            double intercept = meanY - slope*meanX;
 
             EkgEpoch epoch = new EkgEpoch(numberOfSamples);
 
             for (int j = 0; j < epoch.numberOfSamples; j++)
             {
-                epoch.data[j] = data[j] - intercept - trace*j;
+                epoch.data[j] = data[j] - intercept - slope*j;
             }
 
             return epoch;

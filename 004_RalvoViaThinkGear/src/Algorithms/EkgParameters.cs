@@ -77,26 +77,26 @@ namespace RalvoVia.ThinkGear.Algorithms
 			{
 				JsonObject json = (JsonObject)JsonConvert.Import(typeof(JsonObject), jsonString);	
 				
-				if(json.Contains("artifactStdThreshold"))								{	artifactStdThreshold = int.Parse(((System.Object)json["artifactStdThreshold"]).ToString());}
-				if(json.Contains("epochLen"))											{	epochLen = int.Parse(((System.Object)json["epochLen"]).ToString());}
-				if(json.Contains("prePeakAmplitude"))									{	prePeakAmplitude = int.Parse(((System.Object)json["prePeakAmplitude"]).ToString());}
-				if(json.Contains("prePeakLatency"))										{	prePeakLatency = int.Parse(((System.Object)json["prePeakLatency"]).ToString());}
-				if(json.Contains("postPeakLatency"))									{	postPeakLatency = int.Parse(((System.Object)json["postPeakLatency"]).ToString());}
-				if(json.Contains("postPeakAmplitude"))									{	postPeakAmplitude = int.Parse(((System.Object)json["postPeakAmplitude"]).ToString());}
-				if(json.Contains("epochValidMeanThreshold"))							{	epochValidMeanThreshold = int.Parse(((System.Object)json["epochValidMeanThreshold"]).ToString());}
-				if(json.Contains("epochValidMaxThreshold"))								{	epochValidMaxThreshold = int.Parse(((System.Object)json["epochValidMaxThreshold"]).ToString());}
-				if(json.Contains("epochValidMaxModifier1"))								{	epochValidMaxModifier1 = int.Parse(((System.Object)json["epochValidMaxModifier1"]).ToString());}
-				if(json.Contains("epochValidMaxModifier2"))								{	epochValidMaxModifier2 = int.Parse(((System.Object)json["epochValidMaxModifier2"]).ToString());}
-				if(json.Contains("templateNum"))										{	templateNum = int.Parse(((System.Object)json["templateNum"]).ToString());}
-				if(json.Contains("templatesForDist"))									{	templatesForDist = int.Parse(((System.Object)json["templatesForDist"]).ToString());}
-				if(json.Contains("templateDistThreshold"))								{	templateDistThreshold = int.Parse(((System.Object)json["templateDistThreshold"]).ToString());}
-				if(json.Contains("templateDistStdDiff"))								{	templateDistStdDiff = int.Parse(((System.Object)json["templateDistStdDiff"]).ToString());}
-				if(json.Contains("templateDistModifier1"))								{	templateDistModifier1 = int.Parse(((System.Object)json["templateDistModifier1"]).ToString());}
-				if(json.Contains("templateDistModifier2"))								{	templateDistModifier2 = int.Parse(((System.Object)json["templateDistModifier2"]).ToString());}
-				if(json.Contains("lineNoiseThreshold"))									{	lineNoiseThreshold = int.Parse(((System.Object)json["lineNoiseThreshold"]).ToString());}
-				if(json.Contains("smoothing"))											{	smoothing = int.Parse(((System.Object)json["smoothing"]).ToString());}
-				if(json.Contains("stanley"))											{	stanley = int.Parse(((System.Object)json["stanley"]).ToString());}
-				if(json.Contains("verboseMatlab"))										{	verboseMatlab = int.Parse(((System.Object)json["verboseMatlab"]).ToString());}
+				if(json.Contains("artifactStdThreshold"))								{	artifactStdThreshold = int.Parse(json["artifactStdThreshold"].ToString());}
+				if(json.Contains("epochLen"))											{	epochLen = int.Parse(json["epochLen"].ToString());}
+				if(json.Contains("prePeakAmplitude"))									{	prePeakAmplitude = int.Parse(json["prePeakAmplitude"].ToString());}
+				if(json.Contains("prePeakLatency"))										{	prePeakLatency = int.Parse(json["prePeakLatency"].ToString());}
+				if(json.Contains("postPeakLatency"))									{	postPeakLatency = int.Parse(json["postPeakLatency"].ToString());}
+				if(json.Contains("postPeakAmplitude"))									{	postPeakAmplitude = int.Parse(json["postPeakAmplitude"].ToString());}
+				if(json.Contains("epochValidMeanThreshold"))							{	epochValidMeanThreshold = int.Parse(json["epochValidMeanThreshold"].ToString());}
+				if(json.Contains("epochValidMaxThreshold"))								{	epochValidMaxThreshold = int.Parse(json["epochValidMaxThreshold"].ToString());}
+				if(json.Contains("epochValidMaxModifier1"))								{	epochValidMaxModifier1 = int.Parse(json["epochValidMaxModifier1"].ToString());}
+				if(json.Contains("epochValidMaxModifier2"))								{	epochValidMaxModifier2 = int.Parse(json["epochValidMaxModifier2"].ToString());}
+				if(json.Contains("templateNum"))										{	templateNum = int.Parse(json["templateNum"].ToString());}
+				if(json.Contains("templatesForDist"))									{	templatesForDist = int.Parse(json["templatesForDist"].ToString());}
+				if(json.Contains("templateDistThreshold"))								{	templateDistThreshold = int.Parse(json["templateDistThreshold"].ToString());}
+				if(json.Contains("templateDistStdDiff"))								{	templateDistStdDiff = int.Parse(json["templateDistStdDiff"].ToString());}
+				if(json.Contains("templateDistModifier1"))								{	templateDistModifier1 = int.Parse(json["templateDistModifier1"].ToString());}
+				if(json.Contains("templateDistModifier2"))								{	templateDistModifier2 = int.Parse(json["templateDistModifier2"].ToString());}
+				if(json.Contains("lineNoiseThreshold"))									{	lineNoiseThreshold = int.Parse(json["lineNoiseThreshold"].ToString());}
+				if(json.Contains("smoothing"))											{	smoothing = int.Parse(json["smoothing"].ToString());}
+				if(json.Contains("stanley"))											{	stanley = int.Parse(json["stanley"].ToString());}
+				if(json.Contains("verboseMatlab"))										{	verboseMatlab = int.Parse(json["verboseMatlab"].ToString());}
 			}
 			catch (JsonException jsonex)
 			{

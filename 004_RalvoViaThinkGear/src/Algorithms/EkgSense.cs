@@ -193,8 +193,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 										//compare against every template we have
 										for(int i=0;i<lastTemplateInd;i++)
 										{
-											DistanceArray datetemp2 = currentData.computeDistance(templates[i]);
-											templates[i].score = datetemp2.mean();	
+											templates[i].score = currentData.computeDistance(templates[i]).mean();	
 										}
 										
 										return true;

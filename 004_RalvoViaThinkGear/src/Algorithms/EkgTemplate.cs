@@ -38,13 +38,13 @@ namespace RalvoVia.ThinkGear.Algorithms
 			{
 				templateArray = new EkgEpoch[maxNumberOfTemplateElements];
 				JsonObject json = (JsonObject)JsonConvert.Import(typeof(JsonObject), jsonString);	
-				JsonArray array = (JsonArray)JsonConvert.Import(typeof(JsonArray), ((System.Object)json["templateArray"]).ToString());	
+				JsonArray array = (JsonArray)JsonConvert.Import(typeof(JsonArray), json["templateArray"].ToString());	
 				for (int i=0;i<array.Length;i++) 
 				{
 					templateArray[i] = new EkgEpoch((JsonArray)array[i] );
 					lastTemplateIndex = i + 1;
 				}
-				subjectName = ((System.Object)json["subjectName"]).ToString();
+				subjectName = json["subjectName"].ToString();
 				
 			}
 			catch (JsonException jsonex)
@@ -183,7 +183,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 			int numTemplates = templatesIn[0].lastTemplateIndex;  //number of Template epochs
 
 			// the strong template will consist of the most representative templateas
-			EkgTemplate tempTemplate = new EkgTemplate(templatesIn[0].subjectName);
+			EkgTemplate strongTemplate = new EkgTemplate(templatesIn[0].subjectName);
 			
 			if(numTemplates != templatesIn.Length && (templatesIn[numTemplates]!=null | templatesIn[numTemplates-1]==null))
 			{
@@ -198,7 +198,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 					mergedTemplate.addTemplate(templatesIn[i].templateArray[j]);
 				}
 			}
-			DistanceArray temp3 = mergedTemplate.computeDistance(mergedTemplate);
+			DistanceArray mergedDistances = mergedTemplate.computeDistance(mergedTemplate);
 						
 			for(int i=0;i<numTemplates;i++)
 			{
@@ -206,7 +206,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 				int[] inds2 = Matlab.linspace(0, (numTemplates*numTemplates)-1, numTemplates*numTemplates);
 				int[] inds = Matlab.setdiff(inds2,inds1);
 				
-				DistanceArray subMat = temp3.subArray(inds1, inds);
+				DistanceArray subMat = mergedDistances.subArray(inds1, inds);
 
 				double[] med = subMat.colMean();
 				double[] medCopy = new double[med.Length];
@@ -216,10 +216,10 @@ namespace RalvoVia.ThinkGear.Algorithms
 				int[] indSort = Matlab.sortIndices(med, medCopy);
 				
 				int minInd = (int)Math.Ceiling(numTemplates/2.0);
-				tempTemplate.addData(templatesIn[i].templateArray[indSort[minInd-1]]);
+				strongTemplate.addData(templatesIn[i].templateArray[indSort[minInd-1]]);
 			}
 
-			return tempTemplate;
+			return strongTemplate;
 		}
 		// note: if the this is the same as temp then we count only the above halfs entry of the resulting array while adding nothing to the diagonal
 		// so this assumes that distane(a,b) = distance (b,a)

@@ -95,7 +95,7 @@ namespace RalvoVia.ThinkGear.Algorithms
             {
                 average = average + rrIntervalInMS[i];
             }
-            average = (double)average / (double)rrIntervalInMS.Length;
+            average = average / (double)rrIntervalInMS.Length;
 
             sumsq = 0;
             for (int i = 0; i < rrIntervalInMS.Length; i++)

@@ -249,7 +249,7 @@ namespace RalvoVia.ThinkGear.Algorithms {
 			lowBand = 0;
 			
 			for(int i = 0; i < numSamples; i++){
-	            fIndex = (double)((double)samplingFrequency / numSamples) * i;
+	            fIndex = ((double)samplingFrequency / numSamples) * i;
 	            if((fIndex >= 0.15) && (fIndex <= 0.4)){
 					highBand += psd[i];
 	            }

@@ -201,7 +201,7 @@ namespace RalvoVia.ThinkGear.Algorithms
                     medianArray = new double[] {preciseRRIntervals[i - 7], preciseRRIntervals[i -6], preciseRRIntervals[i - 5],
 				      preciseRRIntervals[i - 4], preciseRRIntervals[i - 3], preciseRRIntervals[i - 2], preciseRRIntervals[i - 1]};
                     if (preciseRRIntervals[i] > 1.4 * median(medianArray) || preciseRRIntervals[i] < 0.6 * median(medianArray)) {
-				        preciseRRIntervals_filtered[i] = (int) ((preciseRRIntervals[i+1]+preciseRRIntervals[i-1])/2);
+				        preciseRRIntervals_filtered[i] = (preciseRRIntervals[i+1]+preciseRRIntervals[i-1])/2;
 			        }
                 }
 
@@ -222,7 +222,7 @@ namespace RalvoVia.ThinkGear.Algorithms
                 resampledTime[0] = startInterpPoint;
                 for (i = 1; i < resampledTime.Length; i++)
                 {
-                    resampledTime[i] = (int)(resampledTime[i - 1] + 64); //they are x axis values so they all go up by 64 (64 samples in between)
+                    resampledTime[i] = resampledTime[i - 1] + 64; //they are x axis values so they all go up by 64 (64 samples in between)
                 }
 
                 //Interpolate resplined data points using precisePeakIndices and RRintervals
@@ -340,7 +340,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 				      preciseRRIntervals[i - 4], preciseRRIntervals[i - 3], preciseRRIntervals[i - 2], preciseRRIntervals[i - 1]};
                 if (preciseRRIntervals[i] > 1.4 * median(medianArray) || preciseRRIntervals[i] < 0.6 * median(medianArray))
                 {
-                    preciseRRIntervals_filtered[i] = (int)((preciseRRIntervals[i + 1] + preciseRRIntervals[i - 1]) / 2);
+                    preciseRRIntervals_filtered[i] = (preciseRRIntervals[i + 1] + preciseRRIntervals[i - 1]) / 2;
                 }
             }
 
@@ -361,7 +361,7 @@ namespace RalvoVia.ThinkGear.Algorithms
             resampledTime[0] = startInterpPoint;
             for (i = 1; i < resampledTime.Length; i++)
             {
-                resampledTime[i] = (int)(resampledTime[i - 1] + 64); //they are x axis values so they all go up by 64 (64 samples in between)
+                resampledTime[i] = resampledTime[i - 1] + 64; //they are x axis values so they all go up by 64 (64 samples in between)
             }
 
             //Interpolate resplined data points using precisePeakIndices and RRintervals

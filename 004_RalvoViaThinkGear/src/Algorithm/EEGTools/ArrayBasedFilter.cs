@@ -13,9 +13,8 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
     {
         public static double[] applyingSGFilter(double[] data, int winLen, int order)
         {
-            SGFilterNew Filter = new SGFilterNew();
-            double[] result = Filter.filterData(data, winLen, order);
-            return result;
+            SGFilterNew filter = new SGFilterNew();
+            return filter.filterData(data, winLen, order);
         }
 
         private class SGFilterNew
@@ -113,35 +112,35 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
                 }
                 double[,] AInv = new double[d + 1, d + 1];
                 //Calculating A^-1
-                int singularMatrix = GeneralMathTool.MatrixInversion(A, AInv, d + 1);
+                int inversionResult = GeneralMathTool.MatrixInversion(A, AInv, d + 1);
 
                 // When the inversion call returns 1, coeffs becomes C·Bᵀ with C = B·A⁻¹; any other
                 // result leaves the identity matrix, which makes filterData return an unchanged
                 // copy of the data.
-                if (singularMatrix == 1)
+                if (inversionResult == 1)
                 {
 
 
                     //calculating C
-                    for (int UI = 0; UI <= d; UI++)
+                    for (int col = 0; col <= d; col++)
                     {
-                        for (int pLi = 0; pLi < N; pLi++)
+                        for (int row = 0; row < N; row++)
                         {
-                            for (int iRe = 0; iRe <= d; iRe++)
+                            for (int term = 0; term <= d; term++)
                             {
-                                C[pLi, UI] = C[pLi, UI] + B[pLi, iRe] * AInv[iRe, UI];
+                                C[row, col] = C[row, col] + B[row, term] * AInv[term, col];
                             }
                         }
                     }
 
                     //Calculating SG coefficients 
-                    for (int asdv = 0; asdv < N; asdv++)
+                    for (int row = 0; row < N; row++)
                     {
-                        for (int sd = 0; sd < N; sd++)
+                        for (int col = 0; col < N; col++)
                         {
-                            for (int hg = 0; hg <= d; hg++)
+                            for (int term = 0; term <= d; term++)
                             {
-                                coeffs[asdv, sd] = coeffs[asdv, sd] + C[asdv, hg] * B[sd, hg];
+                                coeffs[row, col] = coeffs[row, col] + C[row, term] * B[col, term];
                             }
                         }
                     }
@@ -150,8 +149,8 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
                 }
                 else
                 {
-                    for (int yi = 0; yi < N; yi++)
-                        coeffs[yi, yi] = 1;
+                    for (int row = 0; row < N; row++)
+                        coeffs[row, row] = 1;
 
                 }
 

@@ -84,12 +84,12 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
         static public double[] zeroMean(double[] array)
         {
             double[] modarray = new double[array.Length];
-            double sum = 0;
+            double mean = 0;
 
-            sum = GeneralMathTool.sum(array)/array.Length;
+            mean = GeneralMathTool.sum(array)/array.Length;
             for (int i = 0; i < array.Length; i++)
             {
-                modarray[i] = array[i] - sum;
+                modarray[i] = array[i] - mean;
             }
             return modarray;
         }

@@ -19,7 +19,7 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
 		System.Double[] welchData;
 		System.Double[] tempWelch;
 		System.Double[] FFTresult_pow;
-		double win_meansq;
+		double win_sumsq;
 		double scale;
 		double[] frequencyIndex;
 		int fs, nfft;
@@ -34,7 +34,7 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
 			tempWelch = new double[l];
 			hammingWindow = new ApplyingWindow(l);
 			w = hammingWindow.generateHammingCoeffs(l);
-			win_meansq = calculateWin_meansq(w);
+			win_sumsq = calculateWin_sumsq(w);
 			frequencyIndex = new double[nfft / 2 + 1];
 
 			for (i = 0; i <= nfft / 2; i++)
@@ -77,9 +77,8 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
 			for (i = 1; i < welchData.Length - 1; i++)
 				welchData[i] *= 2;
 
-			// Divides by the segment count, the sampling rate and the window's summed squares;
-			// calculateWin_meansq sums the squares without dividing by the length.
-			scale = ((double)k * (double)fs * (double)win_meansq);
+			// Divides by the segment count, the sampling rate and the window's summed squares.
+			scale = ((double)k * (double)fs * win_sumsq);
 
 			for (i = 0; i < welchData.Length; i++)
 				welchData[i] = welchData[i] / scale;
@@ -87,7 +86,7 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
 			return new PSDResult(frequencyIndex, welchData);
 		}
 
-		private double calculateWin_meansq(double[] w)
+		private double calculateWin_sumsq(double[] w)
 		{
 			double sum = 0;
 

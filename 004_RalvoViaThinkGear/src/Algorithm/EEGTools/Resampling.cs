@@ -7,17 +7,17 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
         static public double[] linearinterpolate(double[] sampleT, double[] sample, double[] resampleT)
         {    
             int i=1;
-            double slope= (sample[1]-sample[0])/(double)(sampleT[1]-sampleT[0]);
+            double slope= (sample[1]-sample[0])/(sampleT[1]-sampleT[0]);
             double[] interpdata=new double[resampleT.Length];
             for(int j=0;j<resampleT.Length;j++)
             {
                 while(resampleT[j]>sampleT[i]&&i<sampleT.Length-1)
                 {
                     i++;
-                    slope=(sample[i]-sample[i-1])/(double)(sampleT[i]-sampleT[i-1]);
+                    slope=(sample[i]-sample[i-1])/(sampleT[i]-sampleT[i-1]);
                 }
 
-                interpdata[j]=sample[i-1]+slope*(double)(resampleT[j]-sampleT[i-1]);
+                interpdata[j]=sample[i-1]+slope*(resampleT[j]-sampleT[i-1]);
             }
             return interpdata;
         }
@@ -26,8 +26,7 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
         {
            
             SplineInterpolation SI = new SplineInterpolation();
-            double[] interpolated = SI.interpolate(sampleT, sample, resampleT);
-            return interpolated;
+            return SI.interpolate(sampleT, sample, resampleT);
         }
 
         #region SplineInterpolation
@@ -144,11 +143,9 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
             {
                 //return the cubic value 
 
-                double ss = coeff.A[i] + coeff.B[i] * t
+                return coeff.A[i] + coeff.B[i] * t
                                  + coeff.C[i] * t * t
                                  + coeff.D[i] * t * t * t;
-
-                return ss;
 
             }
 

@@ -43,9 +43,7 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
         public static double ArithmeticMean(double[] data)
         {
             // An empty array gives 0/0, which is NaN.
-            double arithmeticMean = GeneralMathTool.sum(data) / data.Length;
-
-            return arithmeticMean;
+            return GeneralMathTool.sum(data) / data.Length;
         }
 
         /**
@@ -98,9 +96,8 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
         {
             int[] prob = new int[number_bin];
             int index = 0;
-            foreach (double temp in data)
+            foreach (double elem in data)
             {
-                double elem = (double)temp;
                 // The range [min, max) is split into number_bin equal bins. With 4 bins over 0 to
                 // 8, a value of 5 maps to floor(20/8) = 2.
                 index = (int)Math.Floor((number_bin * (elem - min)) / (max - min)); // "minus" is to make each bin range equal to each other
@@ -129,9 +126,8 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
             int[] prob = new int[number_bin];
             int index = 0;
             int loop_num = 0;
-            foreach (double temp in data)
+            foreach (double elem in data)
             {
-                double elem = (double)temp;
                 index = (int)Math.Floor((number_bin * (elem - min)) / (max - min)); // "minus" is to make each bin range equal to each other
                 if (index < 0)
                     index = 0;
@@ -158,13 +154,13 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
             // total equals data.Length, since every element lands in some bin.
             int total = GeneralMathTool.sum(prob);
             double entropyResult = 0;
-            foreach (int temp in prob)
+            foreach (int count in prob)
             {
                 // Empty bins are skipped because p·log2(p) tends to 0 as p tends to 0, whereas
                 // Math.Log(0) is negative infinity. The result is in bits: 0 when one bin holds
                 // everything, up to log2(number_bin) for equal counts. Counts {2,2} give 1.
-                if (temp > 0)
-                    entropyResult += (double)temp / (double)total * Math.Log((double)temp / (double)total, 2);
+                if (count > 0)
+                    entropyResult += (double)count / (double)total * Math.Log((double)count / (double)total, 2);
             }
             entropyResult *= -1;
             return entropyResult;
@@ -187,9 +183,8 @@ namespace RalvoVia.ThinkGear.Algorithm.EEGTools
             double sum = GeneralMathTool.sum(square);
 
             double entropyResult = 0;
-            foreach (double temp in square)
+            foreach (double elem in square)
             {
-                double elem = (double)temp;
                 // Zero samples are skipped for the same reason as empty bins in entropy.
                 if (elem > 0)
                     entropyResult += elem / sum * Math.Log(elem / sum, 2);
