@@ -109,7 +109,7 @@ namespace ThinkGear.GUI
 			statusMenuItem = statusMenu.ItemWithTag ((int)MenuItems.Status);
 			retryMenuItem = statusMenu.ItemWithTag ((int)MenuItems.Retry);
 			
-			connector.Start ("127.0.0.1", 13854);
+			connector.Start (Bridge.DEFAULT_HOST, Bridge.DEFAULT_PORT);
 
 
 			UpdateAppState();

@@ -95,8 +95,8 @@ namespace ThinkGear.GUI
                                     ? NSCellStateValue.On 
                                     : NSCellStateValue.Off;
 
-            var thisAppDidLaunch = LSSharedFileList.FindInLoginItems (NSBundle.MainBundle.BundlePath) != IntPtr.Zero;
-            if (thisAppDidLaunch) {
+            var isLoginItem = LSSharedFileList.FindInLoginItems (NSBundle.MainBundle.BundlePath) != IntPtr.Zero;
+            if (isLoginItem) {
                 if (preferences.BoolForKey(AppDelegate.ENABLE_START_ON_BOOT) == false) {
                     preferences.SetBool(true, AppDelegate.ENABLE_START_ON_BOOT);
                 }
