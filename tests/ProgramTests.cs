@@ -10,7 +10,7 @@ using Xunit;
 
 namespace ThinkGearConnector.Tests
 {
-    // The program (005) as a user runs it on the MonoMac stand-in: clicks as lines on its standard input,
+    // The program as a user runs it on the MonoMac stand-in: clicks as lines on its standard input,
     // what the screen shows as lines on its standard output. It always serves on 127.0.0.1:13854, so
     // these tests run one after another (one collection, which other tests on that port can join) and
     // each quits the program.

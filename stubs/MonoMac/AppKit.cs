@@ -1,6 +1,6 @@
 /*
  * Stand-in for MonoMac.AppKit, the Cocoa bindings that exist only on macOS: only the members the program
- * (005_ThinkGear) calls. It renders nothing: it prints one line whenever something a user would see
+ * (ThinkGear) calls. It renders nothing: it prints one line whenever something a user would see
  * changes, and NSApplication.Main takes clicks as lines on standard input: an action selector with an
  * optional tag ("openPreferences:", "checkboxPressed: 2"), "performClose:" (closes the key window) and
  * "terminate:" (quits, as does the end of input).

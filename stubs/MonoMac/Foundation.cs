@@ -1,6 +1,6 @@
 /*
  * Stand-in for MonoMac.Foundation, the Cocoa Foundation bindings that exist only on macOS: only the
- * members the program (005_ThinkGear) calls. The bundle is the program's folder; a plist is read and
+ * members the program (ThinkGear) calls. The bundle is the program's folder; a plist is read and
  * written as plain XML; the user defaults are kept in <config folder>/<CFBundleIdentifier>.plist.
  */
 using System;

@@ -1,6 +1,6 @@
 /*
  * Stand-in for MonoMac.ObjCRuntime (Dlfcn), MonoMac.CoreFoundation (CFUrl) and the Growl framework's
- * MonoMac binding, which exist only on macOS: only the members the program (005_ThinkGear) calls.
+ * MonoMac binding, which exist only on macOS: only the members the program (ThinkGear) calls.
  * A Growl notification is printed.
  */
 using System;
