@@ -271,6 +271,11 @@ namespace RalvoVia.ThinkGear.Algorithms
 			for(int i=0;i<lastTemplateIndex;i++)	{		zmData.addData	(templateArray[i].subtract(templateArray[i].mean()));		}
 			EkgTemplate zmTemp =new  EkgTemplate();
 			for(int j=0;j<temp.lastTemplateIndex;j++)	{		zmTemp.addData	(temp.templateArray[j].subtract(temp.templateArray[j].mean()));		}
+			// power of each zero mean epoch, taken once for the normalization below
+			double[] zmDataPower = new double[lastTemplateIndex];
+			for(int i=0;i<lastTemplateIndex;i++)	{		zmDataPower[i] = zmData.templateArray[i].square().mean();		}
+			double[] zmTempPower = new double[temp.lastTemplateIndex];
+			for(int j=0;j<temp.lastTemplateIndex;j++)	{		zmTempPower[j] = zmTemp.templateArray[j].square().mean();		}
 			
 			
 			for(int i=0;i<lastTemplateIndex;i++)				
@@ -291,7 +296,7 @@ namespace RalvoVia.ThinkGear.Algorithms
 			{
 				for(int j=0;j<temp.lastTemplateIndex;j++)		
 				{
-					corrn.array[i,j] = corr.array[i,j] / (Math.Sqrt(zmData.templateArray[i].square().mean()*zmTemp.templateArray[j].square().mean()));
+					corrn.array[i,j] = corr.array[i,j] / (Math.Sqrt(zmDataPower[i]*zmTempPower[j]));
 				}
 			}
 		    return corrn;
