@@ -254,6 +254,37 @@ namespace ThinkGearConnector.Tests
         }
 
         [Fact]
+        public void AListenerThatHangsUpDuringASessionTransferLeavesTheServerAnswering()
+        {
+            Start("COM99");
+            string folder = Path.Combine(home, "RalvoVia, Inc.", "ThinkGear Connector", "Sessions", "1", "Long");
+            Directory.CreateDirectory(folder);
+            File.WriteAllLines(Path.Combine(folder, "1.json"), Enumerable.Range(0, 4000).Select(i => "{\"timeStamp\":" + i + ",\"rawEeg\":5}"));
+            Client gone = Connect("{\"format\":\"EventListener\"}");
+            Client c = Connect("{\"format\":\"Json\"}");
+            Assert.NotNull(c.WaitFor(JsonKeepAlive));
+            gone.Send("{\"getSessionId\":1,\"applicationName\":\"Long\"}");
+            Assert.True(Until(() => gone.Bytes.Length > 0));
+            gone.HangUp();
+            Assert.Equal("{\"users\":[{\"userId\":1,\"userName\":\"Default\"}]}", c.Command("{\"getUsers\":true}"));
+            Client listener = Connect("{\"format\":\"EventListener\"}");
+            Thread.Sleep(300);
+            listener.Send("{\"getSessionId\":1,\"applicationName\":\"Long\"}");
+            Assert.EndsWith("{\"timeStamp\":3999,\"rawEeg\":5}]}", listener.WaitFor("\"data\""));
+        }
+
+        [Fact]
+        public void GetSessionIdWithoutAnApplicationNameLeavesTheServerAnswering()
+        {
+            Start("COM100");
+            Client c = Connect("{\"format\":\"Json\"}");
+            Assert.NotNull(c.WaitFor(JsonKeepAlive));
+            c.Send("{\"getSessionId\":1}");
+            Thread.Sleep(200);
+            Assert.Equal("{\"availableSessionIds\":null}", c.Command("{\"getSessionIds\":\"Game\"}"));
+        }
+
+        [Fact]
         public void StartAfterStopServesClientsAgain()
         {
             Start("COM98");

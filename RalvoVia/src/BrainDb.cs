@@ -346,7 +346,7 @@ namespace RalvoVia
                                      if (command == null || command.applicationName==null)
                                     {
                                         command = new RecordCommand();
-                                        command.applicationName = j["applicationName"].ToString();
+                                        command.applicationName = j["applicationName"]?.ToString();
                                     }
                                     String sessionPath = combineWithin(path,command.applicationName);
                                     // The requested id becomes the file name, and combineWithin

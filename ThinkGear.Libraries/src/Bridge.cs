@@ -875,7 +875,7 @@ namespace ThinkGear.Libraries
                             stream.Write(byteArray, i, len);
                             System.Threading.Thread.Sleep(1);
                         }
-                        catch (System.IO.IOException io_e)
+                        catch (Exception io_e) when (io_e is System.IO.IOException || io_e is ObjectDisposedException)
                         {
                             Console.WriteLine("Non-fatal ioexception on dummy stream write: " + io_e);
                         }
@@ -884,7 +884,7 @@ namespace ThinkGear.Libraries
                     {
                         stream.Write(new Byte[] { (Byte)'\r' }, 0, 1);
                     }
-                    catch (System.IO.IOException io_e)
+                    catch (Exception io_e) when (io_e is System.IO.IOException || io_e is ObjectDisposedException)
                     {
                         Console.WriteLine("Non-fatal ioexception on dummy stream write: " + io_e);
                     }
